@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public interface Iinteractable
+{
+    void Interact();
+    Transform GetTransform();
+}

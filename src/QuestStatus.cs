@@ -1,0 +1,9 @@
+/// <summary>
+/// None is the zero value, so an unset field reads as None.
+/// </summary>
+public enum QuestStatus
+{
+    None,
+    Started,
+    Completed
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+public class SetCamera : MonoBehaviour
+{
+    public Transform cameraPosition;
+    private void Update()
+    {
+        // Only position is copied, not rotation. cameraPosition must be assigned.
+        this.transform.position = cameraPosition.position;
+    }
+}
