@@ -53,43 +53,9 @@ namespace UnityEngine
             return a < b ? a : b;
         }
 
-        public static float Min(params float[] values)
-        {
-            if (values == null || values.Length == 0)
-            {
-                return 0f;
-            }
-            float result = values[0];
-            for (int i = 1; i < values.Length; i++)
-            {
-                if (values[i] < result)
-                {
-                    result = values[i];
-                }
-            }
-            return result;
-        }
-
         public static int Min(int a, int b)
         {
             return a < b ? a : b;
-        }
-
-        public static int Min(params int[] values)
-        {
-            if (values == null || values.Length == 0)
-            {
-                return 0;
-            }
-            int result = values[0];
-            for (int i = 1; i < values.Length; i++)
-            {
-                if (values[i] < result)
-                {
-                    result = values[i];
-                }
-            }
-            return result;
         }
 
         public static float Max(float a, float b)
@@ -117,23 +83,6 @@ namespace UnityEngine
         public static int Max(int a, int b)
         {
             return a > b ? a : b;
-        }
-
-        public static int Max(params int[] values)
-        {
-            if (values == null || values.Length == 0)
-            {
-                return 0;
-            }
-            int result = values[0];
-            for (int i = 1; i < values.Length; i++)
-            {
-                if (values[i] > result)
-                {
-                    result = values[i];
-                }
-            }
-            return result;
         }
 
         public static float Exp(float power)
@@ -244,7 +193,7 @@ namespace UnityEngine
         }
 
         // A critically damped spring, approximated with a rational expression for exp(-x).
-        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime,
+        private static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime,
             float maxSpeed, float deltaTime)
         {
             smoothTime = Max(0.0001f, smoothTime);
@@ -271,16 +220,11 @@ namespace UnityEngine
             return output;
         }
 
+        // Damps toward target along the shorter way round; the result is not wrapped into 0..360.
         public static float SmoothDampAngle(float current, float target, ref float currentVelocity, float smoothTime)
         {
-            return SmoothDampAngle(current, target, ref currentVelocity, smoothTime, Infinity, Time.deltaTime);
-        }
-
-        public static float SmoothDampAngle(float current, float target, ref float currentVelocity, float smoothTime,
-            float maxSpeed, float deltaTime)
-        {
             target = current + DeltaAngle(current, target);
-            return SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, deltaTime);
+            return SmoothDamp(current, target, ref currentVelocity, smoothTime, Infinity, Time.deltaTime);
         }
 
         public static float Repeat(float t, float length)

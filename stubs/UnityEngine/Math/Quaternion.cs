@@ -322,11 +322,12 @@ namespace UnityEngine
             double m20 = 2.0 * (x * z - w * y);
             double m22 = 1.0 - 2.0 * (x * x + y * y);
 
-            double sinX = Math.Clamp(-m12, -1.0, 1.0);
-            double ex = Math.Asin(sinX);
+            // cos(x) is the length of (m02, m22); atan2 keeps x precise near straight up or down.
+            double cosX = Math.Sqrt(m02 * m02 + m22 * m22);
+            double ex = Math.Atan2(-m12, cosX);
             double ey;
             double ez;
-            if (Math.Abs(sinX) < 0.9999999)
+            if (cosX > 1e-6)
             {
                 ey = Math.Atan2(m02, m22);
                 ez = Math.Atan2(m10, m11);
@@ -348,7 +349,8 @@ namespace UnityEngine
             {
                 wrapped += 360.0;
             }
-            float result = (float)wrapped;
+            // Adding zero turns a negative zero into zero.
+            float result = (float)(wrapped + 0.0);
             return result >= 360f ? 0f : result;
         }
     }

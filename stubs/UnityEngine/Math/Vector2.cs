@@ -26,46 +26,9 @@ namespace UnityEngine
             get { return new Vector2(1f, 1f); }
         }
 
-        public static Vector2 up
-        {
-            get { return new Vector2(0f, 1f); }
-        }
-
-        public static Vector2 down
-        {
-            get { return new Vector2(0f, -1f); }
-        }
-
-        public static Vector2 left
-        {
-            get { return new Vector2(-1f, 0f); }
-        }
-
         public static Vector2 right
         {
             get { return new Vector2(1f, 0f); }
-        }
-
-        public float this[int index]
-        {
-            get
-            {
-                switch (index)
-                {
-                    case 0: return x;
-                    case 1: return y;
-                    default: throw new IndexOutOfRangeException("Invalid Vector2 index!");
-                }
-            }
-            set
-            {
-                switch (index)
-                {
-                    case 0: x = value; break;
-                    case 1: y = value; break;
-                    default: throw new IndexOutOfRangeException("Invalid Vector2 index!");
-                }
-            }
         }
 
         public float magnitude
@@ -109,11 +72,6 @@ namespace UnityEngine
             return (a - b).magnitude;
         }
 
-        public static float Dot(Vector2 lhs, Vector2 rhs)
-        {
-            return lhs.x * rhs.x + lhs.y * rhs.y;
-        }
-
         public static Vector2 Lerp(Vector2 a, Vector2 b, float t)
         {
             t = Mathf.Clamp01(t);
@@ -133,16 +91,6 @@ namespace UnityEngine
         public static Vector2 operator -(Vector2 a)
         {
             return new Vector2(-a.x, -a.y);
-        }
-
-        public static Vector2 operator *(Vector2 a, Vector2 b)
-        {
-            return new Vector2(a.x * b.x, a.y * b.y);
-        }
-
-        public static Vector2 operator /(Vector2 a, Vector2 b)
-        {
-            return new Vector2(a.x / b.x, a.y / b.y);
         }
 
         public static Vector2 operator *(Vector2 a, float d)

@@ -65,30 +65,6 @@ namespace UnityEngine
             get { return new Vector3(0f, 0f, -1f); }
         }
 
-        public float this[int index]
-        {
-            get
-            {
-                switch (index)
-                {
-                    case 0: return x;
-                    case 1: return y;
-                    case 2: return z;
-                    default: throw new IndexOutOfRangeException("Invalid Vector3 index!");
-                }
-            }
-            set
-            {
-                switch (index)
-                {
-                    case 0: x = value; break;
-                    case 1: y = value; break;
-                    case 2: z = value; break;
-                    default: throw new IndexOutOfRangeException("Invalid Vector3 index!");
-                }
-            }
-        }
-
         public float magnitude
         {
             get { return (float)Math.Sqrt(x * x + y * y + z * z); }
@@ -125,13 +101,6 @@ namespace UnityEngine
                 y = 0f;
                 z = 0f;
             }
-        }
-
-        public void Scale(Vector3 scale)
-        {
-            x *= scale.x;
-            y *= scale.y;
-            z *= scale.z;
         }
 
         public static Vector3 Scale(Vector3 a, Vector3 b)
@@ -250,7 +219,7 @@ namespace UnityEngine
         }
 
         // A critically damped spring on each component together, the change capped by maxSpeed.
-        public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity,
+        private static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity,
             float smoothTime, float maxSpeed, float deltaTime)
         {
             smoothTime = Math.Max(0.0001f, smoothTime);
