@@ -7,7 +7,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public sealed class GameObject : Object
+    public sealed partial class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
         internal Transform transformValue;
