@@ -198,7 +198,7 @@ public abstract class BaseWeapon : MonoBehaviour
         // are firing.
         LastPulseGrade = PulseRhythm.Instance != null
             ? PulseRhythm.Instance.RegisterShot()
-            : PulseHitGrade.Normal;
+            : PulseHitGrade.Miss;
 
         PerformShootLogic();
     }

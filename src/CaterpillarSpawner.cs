@@ -127,7 +127,7 @@ public class CaterpillarSpawner : MonoBehaviour
             fallSpeed,
             maxFallDistance,
             groundMask,
-            requireDropComponent: true);
+            flattenUprightOnLand: true);
 
         if (go != null)
             _spawned.Add(go);

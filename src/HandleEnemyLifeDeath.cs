@@ -257,8 +257,8 @@ public class HandleEnemyLifeDeath : MonoBehaviour, IDamageable, IKnockbackable
             pickable.enabled = true;
         }
 
-        // A pickable with no item, or one holding a Key item, gets the weapon's own pickup item.
-        if (pickable.GetItem() == null || pickable.GetItem().itemType == ItemType.Key)
+        // A pickable with no item, or one holding an item of type None, gets the weapon's own pickup item.
+        if (pickable.GetItem() == null || pickable.GetItem().itemType == GameItem.GameItemType.None)
         {
             NPCWeapon weapon = weaponObject.GetComponent<NPCWeapon>();
             if (weapon != null)

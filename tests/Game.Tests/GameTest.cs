@@ -1,0 +1,27 @@
+using System;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Each test starts from an empty engine: no objects, time at zero, no input.
+/// </summary>
+public abstract class GameTest : IDisposable
+{
+    protected GameTest()
+    {
+        EngineHost.Reset();
+    }
+
+    public virtual void Dispose()
+    {
+        EngineHost.Reset();
+    }
+
+    /// <summary>A scene object with one component, awake as a loaded scene's would be.</summary>
+    protected static T Spawn<T>(string name = null) where T : Component
+    {
+        return new GameObject(name ?? typeof(T).Name).AddComponent<T>();
+    }
+}
