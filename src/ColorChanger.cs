@@ -1,0 +1,79 @@
+using UnityEngine;
+
+/// <summary>
+/// Recolours the materials of this model's renderers. SetColor paints any colour; the caterpillar
+/// gun stages the next variant with PrepareCaterpillar while its swap clip runs and shows it with
+/// ApplyCaterpillar.
+/// </summary>
+public class ColorChanger : MonoBehaviour
+{
+    private static readonly int BaseColorId = Shader.PropertyToID("_BaseColor");
+
+    [Tooltip("Пусто — все Renderer на объекте и его детях.")]
+    [SerializeField] private Renderer[] _renderers;
+
+    [Header("Гусеницы")]
+    [SerializeField] private Color _averageColor = new Color(0.45f, 0.8f, 0.3f);
+    [SerializeField] private Color _toxicColor = new Color(0.6f, 0.2f, 0.8f);
+    [SerializeField] private Color _flameColor = new Color(1f, 0.45f, 0.1f);
+
+    private GameItem.GameItemType _stagedCaterpillar;
+
+    private void Awake()
+    {
+        if (_renderers == null || _renderers.Length == 0)
+        {
+            _renderers = GetComponentsInChildren<Renderer>(true);
+        }
+    }
+
+    public void SetColor(Color color)
+    {
+        foreach (Renderer r in _renderers)
+        {
+            if (r == null)
+            {
+                continue;
+            }
+
+            // Renderer.material gives each renderer its own copy, so shared assets keep their colour.
+            Material material = r.material;
+            if (material.HasProperty(BaseColorId))
+            {
+                material.SetColor(BaseColorId, color);
+            }
+
+            material.color = color;
+        }
+    }
+
+    /// <summary>Stages the variant the running swap will show; nothing changes on screen yet.</summary>
+    public void PrepareCaterpillar(GameItem.GameItemType type)
+    {
+        _stagedCaterpillar = type;
+    }
+
+    /// <summary>Shows the variant, by default the staged one when None is passed.</summary>
+    public void ApplyCaterpillar(GameItem.GameItemType type)
+    {
+        if (type == GameItem.GameItemType.None)
+        {
+            type = _stagedCaterpillar;
+        }
+
+        _stagedCaterpillar = GameItem.GameItemType.None;
+
+        switch (type)
+        {
+            case GameItem.GameItemType.Caterpillar_average:
+                SetColor(_averageColor);
+                break;
+            case GameItem.GameItemType.Caterpillar_toxic:
+                SetColor(_toxicColor);
+                break;
+            case GameItem.GameItemType.Caterpillar_flame:
+                SetColor(_flameColor);
+                break;
+        }
+    }
+}
