@@ -22,6 +22,12 @@ namespace UnityEngine
         internal const float Skin = 0.01f;
 
         private const int PushOutPasses = 4;
+
+        /// <summary>Unity's default dynamic friction.</summary>
+        private const float Friction = 0.6f;
+
+        /// <summary>Overlaps shallower than this are left alone (rounding after a push-out).</summary>
+        private const float ResolveTolerance = 1e-5f;
         private const int MaxSweepSteps = 256;
 
         internal static readonly List<Collider> colliders = new List<Collider>();
@@ -42,8 +48,10 @@ namespace UnityEngine
         private static Dictionary<long, Pair> _currentByKey = new Dictionary<long, Pair>();
         private static readonly HashSet<long> _swept = new HashSet<long>();
 
+        private static readonly List<Entry> _sorted = new List<Entry>();
         private static readonly List<Entry> _candidates = new List<Entry>();
-        private static readonly List<bool> _touchingAtStart = new List<bool>();
+        private static readonly List<float> _startSeparation = new List<float>();
+        private static float _sinkLimit;
 
         private sealed class Entry
         {
@@ -51,6 +59,7 @@ namespace UnityEngine
             internal BodyState state;
             internal WorldShape shape;
             internal bool trigger;
+            internal int order;
             internal Vector3 min;
             internal Vector3 max;
 
@@ -210,10 +219,13 @@ namespace UnityEngine
             {
                 Integrate(_states[i], dt);
             }
-            // Positions changed: every shape is read again (children of moved bodies included).
+            // Bodies moved: their shapes are read again from their transforms (a body inside a moved body included).
             for (int i = 0; i < _entries.Count; i++)
             {
-                _entries[i].Refresh();
+                if (_entries[i].state != null)
+                {
+                    _entries[i].Refresh();
+                }
             }
             for (int i = 0; i < _states.Count; i++)
             {
@@ -255,6 +267,7 @@ namespace UnityEngine
                 Entry e = _entryPool.Count > 0 ? Pop(_entryPool) : new Entry();
                 e.collider = c;
                 e.trigger = c.isTrigger;
+                e.order = _entries.Count;
                 Rigidbody body = c.attachedRigidbody;
                 e.state = null;
                 if (body != null && _stateOf.TryGetValue(body, out BodyState s))
@@ -411,8 +424,9 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// A body moving more than half its size in a step moves in small steps: it stops in the first solid it
-        /// enters (push-out and the contact follow), and every trigger it crosses on the way counts as touched.
+        /// A body moving more than half its size in a step moves in small steps: it stops where it first enters a
+        /// solid (found by halving the last step), is pushed back out of it with its motion into it stopped, and
+        /// every trigger it crosses on the way counts as touched this step.
         /// </summary>
         private static void Sweep(BodyState s, Vector3 delta)
         {
@@ -439,12 +453,13 @@ namespace UnityEngine
                 return;
             }
             int steps = Mathf.Min(Mathf.CeilToInt(length / stepLength), MaxSweepSteps);
+            _sinkLimit = Mathf.Max(Skin, stepLength * 0.25f);
 
-            // What the whole motion could reach, and what the body already touched before it moved.
+            // What the whole motion could reach, and how near the body already was to each before it moved.
             Vector3 sweptLo = Vector3.Min(lo, lo + delta) - new Vector3(Skin, Skin, Skin);
             Vector3 sweptHi = Vector3.Max(hi, hi + delta) + new Vector3(Skin, Skin, Skin);
             _candidates.Clear();
-            _touchingAtStart.Clear();
+            _startSeparation.Clear();
             for (int i = 0; i < _entries.Count; i++)
             {
                 Entry c = _entries[i];
@@ -455,7 +470,7 @@ namespace UnityEngine
                 {
                     continue;
                 }
-                bool touching = false;
+                float nearest = float.PositiveInfinity;
                 bool any = false;
                 for (int j = 0; j < s.entries.Count; j++)
                 {
@@ -465,15 +480,15 @@ namespace UnityEngine
                         continue;
                     }
                     any = true;
-                    if (BoxesTouch(e, c, Skin) && Geometry.Separation(e.shape, c.shape, out _, out _) <= Skin)
+                    if (BoxesTouch(e, c, Skin))
                     {
-                        touching = true;
+                        nearest = Mathf.Min(nearest, Geometry.Separation(e.shape, c.shape, out _, out _));
                     }
                 }
                 if (any)
                 {
                     _candidates.Add(c);
-                    _touchingAtStart.Add(touching);
+                    _startSeparation.Add(nearest);
                 }
             }
             if (_candidates.Count == 0)
@@ -485,35 +500,88 @@ namespace UnityEngine
             for (int k = 0; k < steps; k++)
             {
                 Move(s, part);
-                bool blocked = false;
-                for (int j = 0; j < s.entries.Count; j++)
+                if (!Blocked(s))
                 {
-                    Entry e = s.entries[j];
-                    for (int i = 0; i < _candidates.Count; i++)
+                    continue;
+                }
+                // Halving the last step finds where the body first got in; it stays just inside and is pushed out.
+                float inside = 1f;
+                float outside = 0f;
+                float at = 1f;
+                for (int n = 0; n < 12; n++)
+                {
+                    float mid = (inside + outside) * 0.5f;
+                    Move(s, part * (mid - at));
+                    at = mid;
+                    if (Blocked(s))
                     {
-                        Entry c = _candidates[i];
-                        if (!CanInteract(e, c) || !BoxesTouch(e, c, 0f))
-                        {
-                            continue;
-                        }
-                        float sep = Geometry.Separation(e.shape, c.shape, out _, out _);
-                        if (sep > 0f)
-                        {
-                            continue;
-                        }
-                        if (e.trigger || c.trigger)
-                        {
-                            _swept.Add(PairKey(e.collider, c.collider));
-                        }
-                        else if (sep < 0f && !_touchingAtStart[i])
-                        {
-                            blocked = true;
-                        }
+                        inside = mid;
+                    }
+                    else
+                    {
+                        outside = mid;
                     }
                 }
-                if (blocked)
+                Move(s, part * (inside - at));
+                ResolveCandidates(s);
+                return;
+            }
+        }
+
+        /// <summary>Whether the body, where it is now, has got into a solid candidate (and notes the triggers it touches).</summary>
+        private static bool Blocked(BodyState s)
+        {
+            bool blocked = false;
+            for (int j = 0; j < s.entries.Count; j++)
+            {
+                Entry e = s.entries[j];
+                for (int i = 0; i < _candidates.Count; i++)
                 {
-                    break;
+                    Entry c = _candidates[i];
+                    if (!CanInteract(e, c) || !BoxesTouch(e, c, 0f))
+                    {
+                        continue;
+                    }
+                    float sep = Geometry.Separation(e.shape, c.shape, out _, out _);
+                    if (sep > 0f)
+                    {
+                        continue;
+                    }
+                    if (e.trigger || c.trigger)
+                    {
+                        _swept.Add(PairKey(e.collider, c.collider));
+                    }
+                    else if (sep < Mathf.Min(0f, _startSeparation[i] - _sinkLimit))
+                    {
+                        // What it already touched (a floor it slides on) stops it only when it sinks in further.
+                        blocked = true;
+                    }
+                }
+            }
+            return blocked;
+        }
+
+        private static void ResolveCandidates(BodyState s)
+        {
+            for (int j = 0; j < s.entries.Count; j++)
+            {
+                Entry e = s.entries[j];
+                if (e.trigger)
+                {
+                    continue;
+                }
+                for (int i = 0; i < _candidates.Count; i++)
+                {
+                    Entry c = _candidates[i];
+                    if (c.trigger || !CanInteract(e, c) || !BoxesTouch(e, c, 0f))
+                    {
+                        continue;
+                    }
+                    float sep = Geometry.Separation(e.shape, c.shape, out Vector3 normal, out _);
+                    if (sep < 0f)
+                    {
+                        Resolve(s, c, normal, -sep);
+                    }
                 }
             }
         }
@@ -540,7 +608,7 @@ namespace UnityEngine
                             continue;
                         }
                         float sep = Geometry.Separation(e.shape, c.shape, out Vector3 normal, out _);
-                        if (sep >= 0f)
+                        if (sep > -ResolveTolerance)
                         {
                             continue;
                         }
@@ -580,11 +648,21 @@ namespace UnityEngine
                 }
                 return;
             }
-            Vector3 v = body.velocity;
-            float into = Vector3.Dot(v, normal);
+            // The motion into the surface stops (relative to a kinematic body's own motion), and friction
+            // takes from the sliding motion in proportion, as Unity's default material does.
+            Vector3 surface = o != null ? o.body.stepVelocity : Vector3.zero;
+            Vector3 relativeVelocity = body.velocity - surface;
+            float into = Vector3.Dot(relativeVelocity, normal);
             if (into < 0f)
             {
-                body.velocity = v - normal * into;
+                relativeVelocity -= normal * into;
+                Vector3 slide = relativeVelocity - normal * Vector3.Dot(relativeVelocity, normal);
+                float slideSpeed = slide.magnitude;
+                if (slideSpeed > 1e-6f)
+                {
+                    relativeVelocity -= slide * (Mathf.Min(slideSpeed, Friction * -into) / slideSpeed);
+                }
+                body.velocity = Mask(relativeVelocity + surface, body.constraints);
             }
         }
 
@@ -593,17 +671,38 @@ namespace UnityEngine
         {
             _current.Clear();
             _currentByKey.Clear();
-            int count = _entries.Count;
+            // Sweep and prune along x: entries sorted by their low x, each checked only against those that start before it ends.
+            _sorted.Clear();
+            for (int i = 0; i < _entries.Count; i++)
+            {
+                if (_entries[i].shape.valid)
+                {
+                    _sorted.Add(_entries[i]);
+                }
+            }
+            for (int i = 1; i < _sorted.Count; i++)
+            {
+                Entry key = _sorted[i];
+                int j = i - 1;
+                while (j >= 0 && _sorted[j].min.x > key.min.x)
+                {
+                    _sorted[j + 1] = _sorted[j];
+                    j--;
+                }
+                _sorted[j + 1] = key;
+            }
+            int count = _sorted.Count;
             for (int i = 0; i < count; i++)
             {
-                Entry a = _entries[i];
-                if (!a.shape.valid)
-                {
-                    continue;
-                }
+                Entry a = _sorted[i];
+                float reach = a.max.x + Skin;
                 for (int j = i + 1; j < count; j++)
                 {
-                    Entry b = _entries[j];
+                    Entry b = _sorted[j];
+                    if (b.min.x > reach)
+                    {
+                        break;
+                    }
                     // A message needs a Rigidbody on at least one side.
                     if (a.state == null && b.state == null)
                     {
@@ -619,33 +718,17 @@ namespace UnityEngine
                     {
                         continue;
                     }
-                    long key = PairKey(a.collider, b.collider);
-                    float sep = Geometry.Separation(a.shape, b.shape, out Vector3 normal, out Vector3 point);
+                    // The pair keeps the order in which the colliders were created.
+                    Entry first = a.order < b.order ? a : b;
+                    Entry second = a.order < b.order ? b : a;
+                    long key = PairKey(first.collider, second.collider);
+                    float sep = Geometry.Separation(first.shape, second.shape, out Vector3 normal, out Vector3 point);
                     bool touching = trigger ? sep <= 0f || _swept.Contains(key) : sep <= Skin;
                     if (!touching)
                     {
                         continue;
                     }
-                    var pair = new Pair
-                    {
-                        key = key * 2 + (trigger ? 1 : 0),
-                        a = a.collider,
-                        b = b.collider,
-                        bodyA = a.state?.body,
-                        bodyB = b.state?.body,
-                        trigger = trigger,
-                        normal = normal,
-                        point = point,
-                        separation = sep,
-                        velocityA = a.state != null ? a.state.body.stepVelocity : Vector3.zero,
-                        velocityB = b.state != null ? b.state.body.stepVelocity : Vector3.zero
-                    };
-                    if (_currentByKey.ContainsKey(pair.key))
-                    {
-                        continue;
-                    }
-                    _current.Add(pair);
-                    _currentByKey[pair.key] = pair;
+                    AddPair(first, second, key, trigger, normal, point, sep);
                 }
             }
             // Triggers crossed during a sweep but left behind are touched for this step too.
@@ -653,6 +736,30 @@ namespace UnityEngine
             {
                 AddSweptTriggers();
             }
+        }
+
+        private static void AddPair(Entry a, Entry b, long key, bool trigger, Vector3 normal, Vector3 point, float sep)
+        {
+            var pair = new Pair
+            {
+                key = key * 2 + (trigger ? 1 : 0),
+                a = a.collider,
+                b = b.collider,
+                bodyA = a.state?.body,
+                bodyB = b.state?.body,
+                trigger = trigger,
+                normal = normal,
+                point = point,
+                separation = sep,
+                velocityA = a.state != null ? a.state.body.stepVelocity : Vector3.zero,
+                velocityB = b.state != null ? b.state.body.stepVelocity : Vector3.zero
+            };
+            if (_currentByKey.ContainsKey(pair.key))
+            {
+                return;
+            }
+            _current.Add(pair);
+            _currentByKey[pair.key] = pair;
         }
 
         private static void AddSweptTriggers()
@@ -674,20 +781,7 @@ namespace UnityEngine
                         continue;
                     }
                     float sep = Geometry.Separation(a.shape, b.shape, out Vector3 normal, out Vector3 point);
-                    var pair = new Pair
-                    {
-                        key = key * 2 + 1,
-                        a = a.collider,
-                        b = b.collider,
-                        bodyA = a.state?.body,
-                        bodyB = b.state?.body,
-                        trigger = true,
-                        normal = normal,
-                        point = point,
-                        separation = sep
-                    };
-                    _current.Add(pair);
-                    _currentByKey[pair.key] = pair;
+                    AddPair(a, b, key, true, normal, point, sep);
                 }
             }
         }
@@ -742,32 +836,74 @@ namespace UnityEngine
         {
             if (pair.trigger)
             {
-                SendTo(pair.a, pair.bodyA, TriggerMessages[phase], pair.b);
-                SendTo(pair.b, pair.bodyB, TriggerMessages[phase], pair.a);
+                string message = TriggerMessages[phase];
+                if (Receives(pair.a, pair.bodyA, message))
+                {
+                    SendTo(pair.a, pair.bodyA, message, pair.b);
+                }
+                if (Receives(pair.b, pair.bodyB, message))
+                {
+                    SendTo(pair.b, pair.bodyB, message, pair.a);
+                }
                 return;
             }
+            string collisionMessage = CollisionMessages[phase];
             bool exit = phase == Exit;
-            var forA = new Collision(pair.b, pair.velocityB - pair.velocityA, exit ? null : new[]
+            if (Receives(pair.a, pair.bodyA, collisionMessage))
             {
-                new ContactPoint { point = pair.point, normal = pair.normal, separation = pair.separation, thisColliderValue = pair.a, otherColliderValue = pair.b }
-            });
-            var forB = new Collision(pair.a, pair.velocityA - pair.velocityB, exit ? null : new[]
+                var forA = new Collision(pair.b, pair.velocityB - pair.velocityA, exit ? null : new[]
+                {
+                    new ContactPoint { point = pair.point, normal = pair.normal, separation = pair.separation, thisColliderValue = pair.a, otherColliderValue = pair.b }
+                });
+                SendTo(pair.a, pair.bodyA, collisionMessage, forA);
+            }
+            if (Receives(pair.b, pair.bodyB, collisionMessage))
             {
-                new ContactPoint { point = pair.point, normal = -pair.normal, separation = pair.separation, thisColliderValue = pair.b, otherColliderValue = pair.a }
-            });
-            SendTo(pair.a, pair.bodyA, CollisionMessages[phase], forA);
-            SendTo(pair.b, pair.bodyB, CollisionMessages[phase], forB);
+                var forB = new Collision(pair.a, pair.velocityA - pair.velocityB, exit ? null : new[]
+                {
+                    new ContactPoint { point = pair.point, normal = -pair.normal, separation = pair.separation, thisColliderValue = pair.b, otherColliderValue = pair.a }
+                });
+                SendTo(pair.b, pair.bodyB, collisionMessage, forB);
+            }
+        }
+
+        /// <summary>Whether a script on the collider's object (or its Rigidbody's object) has the message, so nothing is built for no one.</summary>
+        private static bool Receives(Collider self, Rigidbody body, string message)
+        {
+            GameObject go = self.gameObjectValue;
+            if (HasReceiver(go, message))
+            {
+                return true;
+            }
+            return !ReferenceEquals(body, null) && !body.destroyed && body.gameObjectValue != go && HasReceiver(body.gameObjectValue, message);
+        }
+
+        private static bool HasReceiver(GameObject go, string message)
+        {
+            if (go == null || go.destroyed)
+            {
+                return false;
+            }
+            List<Component> list = go.components;
+            for (int i = 0; i < list.Count; i++)
+            {
+                if (list[i] is MonoBehaviour mb && !mb.destroyed && World.FindMethod(mb.GetType(), message) != null)
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         /// <summary>To the collider's object and, if it is another object, to its Rigidbody's object.</summary>
         private static void SendTo(Collider self, Rigidbody body, string message, object arg)
         {
             GameObject go = self.gameObjectValue;
-            if (go != null && !go.destroyed)
+            if (HasReceiver(go, message))
             {
                 World.SendMessage(go, message, arg);
             }
-            if (!ReferenceEquals(body, null) && !body.destroyed && body.gameObjectValue != go)
+            if (!ReferenceEquals(body, null) && !body.destroyed && body.gameObjectValue != go && HasReceiver(body.gameObjectValue, message))
             {
                 World.SendMessage(body.gameObjectValue, message, arg);
             }

@@ -1,4 +1,6 @@
 // Stand-in for the Unity engine (see README.md): the world-space shapes of colliders and the geometry tests between them.
+using System;
+
 namespace UnityEngine
 {
     /// <summary>
@@ -227,52 +229,106 @@ namespace UnityEngine
             return sep;
         }
 
-        /// <summary>The point of segment ab nearest to the box (the distance along a segment to a convex set is convex, so a golden-section search finds it).</summary>
+        /// <summary>
+        /// The point of segment ab nearest to the box. Along the segment each axis's distance outside the box is
+        /// piecewise linear, so the squared distance is a quadratic between the points where the segment crosses
+        /// a face plane: each piece is minimised exactly.
+        /// </summary>
         internal static Vector3 ClosestOnSegmentToBox(Vector3 a, Vector3 b, Vector3 center, Vector3 half)
         {
-            Vector3 ab = b - a;
-            if (ab.sqrMagnitude < Tiny * Tiny)
+            float dx = b.x - a.x;
+            float dy = b.y - a.y;
+            float dz = b.z - a.z;
+            if (dx * dx + dy * dy + dz * dz < Tiny * Tiny)
             {
                 return a;
             }
-            const float phi = 0.618034f;
-            float lo = 0f;
-            float hi = 1f;
-            float t1 = hi - phi * (hi - lo);
-            float t2 = lo + phi * (hi - lo);
-            float f1 = SqrDistanceToBox(a + ab * t1, center, half);
-            float f2 = SqrDistanceToBox(a + ab * t2, center, half);
-            for (int i = 0; i < 30; i++)
+            float loX = center.x - half.x;
+            float hiX = center.x + half.x;
+            float loY = center.y - half.y;
+            float hiY = center.y + half.y;
+            float loZ = center.z - half.z;
+            float hiZ = center.z + half.z;
+            // The parameters where the segment crosses a face plane split it into quadratic pieces.
+            Span<float> cuts = stackalloc float[8];
+            int count = 0;
+            cuts[count++] = 0f;
+            cuts[count++] = 1f;
+            AddCut(cuts, ref count, a.x, dx, loX);
+            AddCut(cuts, ref count, a.x, dx, hiX);
+            AddCut(cuts, ref count, a.y, dy, loY);
+            AddCut(cuts, ref count, a.y, dy, hiY);
+            AddCut(cuts, ref count, a.z, dz, loZ);
+            AddCut(cuts, ref count, a.z, dz, hiZ);
+            for (int i = 1; i < count; i++)
             {
-                if (f1 <= f2)
+                float key = cuts[i];
+                int j = i - 1;
+                while (j >= 0 && cuts[j] > key)
                 {
-                    hi = t2;
-                    t2 = t1;
-                    f2 = f1;
-                    t1 = hi - phi * (hi - lo);
-                    f1 = SqrDistanceToBox(a + ab * t1, center, half);
+                    cuts[j + 1] = cuts[j];
+                    j--;
                 }
-                else
+                cuts[j + 1] = key;
+            }
+            float bestT = 0f;
+            float bestF = float.PositiveInfinity;
+            for (int i = 0; i + 1 < count; i++)
+            {
+                float t0 = cuts[i];
+                float t1 = cuts[i + 1];
+                float mid = (t0 + t1) * 0.5f;
+                // On this piece each axis is below, inside or above the box: sum of squares of linear terms.
+                float sab = 0f;
+                float sbb = 0f;
+                Piece(a.x, dx, loX, hiX, mid, ref sab, ref sbb);
+                Piece(a.y, dy, loY, hiY, mid, ref sab, ref sbb);
+                Piece(a.z, dz, loZ, hiZ, mid, ref sab, ref sbb);
+                float t = sbb > 1e-12f ? Mathf.Clamp(-sab / sbb, t0, t1) : t0;
+                float f = SqrOutside(a.x + dx * t, loX, hiX) + SqrOutside(a.y + dy * t, loY, hiY) + SqrOutside(a.z + dz * t, loZ, hiZ);
+                if (f < bestF)
                 {
-                    lo = t1;
-                    t1 = t2;
-                    f1 = f2;
-                    t2 = lo + phi * (hi - lo);
-                    f2 = SqrDistanceToBox(a + ab * t2, center, half);
+                    bestF = f;
+                    bestT = t;
                 }
             }
-            float best = (lo + hi) * 0.5f;
-            // The ends are checked too, as the search stays strictly inside.
-            float fBest = SqrDistanceToBox(a + ab * best, center, half);
-            if (SqrDistanceToBox(a, center, half) < fBest)
+            return new Vector3(a.x + dx * bestT, a.y + dy * bestT, a.z + dz * bestT);
+        }
+
+        private static void AddCut(Span<float> cuts, ref int count, float start, float d, float plane)
+        {
+            if (d > 1e-12f || d < -1e-12f)
             {
-                return a;
+                float t = (plane - start) / d;
+                if (t > 0f && t < 1f)
+                {
+                    cuts[count++] = t;
+                }
             }
-            if (SqrDistanceToBox(b, center, half) < fBest)
+        }
+
+        /// <summary>Adds the linear term a + b t of one axis's distance outside [lo, hi] (as the sums a*b and b*b) on the piece around mid.</summary>
+        private static void Piece(float start, float d, float lo, float hi, float mid, ref float sab, ref float sbb)
+        {
+            float p = start + d * mid;
+            if (p < lo)
             {
-                return b;
+                float a0 = lo - start;
+                sab += a0 * -d;
+                sbb += d * d;
             }
-            return a + ab * best;
+            else if (p > hi)
+            {
+                float a0 = start - hi;
+                sab += a0 * d;
+                sbb += d * d;
+            }
+        }
+
+        private static float SqrOutside(float p, float lo, float hi)
+        {
+            float d = p < lo ? lo - p : p > hi ? p - hi : 0f;
+            return d * d;
         }
 
         internal static float SqrDistanceToBox(Vector3 p, Vector3 center, Vector3 half)
