@@ -201,7 +201,8 @@ namespace UnityEngine
 
     public class LineRenderer : Renderer
     {
-        private Vector3[] _positions = new Vector3[2];
+        // A new line runs from the origin one unit forward.
+        private Vector3[] _positions = { Vector3.zero, new Vector3(0f, 0f, 1f) };
         private Gradient _colorGradient = new Gradient();
         private float _startWidth = 1f;
         private float _endWidth = 1f;
