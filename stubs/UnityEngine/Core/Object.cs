@@ -358,7 +358,7 @@ namespace UnityEngine
                 {
                     continue;
                 }
-                if (engineType && (f.DeclaringType == typeof(Component) || f.DeclaringType == typeof(Behaviour)))
+                if (engineType && (f.DeclaringType == typeof(Component) || f.DeclaringType == typeof(Behaviour) || f.DeclaringType == typeof(Transform)))
                 {
                     continue;
                 }
