@@ -24,12 +24,6 @@ namespace UnityEngine
             set { gameObjectValue.tag = value; }
         }
 
-        public new string name
-        {
-            get { return gameObjectValue.name; }
-            set { gameObjectValue.name = value; }
-        }
-
         /// <summary>Called on a clone made by Instantiate once every field has been copied from the original.</summary>
         internal virtual void AfterClone(Component source)
         {

@@ -17,8 +17,16 @@ namespace UnityEngine
 
         public string name
         {
-            get { return _name; }
-            set { _name = value ?? ""; }
+            get { return this is Component c && c.gameObjectValue != null ? c.gameObjectValue.name : _name; }
+            set
+            {
+                if (this is Component c && c.gameObjectValue != null)
+                {
+                    c.gameObjectValue.name = value;
+                    return;
+                }
+                _name = value ?? "";
+            }
         }
 
         public HideFlags hideFlags { get; set; }
@@ -358,7 +366,7 @@ namespace UnityEngine
                 {
                     continue;
                 }
-                if (engineType && (f.DeclaringType == typeof(Component) || f.DeclaringType == typeof(Behaviour) || f.DeclaringType == typeof(MonoBehaviour)))
+                if (engineType && (f.DeclaringType == typeof(Component) || f.DeclaringType == typeof(Behaviour) || f.DeclaringType == typeof(MonoBehaviour) || f.DeclaringType == typeof(Transform)))
                 {
                     continue;
                 }
