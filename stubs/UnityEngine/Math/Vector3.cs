@@ -183,6 +183,16 @@ namespace UnityEngine
             return current + delta / distance * maxDistanceDelta;
         }
 
+        public static Vector3 ClampMagnitude(Vector3 vector, float maxLength)
+        {
+            float sqrMag = vector.sqrMagnitude;
+            if (sqrMag <= maxLength * maxLength)
+            {
+                return vector;
+            }
+            return vector * (maxLength / (float)Math.Sqrt(sqrMag));
+        }
+
         public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
         {
             float sqrMag = Dot(planeNormal, planeNormal);
