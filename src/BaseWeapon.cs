@@ -160,8 +160,8 @@ public abstract class BaseWeapon : MonoBehaviour
     {
         // The cooldown is checked before ammo, and an empty attempt never sets lastShotTime. Dry
         // clicks therefore ignore fireRate and do not restart the regen pause; the empty sound
-        // throttles itself.
-        if (Time.time < lastShotTime + fireRate)
+        // throttles itself. A lastShotTime of zero means no shot yet, as in TickAmmoRegen.
+        if (lastShotTime > 0f && Time.time < lastShotTime + fireRate)
             return;
 
         if (IsPlayerBusy())

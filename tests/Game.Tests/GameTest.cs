@@ -24,4 +24,22 @@ public abstract class GameTest : IDisposable
     {
         return new GameObject(name ?? typeof(T).Name).AddComponent<T>();
     }
+
+    /// <summary>Starts the game scene as play/ does and lets its first frames run.</summary>
+    protected static void StartGame(float seconds = 0.1f)
+    {
+        GameScene.Register();
+        EngineHost.Start(GameScene.SceneName);
+        EngineHost.Run(seconds);
+    }
+
+    /// <summary>Runs frames with the given keys held in each.</summary>
+    protected static void Hold(int frames, params string[] keys)
+    {
+        for (int i = 0; i < frames; i++)
+        {
+            EngineHost.Hold(keys);
+            EngineHost.Step();
+        }
+    }
 }
