@@ -42,8 +42,8 @@ public class InventoryManager : MonoBehaviour
         if (Input.GetKeyDown(inventoryKey) && !_uiDragDrop.activeSelf)
         {
             _uiInventory.gameObject.SetActive(true);
-            _inventoryUI.RefreshInventoryItems();//Refrash
             _uiDragDrop.SetActive(true);
+            _inventoryUI.RefreshInventoryItems();//Refrash
             //LockFPSController
             _fpsInputs = FindObjectOfType<FPSInputs>();
             _fpsInputs.LockFPSLook();
