@@ -1,9 +1,9 @@
 using UnityEngine;
 
 /// <summary>
-/// The player's input and movement. Horizontal and Vertical move the Rigidbody with MovePosition
-/// along the orientation's yaw, at moveSpeed times any enemy slow; Space jumps when grounded.
-/// Inside a ladder trigger the vertical input climbs instead. Escape asks LevelManager to pause,
+/// The player's input and movement. Horizontal and Vertical set the Rigidbody's velocity along the
+/// orientation's yaw, at moveSpeed times any enemy slow; Space jumps when grounded. Inside a ladder
+/// trigger the vertical input climbs instead, with MovePosition. Escape asks LevelManager to pause,
 /// except during dialogue or with the inventory open. Input and look are locked separately by
 /// dialogue, the inventory, pause and death.
 /// </summary>
@@ -132,15 +132,21 @@ public class FPSInputs : MonoBehaviour
             }
         }
 
+        // Walking sets the body's velocity, so what reads it (footstep noise, guards) sees the
+        // player move. Gravity keeps the vertical part, except along a walkable slope.
+        Vector3 velocity = move * speed;
+        if (ClimbableSlopeVerticalSpeed == 0f)
+        {
+            velocity.y = _rb.velocity.y;
+        }
+
         if (_jumpRequested)
         {
             _jumpRequested = false;
-            Vector3 velocity = _rb.velocity;
             velocity.y = jumpSpeed;
-            _rb.velocity = velocity;
         }
 
-        _rb.MovePosition(_rb.position + move * speed * Time.fixedDeltaTime);
+        _rb.velocity = velocity;
     }
 
     private bool IsGrounded(out RaycastHit hit)
