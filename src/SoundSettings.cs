@@ -96,12 +96,17 @@ public class SoundSettings : MonoBehaviour
 
     private void LoadAndApply()
     {
-        // Only the master value is read back. The saved channel values are replaced by master
-        // below and then saved over.
+        // Each value is read back under the name it was saved under; a channel never saved
+        // follows master.
         _master = PlayerPrefs.GetFloat(PrefMaster, 1f);
+        _voice = PlayerPrefs.GetFloat(PrefVoice, _master);
+        _env = PlayerPrefs.GetFloat(PrefEnv, _master);
+        _music = PlayerPrefs.GetFloat(PrefMusic, _master);
         SetSlider(masterSlider, _master);
+        SetSlider(voiceSlider, _voice);
+        SetSlider(envSlider, _env);
+        SetSlider(musicSlider, _music);
 
-        ApplyMasterToChannels();
         ApplyAll();
         Save();
     }
@@ -114,7 +119,7 @@ public class SoundSettings : MonoBehaviour
 
     /// <summary>
     /// Every channel is overwritten with the master value. Any separate voice, environment or music
-    /// level is lost whenever master moves or the menu loads.
+    /// level is lost whenever master moves.
     /// </summary>
     private void ApplyMasterToChannels()
     {
