@@ -191,7 +191,7 @@ public class PlayerTests : GameTest
 
         health.TakeDamage(70f, Vector3.zero, Vector3.zero, DamageType.Ragdoll);
         Assert.Equal("0", HealthText);
-        Assert.False(GameObject.Find("Pistol") != null);
+        Assert.Null(GameObject.Find("Pistol"));
         Assert.True(Player.IsInputLocked && Player.IsLookLocked);
         Assert.False(camera.GetComponent<PlayerCamera>().enabled);
         EngineHost.Run(3f);
