@@ -93,9 +93,13 @@ namespace UnityEngine
             {
                 return;
             }
+            // A playing clip restarts; a paused one resumes; a stopped one starts from time (0 after Stop).
+            if (_playing && !_paused)
+            {
+                time = 0f;
+            }
             _playing = true;
             _paused = false;
-            time = 0f;
         }
 
         public void Stop()
