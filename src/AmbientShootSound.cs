@@ -41,6 +41,7 @@ public class AmbientShootSound : MonoBehaviour
     public void StopBattleSound()
     {
         isActive = false;
+        StopAllCoroutines();
         source.Stop();
         return;
     }
