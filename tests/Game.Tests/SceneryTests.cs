@@ -7,22 +7,34 @@ using Xunit;
 /// <summary>Ambient sound and light zones (H2) and the scenery that moves on its own (H3).</summary>
 public class SceneryTests : GameTest
 {
-    /// <summary>A trigger box holding T, its fields (name, value pairs) set before it wakes, as a scene's are.</summary>
+    /// <summary>Adds T to the object with its fields (name, value pairs) set before it wakes, as a scene's are.</summary>
+    private static T Wake<T>(GameObject go, params object[] fields) where T : Component
+    {
+        go.SetActive(false);
+        T component = go.AddComponent<T>();
+        for (int i = 0; i < fields.Length; i += 2)
+        {
+            EngineHost.Set(component, (string)fields[i], fields[i + 1]);
+        }
+        go.SetActive(true);
+        return component;
+    }
+
+    private static T Place<T>(Vector3 position, params object[] fields) where T : Component
+    {
+        var go = new GameObject(typeof(T).Name);
+        go.transform.position = position;
+        return Wake<T>(go, fields);
+    }
+
     private static T Zone<T>(Vector3 center, Vector3 size, params object[] fields) where T : Component
     {
         var go = new GameObject(typeof(T).Name);
-        go.SetActive(false);
         go.transform.position = center;
         BoxCollider box = go.AddComponent<BoxCollider>();
         box.size = size;
         box.isTrigger = true;
-        T zone = go.AddComponent<T>();
-        for (int i = 0; i < fields.Length; i += 2)
-        {
-            EngineHost.Set(zone, (string)fields[i], fields[i + 1]);
-        }
-        go.SetActive(true);
-        return zone;
+        return Wake<T>(go, fields);
     }
 
     private static void Teleport(Transform player, Vector3 position, float seconds = 1.2f)
@@ -150,6 +162,121 @@ public class SceneryTests : GameTest
         }
         Assert.True(intensities.Count > 10, "the ghost light flickers");
         Assert.NotEqual(Color.white, ghostLight.color);
+        Assert.Empty(EngineHost.Exceptions);
+    }
+    [Fact]
+    public void SceneryMovesTurnsFadesAndFollows()
+    {
+        var eye = new GameObject("Main Camera");
+        eye.tag = "MainCamera";
+        Camera view = eye.AddComponent<Camera>();
+        Spawn<CursorManager>();
+        var skybox = new Material(Shader.Find("Skybox/Panoramic"));
+        RenderSettings.skybox = skybox;
+        var player = new GameObject("Player");
+        player.tag = "Player";
+        player.transform.position = new Vector3(3f, 0f, 3f);
+
+        Transform spinner = Place<RotateObject>(Vector3.zero, "rotationSpeed", new Vector3(0f, 90f, 0f)).transform;
+        Place<SkyboxRotator>(Vector3.zero, "rotationSpeed", 10f);
+        Transform sign = Place<LocationSignMotion>(new Vector3(0f, 2f, 0f), "_offset", 1f).transform;
+        Transform tilted = Place<LockRoll>(Vector3.zero).transform;
+        tilted.rotation = Quaternion.Euler(10f, 20f, 30f);
+        Transform bug = Place<LightBugScreenDrift>(new Vector3(0f, 0f, 5f)).transform;
+        var plane = new GameObject("Plane");
+        var planeMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit"));
+        plane.AddComponent<MeshRenderer>().sharedMaterial = planeMaterial;
+        Wake<PlaneFadeLoop>(plane, "fadeDuration", 0.4f, "visibleWaitMin", 0.4f, "visibleWaitMax", 0.4f, "invisibleWaitMin", 0.4f, "invisibleWaitMax", 0.4f);
+        UiPulseScale pulse = Place<UiPulseScale>(Vector3.zero);
+        Transform head = Place<LookAtPlayerBone>(Vector3.zero, "aimAxis", LookAtPlayerBone.AimAxis.PlusZ).transform;
+        Transform anchor = new GameObject("Anchor").transform;
+        Transform follower = Place<SetCamera>(Vector3.zero, "cameraPosition", anchor).transform;
+        EngineHost.SetMousePosition(new Vector3(Screen.width / 2f, Screen.height / 2f, 0f));
+        Transform pointer = Place<MenuMousePosition>(new Vector3(5f, 0f, 10f)).transform;
+        Canvas crosshair = GameScene.Ui("Crosshair", null, typeof(Canvas)).GetComponent<Canvas>();
+        crosshair.renderMode = RenderMode.ScreenSpaceCamera;
+        crosshair.worldCamera = view;
+        crosshair.gameObject.AddComponent<OverlayAfterPostProcess>();
+
+        EngineHost.Step();
+        Assert.Equal(RenderMode.ScreenSpaceOverlay, crosshair.renderMode);
+        Assert.Null(crosshair.worldCamera);
+        Assert.Equal(100, crosshair.sortingOrder);
+        crosshair.sortingOrder = 3;
+        crosshair.renderMode = RenderMode.WorldSpace;
+        Assert.InRange(tilted.eulerAngles.z, -0.01f, 0.01f);
+        Assert.Equal(20f, tilted.eulerAngles.y, 2);
+
+        EngineHost.Run(0.48f);
+        Assert.Equal(RenderMode.ScreenSpaceOverlay, crosshair.renderMode);
+        Assert.Equal(100, crosshair.sortingOrder);
+        Assert.Equal(45f, spinner.eulerAngles.y, 1);
+        Assert.Equal(5f, RenderSettings.skybox.GetFloat("_Rotation"), 1);
+        Assert.NotSame(skybox, RenderSettings.skybox);
+        Assert.Equal(0f, skybox.GetFloat("_Rotation"));
+        Assert.InRange(sign.position.y, 2.95f, 3f);
+        Assert.Equal(0.56f, view.WorldToViewportPoint(bug.position).x, 2);
+        Assert.Equal(5f, view.WorldToViewportPoint(bug.position).z, 3);
+        float alpha = plane.GetComponent<Renderer>().material.GetColor("_BaseColor").a;
+        Assert.InRange(alpha, 0.05f, 0.95f);
+        Assert.Equal(1f, planeMaterial.GetColor("_BaseColor").a);
+        Assert.InRange(Vector3.Angle(head.forward, new Vector3(1f, 0f, 1f)), 0f, 5f);
+
+        anchor.position = new Vector3(1f, 2f, 3f);
+        bug.position = view.ViewportToWorldPoint(new Vector3(0.999f, 0.5f, 5f));
+        EngineHost.Step();
+        Assert.Equal(anchor.position, follower.position);
+        Assert.Equal(0f, view.WorldToViewportPoint(bug.position).x, 2);
+
+        head.GetComponent<LookAtPlayerBone>().ReturnToRest();
+        Time.timeScale = 0f;
+        var scales = new System.Collections.Generic.HashSet<float>();
+        for (int i = 0; i < 25; i++)
+        {
+            EngineHost.Step();
+            Assert.InRange(pulse.transform.localScale.x, 0.879f, 1.121f);
+            scales.Add(pulse.transform.localScale.x);
+        }
+        Assert.True(scales.Count > 20, "the pulse runs in unscaled time");
+        pulse.enabled = false;
+        Assert.Equal(Vector3.one, pulse.transform.localScale);
+        Time.timeScale = 1f;
+
+        EngineHost.Run(0.5f);
+        Assert.Equal(0f, plane.GetComponent<Renderer>().material.GetColor("_BaseColor").a);
+        Assert.InRange(sign.position.y, 2f, 2.05f);
+        Assert.InRange(Vector3.Distance(pointer.position, new Vector3(0f, 0f, 10f)), 0f, 0.1f);
+        EngineHost.Run(0.8f);
+        Assert.Equal(Quaternion.identity, head.localRotation);
+        Assert.Equal(1f, plane.GetComponent<Renderer>().material.GetColor("_BaseColor").a);
+
+        // The dialogue camera orbits its speaker while the right mouse drags (the cursor locked
+        // meanwhile), the wheel zooms, and the speaker's label faces that camera.
+        var orbitObject = new GameObject("DialogueCamera");
+        orbitObject.AddComponent<Camera>();
+        Transform speaker = new GameObject("Speaker").transform;
+        speaker.position = new Vector3(0f, 1f, 20f);
+        Wake<DialogueOrbitalCamera>(orbitObject, "target", speaker);
+        Transform label = Place<UIBillboardDialogue>(new Vector3(0f, 2f, 20f)).transform;
+        CursorManager.Instance.RequestUnlockCursor();
+        EngineHost.Step();
+        Assert.Equal(new Vector3(0f, 1f, 17f), orbitObject.transform.position);
+        EngineHost.Hold(new[] { "Mouse1" }, 10f);
+        EngineHost.Step();
+        Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+        EngineHost.Hold(new string[0], scroll: 2f);
+        EngineHost.Run(1f);
+        Assert.Equal(CursorLockMode.None, Cursor.lockState);
+        Vector3 orbited = speaker.position + Quaternion.Euler(0f, 24f, 0f) * new Vector3(0f, 0f, -2f);
+        Assert.InRange(Vector3.Distance(orbited, orbitObject.transform.position), 0f, 0.01f);
+        Assert.InRange(Vector3.Angle(label.forward, orbitObject.transform.forward), 0f, 0.1f);
+
+        Place<MenuCursorHide>(Vector3.zero);
+        Assert.False(Cursor.visible);
+        CursorManager.Instance.RequestLockCursor();
+        EngineHost.Step();
+        Assert.False(Cursor.visible);
+        Assert.Equal(CursorLockMode.None, Cursor.lockState);
         Assert.Empty(EngineHost.Exceptions);
     }
 }
