@@ -14,8 +14,8 @@ public class HeartbeatTipUI : MonoBehaviour
     {
         EnsurePulseScale();
         EnsureCanvasGroup();
-        BindPulse();
         HideImmediate();
+        BindPulse();
     }
 
     private void OnDestroy()

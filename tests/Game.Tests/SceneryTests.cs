@@ -8,7 +8,7 @@ using Xunit;
 public class SceneryTests : GameTest
 {
     /// <summary>Adds T to the object with its fields (name, value pairs) set before it wakes, as a scene's are.</summary>
-    private static T Wake<T>(GameObject go, params object[] fields) where T : Component
+    internal static T Wake<T>(GameObject go, params object[] fields) where T : Component
     {
         go.SetActive(false);
         T component = go.AddComponent<T>();
