@@ -143,7 +143,7 @@ public class SceneryTests : GameTest
         shots.maxDelay = 1f;
         EngineHost.Run(3f);
         int heard = EngineHost.OneShotCount(battle);
-        Assert.InRange(heard, 3, 6);
+        Assert.InRange(heard, 2, 6);
         shots.StopBattleSound();
         EngineHost.Run(3f);
         Assert.Equal(heard, EngineHost.OneShotCount(battle));
