@@ -44,7 +44,8 @@ namespace UnityEngine
         public override bool Equals(object other)
         {
             Object o = other as Object;
-            if (other != null && o == null)
+            // Only a non-Object is unequal outright; a destroyed Object still equals itself (and, as with ==, any other destroyed one).
+            if (other != null && ReferenceEquals(o, null))
             {
                 return false;
             }

@@ -56,6 +56,7 @@ namespace UnityEngine.UI
     /// <summary>A left click on an active, interactable button invokes onClick.</summary>
     public class Button : Selectable, IPointerClickHandler
     {
+        [System.Serializable]
         public class ButtonClickedEvent : UnityEvent
         {
         }
