@@ -136,6 +136,14 @@ public class MindMapController : MonoBehaviour
     
     private void UpdateLineVisuals() 
     {
+        // Одна точка линии на каждое выбранное слово, в порядке выбора
+        lineRenderer.positionCount = _selectedKeywords.Count;
+        for (int i = 0; i < _selectedKeywords.Count; i++)
+        {
+            string keyword = _selectedKeywords[i];
+            GameObject node = _spawnedNodes.Find(n => n.GetComponent<MindMapNode>().keywordID == keyword);
+            lineRenderer.SetPosition(i, node.transform.position);
+        }
     }
     
     private void ClearOldNodes() 

@@ -230,9 +230,6 @@ public class NPCDialogue : MonoBehaviour, Iinteractable
 
         _currentStageId = DetermineStartStage();
 
-        string lineKey = $"Player_{npcKey}_Stage{_currentStageId}_Keywords";
-        IsNotFound(DialogueManager.Instance.GetText(lineKey), lineKey);
-
         // This must be set before ShowStage. A missing first NPC line calls EndDialogue, which
         // does nothing unless the dialogue is marked open.
         _isDialogueOpen = true;
@@ -293,6 +290,8 @@ public class NPCDialogue : MonoBehaviour, Iinteractable
     /// </summary>
     public void ShowStage(int stageId)
     {
+        // The mind map jumps here too, so the options that follow belong to this stage.
+        _currentStageId = stageId;
         string npcLineKey = $"{npcKey}_Stage{stageId}_Line";
         string npcLine = DialogueManager.Instance.GetText(npcLineKey);
         string lineKeyPlayer = $"Player_{npcKey}_Stage{stageId}_Keywords";
@@ -329,6 +328,12 @@ public class NPCDialogue : MonoBehaviour, Iinteractable
         else
         {
             Debug.LogError("handDialogueUI was not found in the scene.");
+        }
+
+        // A stage with keywords opens the mind map on them.
+        if (!IsNotFound(playerLine, lineKeyPlayer))
+        {
+            FindObjectOfType<MindMapController>(true)?.StartMindMap(this, stageId.ToString());
         }
 
         StageShown?.Invoke(stageId);

@@ -189,4 +189,50 @@ public class DialogueTests : GameTest
         Assert.False(ui.playerHand.gameObject.activeSelf);
         Assert.False(UnityEngine.Object.FindObjectOfType<FPSInputs>().IsInputLocked);
     }
+    [Fact]
+    public void AStageWithKeywordsOpensTheMindMapAndAPairThatFormsAComboJumpsToItsStage()
+    {
+        MindMapController map = null;
+        HandsDialogueUI ui = DialogueScene.Start(() =>
+        {
+            DialogueScene.Npc("Thinker", new Vector3(0f, 1f, 2f));
+            map = new GameObject("MindMap").AddComponent<MindMapController>();
+            map.container = DialogueScene.Marker("Can_Node", new Vector3(0f, 1.6f, 1f)).transform;
+            map.lineRenderer = map.gameObject.AddComponent<LineRenderer>();
+            map.nodePrefab = EngineHost.Prefab("Node", go =>
+            {
+                go.AddComponent<Button>();
+                go.AddComponent<MindMapNode>().textMesh = GameScene.Text("Word", go.transform);
+            });
+        });
+
+        DialogueScene.Talk();
+        Assert.Equal("О чём думаешь?", ui.npcLineText.text);
+        var nodes = new Dictionary<string, MindMapNode>();
+        foreach (MindMapNode node in map.container.GetComponentsInChildren<MindMapNode>())
+        {
+            nodes[node.textMesh.text] = node;
+        }
+        Assert.Equal(new[] { "Дом", "Мост", "Река" }, new SortedSet<string>(nodes.Keys));
+
+        EngineHost.Click(nodes["Мост"].gameObject);
+        Assert.Equal(1, map.lineRenderer.positionCount);
+        Assert.Equal(nodes["Мост"].transform.position, map.lineRenderer.GetPosition(0));
+        EngineHost.Click(nodes["Дом"].gameObject);
+        Assert.Equal(0, map.lineRenderer.positionCount);
+        Assert.Equal(3, map.container.childCount);
+
+        EngineHost.Click(nodes["Река"].gameObject);
+        EngineHost.Click(nodes["Дом"].gameObject);
+        Assert.Equal(2, map.lineRenderer.positionCount);
+        Assert.Equal(nodes["Река"].transform.position, map.lineRenderer.GetPosition(0));
+        Assert.Equal(nodes["Дом"].transform.position, map.lineRenderer.GetPosition(1));
+        EngineHost.Run(0.5f);
+        Assert.Equal(0, map.container.childCount);
+        Assert.Equal("Верно, дом у реки.", ui.npcLineText.text);
+
+        DialogueScene.Choose(ui, 0);
+        Assert.Equal("Иди.", ui.npcLineText.text);
+        Assert.Empty(EngineHost.Exceptions);
+    }
 }
