@@ -37,6 +37,12 @@ public class BoothQuestController : MonoBehaviour, Iinteractable
         
             foreach (var req in _requiredItems)
             {
+                if (req.isDelivered || !playerInventory.HasItem(req.itemType, 1)) continue;
+
+                playerInventory.RemoveItemAmount(req.itemType, 1);
+                req.visualObject.SetActive(true);
+                req.isDelivered = true;
+                anythingHappened = true;
             }
 
         if (anythingHappened)
@@ -86,6 +92,6 @@ public class BoothQuestController : MonoBehaviour, Iinteractable
     }
     public void Interact()
     {
-        
+        Interact(PlayerInventory.Instance);
     }
 }
