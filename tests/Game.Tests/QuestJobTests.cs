@@ -170,4 +170,166 @@ public class QuestJobTests : GameTest
         Assert.Single(PlayerInventory.Instance.GetItemList());
         Assert.Equal(2, PlayerInventory.Instance.GetItemList()[0].amount);
     }
+    [Fact]
+    public void TurningEveryPipeRightRaisesTheSlimesAndSendsTheRewardToItsPickupZone()
+    {
+        PipesQuest quest = null;
+        AudioSource turnSound = null;
+        ItemPickable pickable = null;
+        DialogueScene.Start(() =>
+        {
+            GameObject pipes = DialogueScene.Marker("Pipes", Vector3.zero);
+            turnSound = pipes.AddComponent<AudioSource>();
+            foreach (float x in new[] { 0f, 3f })
+            {
+                GameObject piece = Prop("Pipe", 2f, x);
+                piece.transform.SetParent(pipes.transform, true);
+                PipeInteracting pipe = piece.AddComponent<PipeInteracting>();
+                pipe.pipeSource = turnSound;
+                pipe.pipeTurnClip = GameScene.Clip("turn");
+                if (x == 0f)
+                {
+                    EngineHost.Set(pipe, "hasSavedCorrectRotation", true);
+                    piece.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
+                }
+            }
+            GameObject slimes = DialogueScene.Marker("Slimes", new Vector3(0f, -2f, 10f));
+            slimes.transform.SetParent(pipes.transform, true);
+            DialogueScene.Marker("WaterParticle", Vector3.zero).AddComponent<ParticleSystem>().transform.SetParent(pipes.transform);
+
+            GameObject reward = DialogueScene.Marker("Reward", new Vector3(0f, 0.5f, 12f));
+            Rigidbody body = reward.AddComponent<Rigidbody>();
+            body.isKinematic = true;
+            BoxCollider worldCollider = reward.AddComponent<BoxCollider>();
+            worldCollider.isTrigger = true;
+            GameObject pick = DialogueScene.Marker("RewardPickup", reward.transform.position);
+            pick.transform.SetParent(reward.transform, true);
+            BoxCollider pickCollider = pick.AddComponent<BoxCollider>();
+            pickCollider.enabled = false;
+            pickable = pick.AddComponent<ItemPickable>();
+            PipeQuestReward mover = reward.AddComponent<PipeQuestReward>();
+            EngineHost.Set(mover, "_weaponSpawnDirection", DialogueScene.Marker("RewardEnd", new Vector3(0f, 0f, 6f)).transform);
+
+            GameObject zone = DialogueScene.Marker("RewardZone", new Vector3(0f, 0.5f, 8f));
+            zone.AddComponent<BoxCollider>().isTrigger = true;
+            PipeQuestRewardTriggerZone zoneScript = zone.AddComponent<PipeQuestRewardTriggerZone>();
+            EngineHost.Set(zoneScript, "rb", body);
+            EngineHost.Set(zoneScript, "_moveScript", mover);
+            EngineHost.Set(zoneScript, "_mainPickCollider", pickCollider);
+            EngineHost.Set(zoneScript, "_worldCollider", worldCollider);
+            EngineHost.Set(zoneScript, "_itemPickable", pickable);
+
+            quest = pipes.AddComponent<PipesQuest>();
+            EngineHost.Set(quest, "slimes", slimes.transform);
+            EngineHost.Set(quest, "slimeRiseSpeed", 4f);
+            var onCompleted = new UnityEvent();
+            onCompleted.AddListener(mover.StartMovingReward);
+            EngineHost.Set(quest, "onCompleted", onCompleted);
+        });
+        Assert.False(pickable.enabled);
+
+        PressE();
+        Assert.Equal(1, quest.CorrectCount);
+        Assert.False(quest.IsComplete);
+        Assert.Equal(1, EngineHost.OneShotCount(turnSound));
+
+        PressE();
+        Assert.True(quest.IsComplete);
+        Assert.True(Object.FindObjectOfType<ParticleSystem>().isPlaying);
+        EngineHost.Run(1.5f);
+        Assert.Equal(0f, GameObject.Find("Slimes").transform.localPosition.y, 3);
+        Assert.True(pickable.enabled);
+        Assert.True(pickable.GetComponent<Collider>().enabled);
+        Assert.False(pickable.GetComponentInParent<Rigidbody>().isKinematic);
+        Assert.InRange(pickable.transform.position.z, 6.5f, 9f);
+    }
+
+    private static TurretPathGuard TurretScene()
+    {
+        GameObject zone = DialogueScene.Marker("TurretZone", new Vector3(0f, 1f, 0f));
+        BoxCollider zoneBox = zone.AddComponent<BoxCollider>();
+        zoneBox.isTrigger = true;
+        zoneBox.size = new Vector3(8f, 4f, 8f);
+        PlayerTriggerZone trigger = zone.AddComponent<PlayerTriggerZone>();
+
+        NPCDialogue npc = DialogueScene.Npc("Turret", new Vector3(0f, 1f, 2.5f));
+        TurretPathGuard turret = npc.gameObject.AddComponent<TurretPathGuard>();
+        EngineHost.Set(turret, "_triggerZone", trigger);
+        EngineHost.Set(turret, "_requiredAnswers", new[] { new TurretPathGuard.RequiredAnswer { stageId = 1, optionNumber = 1 } });
+        EngineHost.Set(turret, "_shootPoint", DialogueScene.Marker("ShootPoint", new Vector3(0f, 2f, 3f)).transform);
+        EngineHost.Set(turret, "_bulletPrefab", EngineHost.Prefab("TurretBullet", go => go.AddComponent<Rigidbody>().useGravity = false));
+
+        GameObject wallObject = DialogueScene.Marker("AcidWall", new Vector3(0f, 1f, 6f));
+        wallObject.AddComponent<BoxCollider>().size = new Vector3(4f, 2f, 0.5f);
+        wallObject.AddComponent<SpriteRenderer>();
+        AcidPassWall wall = wallObject.AddComponent<AcidPassWall>();
+        EngineHost.Set(wall, "_triggerZone", trigger);
+        EngineHost.Set(wall, "_turret", turret);
+        EngineHost.Set(turret, "_passWall", wall);
+        return turret;
+    }
+
+    [Fact]
+    public void TheTurretQuizOpensTheWallForTheRightAnswersAndShootsWhileThePlayerStaysAfterWrongOnes()
+    {
+        TurretPathGuard turret = null;
+        HandsDialogueUI ui = DialogueScene.Start(() => turret = TurretScene());
+        Rigidbody player = GameObject.FindWithTag("Player").GetComponent<Rigidbody>();
+        GameObject wall = GameObject.Find("AcidWall");
+
+        DialogueScene.Talk();
+        Assert.Equal("Пароль?", ui.npcLineText.text);
+        DialogueScene.Choose(ui, 1);
+        Assert.Equal("Мясо.. Так?", ui.npcLineText.text);
+        DialogueScene.Choose(ui, 0);
+        Assert.True(turret.IsHostile);
+        Assert.False(turret.GetComponent<NPCDialogue>().IsDialogueOpen);
+        Assert.Equal(Color.red, wall.GetComponent<SpriteRenderer>().color);
+        EngineHost.Run(1f);
+        int shots = Count("TurretBullet(Clone)");
+        Assert.InRange(shots, 2, 4);
+
+        player.position = new Vector3(0f, 1f, -20f);
+        EngineHost.Run(1f);
+        Assert.False(turret.IsHostile);
+        Assert.Equal(Color.white, wall.GetComponent<SpriteRenderer>().color);
+        Assert.Equal(shots, Count("TurretBullet(Clone)"));
+
+        player.position = new Vector3(0f, 1f, 0f);
+        EngineHost.Run(0.2f);
+        DialogueScene.Talk();
+        DialogueScene.Choose(ui, 0);
+        Assert.Equal("Рыба.. Так?", ui.npcLineText.text);
+        DialogueScene.Choose(ui, 0);
+        Assert.False(turret.IsHostile);
+        Assert.False(wall.GetComponent<Collider>().enabled);
+        Assert.False(turret.enabled);
+        Assert.False(turret.GetComponent<NPCDialogue>().IsDialogueOpen);
+        Assert.Empty(EngineHost.Exceptions);
+    }
+
+    [Fact]
+    public void AnAllyEnteringTheZoneOpensThePathAndStopsAHostileTurretForGood()
+    {
+        TurretPathGuard turret = null;
+        HandsDialogueUI ui = DialogueScene.Start(() => turret = TurretScene());
+        DialogueScene.Talk();
+        DialogueScene.Choose(ui, 0);
+        DialogueScene.Choose(ui, 1);
+        Assert.True(turret.IsHostile);
+
+        GameObject ally = DialogueScene.Marker("Ally", new Vector3(0f, 1f, -10f));
+        ally.tag = "Ally";
+        ally.AddComponent<Rigidbody>().isKinematic = true;
+        ally.AddComponent<BoxCollider>();
+        ally.transform.position = new Vector3(2f, 1f, 1f);
+        EngineHost.Run(0.2f);
+        int shots = Count("TurretBullet(Clone)");
+
+        Assert.False(turret.IsHostile);
+        Assert.False(turret.enabled);
+        Assert.False(GameObject.Find("AcidWall").GetComponent<Collider>().enabled);
+        EngineHost.Run(1f);
+        Assert.Equal(shots, Count("TurretBullet(Clone)"));
+    }
 }
