@@ -95,6 +95,23 @@ internal static class DialogueScene
         return go;
     }
 
+    /// <summary>A guard as the level holds one: body, agent, alert sign, health that ragdolls.</summary>
+    internal static GuardAI Guard(string name, Vector3 position)
+    {
+        GameObject go = Marker(name, position);
+        go.AddComponent<Rigidbody>().isKinematic = true;
+        go.AddComponent<CapsuleCollider>().height = 2f;
+        GameObject alert = Marker("AlertSign", position + Vector3.up * 1.5f);
+        alert.transform.SetParent(go.transform, true);
+        alert.AddComponent<TextMeshPro>();
+        GuardAI guard = go.AddComponent<GuardAI>();
+        EngineHost.Set(guard, "_alertSign", alert);
+        HandleEnemyLifeDeath life = go.AddComponent<HandleEnemyLifeDeath>();
+        life._enemyHPMax = 100f;
+        EngineHost.Set(life, "_ragdollBodies", new Rigidbody[0]);
+        return guard;
+    }
+
     internal static GameItem Item(GameItem.GameItemType type, int amount = 1)
     {
         return new GameItem { itemType = type, amount = amount };

@@ -332,4 +332,66 @@ public class QuestJobTests : GameTest
         EngineHost.Run(1f);
         Assert.Equal(shots, Count("TurretBullet(Clone)"));
     }
+    [Fact]
+    public void SolvingThePuzzleDissolvesTheTrapAndTheGrannyItCallsUpSummonsTheTarget()
+    {
+        PuzzleManager puzzle = null;
+        GuardAI target = null;
+        GameObject dissolving = null;
+        HandsDialogueUI ui = DialogueScene.Start(() =>
+        {
+            target = DialogueScene.Guard("NPC_Target", new Vector3(20f, 1f, 20f));
+            GameObject trapObject = DialogueScene.Marker("Trap", new Vector3(0f, 0f, 10f));
+            PuzzleTrapController trap = trapObject.AddComponent<PuzzleTrapController>();
+            trap.targetGuard = target;
+            trap.trapDestination = DialogueScene.Marker("House", new Vector3(0f, 1f, 15f)).transform;
+            trap.targetTeleportPoint = DialogueScene.Marker("TeleportPoint", new Vector3(10f, 1f, 10f)).transform;
+            trap.blocker = DialogueScene.Marker("Blocker", new Vector3(0f, 1f, 12f)).AddComponent<UnityEngine.AI.NavMeshObstacle>();
+            dissolving = DialogueScene.Marker("TrapWall", new Vector3(0f, 1f, 12f));
+            dissolving.AddComponent<SkinnedMeshRenderer>().localBounds = new Bounds(Vector3.zero, Vector3.one);
+            EngineHost.Set(trap, "_dissolveObjects", new List<GameObject> { dissolving });
+            trap.grannySpawnPoint = DialogueScene.Marker("GrannyPoint", new Vector3(0f, 1f, 1.5f)).transform;
+            trap.ghostGrannyPrefab = EngineHost.Prefab("GhostGranny", go =>
+            {
+                go.AddComponent<BoxCollider>().size = new Vector3(1f, 2f, 1f);
+                NPCDialogue npc = go.AddComponent<NPCDialogue>();
+                npc.npcKey = "Granny";
+                npc.dialogueEntries = new List<NPCDialogue.DialogueEntry>();
+            });
+
+            GameObject panel = DialogueScene.Marker("PuzzlePanel", new Vector3(0f, 1.6f, 3f));
+            GameObject part = DialogueScene.Marker("Part01", panel.transform.position);
+            part.transform.SetParent(panel.transform, true);
+            DialogueScene.Marker("Node", panel.transform.position).AddComponent<PuzzleNode>().transform.SetParent(part.transform, true);
+            DialogueScene.Marker("Lamp", panel.transform.position).AddComponent<Light>().transform.SetParent(panel.transform, true);
+            puzzle = panel.AddComponent<PuzzleManager>();
+            puzzle.trapController = trap;
+            panel.AddComponent<PuzzleActivator>();
+        });
+        PuzzleNode node = Object.FindObjectOfType<PuzzleNode>();
+
+        PressE();
+        Assert.True(PuzzleManager.IsAnyPuzzleActive);
+        Assert.False(node.IsPressed);
+        Assert.False(GameObject.Find("CanvasUI").transform.Find("InteractPrompt").gameObject.activeSelf);
+
+        Hold(1, "Mouse0");
+        Assert.True(node.IsPressed);
+        Assert.Equal(new Color(0.2f, 1f, 0.35f), puzzle.GetComponentInChildren<Light>().color);
+        Assert.False(GameObject.Find("Blocker").GetComponent<UnityEngine.AI.NavMeshObstacle>().enabled);
+        Assert.Equal(new Vector3(0f, 1f, 1.5f), GameObject.Find("GhostGranny(Clone)").transform.position);
+        EngineHost.Run(2f);
+        Assert.False(PuzzleManager.IsAnyPuzzleActive);
+        Assert.True(dissolving == null);
+
+        DialogueScene.Talk();
+        Assert.Equal("Внучек мой в доме.", ui.npcLineText.text);
+        EngineHost.Click(ui.playerFingers[0].button.gameObject);
+        Assert.Equal(new Vector3(10f, 1f, 10f), target.transform.position);
+        Assert.Equal(new Vector3(0f, 1f, 15f), target.lurePosition);
+        EngineHost.Run(2f);
+        Assert.Null(GameObject.Find("GhostGranny(Clone)"));
+        Assert.InRange(Vector3.Distance(target.lurePosition, target.transform.position), 0f, 2f);
+        Assert.Empty(EngineHost.Exceptions);
+    }
 }
