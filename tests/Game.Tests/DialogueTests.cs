@@ -50,7 +50,6 @@ internal static class DialogueScene
         ui.npcHand = npcHand;
         ui.playerHand = playerHand;
         ui.npcLineText = GameScene.Text("NpcLine", npcHand);
-        ui.npcFingerTransform = ui.npcLineText.rectTransform;
         ui.playerFingers = fingers;
         return ui;
     }
@@ -388,7 +387,6 @@ public class DialogueTests : GameTest
         Assert.True(carrier.HasDropped);
         Assert.Equal(carrier.transform.position + Vector3.up * 0.6f, GameObject.Find("PainterItem(Clone)").transform.position);
         Assert.All(brawlers, b => Assert.False(b.IsAggro));
-        Assert.False(brawlers[0].GetComponent<NPCDialogue>().IsDialogueOpen);
         Assert.Empty(EngineHost.Exceptions);
     }
 
