@@ -85,6 +85,7 @@ namespace UnityEngine.UI
     /// </summary>
     public class Slider : Selectable
     {
+        [System.Serializable]
         public class SliderEvent : UnityEvent<float>
         {
         }
