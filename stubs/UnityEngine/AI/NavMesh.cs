@@ -4,8 +4,10 @@ using System;
 namespace UnityEngine.AI
 {
     /// <summary>
-    /// The navigation mesh covers the whole world: every point is on it (area 0, "Walkable"),
-    /// every path is the straight line and nothing blocks a ray along it.
+    /// The navigation mesh covers the whole world (area 0, "Walkable"): it lies on the tops of the
+    /// static solid colliders (no trigger, no Rigidbody) under or over a point, as a baked mesh would,
+    /// and where no such collider stands in the point's vertical line every point is on it. Every path
+    /// is the straight line and nothing blocks a ray along it.
     /// </summary>
     public static class NavMesh
     {
@@ -14,27 +16,66 @@ namespace UnityEngine.AI
         /// <summary>The one area there is: "Walkable", area 0, bit 0 of an area mask.</summary>
         private const int WalkableMask = 1;
 
+        /// <summary>How far above and below a point its vertical line is searched for static tops.</summary>
+        private const float ColumnHalfHeight = 1000f;
+
         private static bool Walkable(int areaMask)
         {
             return (areaMask & WalkableMask) != 0;
         }
 
-        /// <summary>Finds the given point itself (distance 0, floor normal) when the mask allows the walkable area.</summary>
+        /// <summary>
+        /// Finds the nearest surface in the point's vertical line within maxDistance, or the point itself
+        /// (distance 0, floor normal) where no static collider stands in that line, when the mask allows
+        /// the walkable area.
+        /// </summary>
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
             hit = new NavMeshHit();
-            if (!Walkable(areaMask) || maxDistance < 0f)
+            Vector3 position = sourcePosition;
+            Vector3 normal = Vector3.up;
+            if (!Walkable(areaMask) || maxDistance < 0f || !NearestSurface(ref position, ref normal, maxDistance))
             {
                 hit.position = new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
                 hit.distance = float.PositiveInfinity;
                 return false;
             }
-            hit.position = sourcePosition;
-            hit.normal = Vector3.up;
-            hit.distance = 0f;
+            hit.position = position;
+            hit.normal = normal;
+            hit.distance = Vector3.Distance(sourcePosition, position);
             hit.mask = WalkableMask;
             hit.hit = true;
             return true;
+        }
+
+        /// <summary>Moves the point onto the nearest static top in its vertical line; false when there are tops but none within reach.</summary>
+        private static bool NearestSurface(ref Vector3 position, ref Vector3 normal, float maxDistance)
+        {
+            Vector3 top = position + Vector3.up * ColumnHalfHeight;
+            bool anySurface = false;
+            float best = float.PositiveInfinity;
+            Vector3 found = position;
+            foreach (RaycastHit surface in Physics.RaycastAll(top, Vector3.down, ColumnHalfHeight * 2f, Physics.AllLayers, QueryTriggerInteraction.Ignore))
+            {
+                if (surface.collider.attachedRigidbody != null)
+                {
+                    continue;
+                }
+                anySurface = true;
+                float distance = Mathf.Abs(surface.point.y - position.y);
+                if (distance < best)
+                {
+                    best = distance;
+                    found = new Vector3(position.x, surface.point.y, position.z);
+                    normal = surface.normal;
+                }
+            }
+            if (!anySurface)
+            {
+                return true;
+            }
+            position = found;
+            return best <= maxDistance;
         }
 
         /// <summary>The straight path: corners at the start and the end, status complete.</summary>

@@ -159,7 +159,8 @@ namespace UnityEngine.AI
                 Debug.LogError("\"SetDestination\"" + NotPlaced);
                 return false;
             }
-            _destination = target;
+            // The path ends on the mesh: at the surface nearest the target in its vertical line.
+            _destination = NavMesh.SamplePosition(target, out NavMeshHit onMesh, float.PositiveInfinity, areaMask) ? onMesh.position : target;
             _hasPath = true;
             return true;
         }
