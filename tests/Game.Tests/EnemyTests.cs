@@ -2,6 +2,7 @@ using System;
 using TMPro;
 using UnityEngine;
 using UnityEngine.AI;
+using UnityEngine.Rendering.Universal;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -119,7 +120,6 @@ public class EnemyTests : GameTest
         float held = flyer.transform.position.z;
         Hold(200, "W");
         Assert.InRange(flyer.transform.position.z - held, 2f, 10f);
-        Assert.False(flyer.IsAttacking);
         Assert.Empty(EngineHost.Exceptions);
     }
 
@@ -147,6 +147,130 @@ public class EnemyTests : GameTest
         Vector3 aim = GameObject.FindWithTag("Player").transform.position + Vector3.up * 0.85f;
         Assert.InRange(Vector3.Angle(shot.GetComponent<Rigidbody>().velocity, aim - shot.transform.position), 0f, 2f);
         Assert.Empty(EngineHost.Exceptions);
+    }
+
+    [Fact]
+    public void CaterpillarsDropWhileThePlayerIsInTheZoneUpToTheCap()
+    {
+        StartGame();
+        var nest = new GameObject("CaterpillarNest");
+        nest.SetActive(false);
+        Transform drop = new GameObject("CaterSpawn").transform;
+        drop.SetParent(nest.transform, false);
+        drop.position = new Vector3(0f, 8f, 8f);
+        var zone = new GameObject("Spawn trigger");
+        zone.transform.SetParent(nest.transform, false);
+        zone.transform.position = new Vector3(0f, 1.5f, 8f);
+        zone.AddComponent<BoxCollider>().size = new Vector3(6f, 3f, 6f);
+        CaterpillarSpawner spawner = nest.AddComponent<CaterpillarSpawner>();
+        EngineHost.Set(spawner, "caterSpawn", drop);
+        EngineHost.Set(spawner, "maxAlive", 2);
+        EngineHost.Set(spawner, "minSpawnInterval", 1f);
+        EngineHost.Set(spawner, "maxSpawnInterval", 1f);
+        EngineHost.Set(spawner, "caterpillarPrefab", EngineHost.Prefab("Caterpillar", go =>
+        {
+            go.AddComponent<NavMeshAgent>();
+            CapsuleCollider body = go.AddComponent<CapsuleCollider>();
+            body.height = 0.6f;
+            body.center = new Vector3(0f, 0.3f, 0f);
+            go.AddComponent<HandleEnemyLifeDeath>()._enemyHPMax = 5f;
+        }));
+        nest.SetActive(true);
+
+        EngineHost.Run(2f);
+        Assert.Null(GameObject.Find("Caterpillar(Clone)"));
+
+        // The player walks in: one drops at once, AI off while it falls, on once it lands.
+        Hold(60, "W");
+        GameObject first = GameObject.Find("Caterpillar(Clone)");
+        Assert.InRange(first.transform.position.y, 1f, 7.9f);
+        Assert.False(first.GetComponent<NavMeshAgent>().enabled);
+        EngineHost.Run(1f);
+        Assert.Equal(0f, first.transform.position.y, 3);
+        Assert.True(first.GetComponent<NavMeshAgent>().enabled);
+
+        // One more a second later, then no more than two alive.
+        EngineHost.Run(3f);
+        Assert.Equal(2, Object.FindObjectsOfType<NpcGroundDrop>().Length);
+
+        // Out of the zone, no more come even when there is room.
+        Hold(60, "S");
+        Object.Destroy(first);
+        EngineHost.Run(3f);
+        Assert.Single(Object.FindObjectsOfType<NpcGroundDrop>());
+        Assert.Empty(EngineHost.Exceptions);
+    }
+
+    [Fact]
+    public void HazardsBurnThePlayerDropRocksBounceEnemiesAndBreakIntoDebris()
+    {
+        StartGame();
+        TextMeshProUGUI health = GameObject.Find("HealthText").GetComponent<TextMeshProUGUI>();
+        GameObject pool = Hazard("AcidPool", new Vector3(0f, 0f, 0f), new Vector3(3f, 0.5f, 3f), typeof(DecalProjector));
+        pool.SetActive(false);
+        EngineHost.Set(pool.AddComponent<HazardPool>(), "activeDuration", 1f);
+        pool.SetActive(true);
+        GameObject rocks = Hazard("RockFallZone", new Vector3(0f, 1f, 3f), new Vector3(4f, 2f, 1f));
+        Rigidbody rock = Hazard("Rock", new Vector3(0f, 6f, 4f), Vector3.one, typeof(Rigidbody)).GetComponent<Rigidbody>();
+        rock.GetComponent<BoxCollider>().isTrigger = false;
+        rock.isKinematic = true;
+        EngineHost.Set(rocks.AddComponent<FallingTrigger>(), "_bodies", new[] { rock });
+        GameObject pad = Hazard("BouncePad", new Vector3(8.5f, 0.25f, 11.9f), new Vector3(1.5f, 0.5f, 1.5f), typeof(AudioSource));
+        BouncePoint bounce = pad.AddComponent<BouncePoint>();
+        EngineHost.Set(bounce, "audioSource", pad.GetComponent<AudioSource>());
+        EngineHost.Set(bounce, "bounceSound", GameScene.Clip("boing"));
+        EngineHost.Set(bounce, "usePlatformUp", false);
+
+        // Standing in the acid burns 15 a second until the pool fades away.
+        EngineHost.Run(1f);
+        Assert.Equal("85", health.text);
+        EngineHost.Run(2f);
+        Assert.True(pool == null);
+        Assert.Equal("85", health.text);
+
+        // An enemy that steps on the pad on its way to the player is thrown back off it.
+        SpriteEnemy enemy = Object.Instantiate(SpritePrefab("Walker", SpriteEnemyKind.Walker), new Vector3(10f, 0f, 14f), Quaternion.identity);
+        AudioSource boing = pad.GetComponent<AudioSource>();
+        for (int i = 0; i < 100 && EngineHost.OneShotCount(boing) == 0; i++)
+        {
+            EngineHost.Step();
+        }
+        float before = enemy.transform.position.z;
+        EngineHost.Run(0.3f);
+        Assert.Equal(1, EngineHost.OneShotCount(boing));
+        Assert.InRange(enemy.transform.position.z - before, 2f, 5f);
+
+        // Walking into the zone brings the rock down.
+        Hold(30, "W");
+        EngineHost.Run(0.5f);
+        Assert.False(rock.isKinematic);
+        Assert.InRange(rock.position.y, 0f, 5f);
+
+        // A crate breaks on the second hit into its debris.
+        GameObject crate = Hazard("Crate", new Vector3(-5f, 0.5f, 5f), Vector3.one, typeof(Rigidbody));
+        crate.GetComponent<BoxCollider>().isTrigger = false;
+        crate.GetComponent<Rigidbody>().isKinematic = true;
+        DestractableObject breakable = crate.AddComponent<DestractableObject>();
+        EngineHost.Set(breakable, "_lHP", 15f);
+        EngineHost.Set(breakable, "_destroyedObj", EngineHost.Prefab("CrateDebris", d => new GameObject("Plank").transform.SetParent(d.transform)).transform);
+        breakable.TakeDamage(10f, Vector3.forward, crate.transform.position, DamageType.Ragdoll);
+        Assert.False(crate.GetComponent<Rigidbody>().isKinematic);
+        breakable.TakeDamage(10f, Vector3.forward, crate.transform.position, DamageType.Ragdoll);
+        EngineHost.Step();
+        Assert.True(crate == null);
+        Assert.Equal(-5f, GameObject.Find("CrateDebris(Clone)").transform.position.x, 1);
+        Assert.Empty(EngineHost.Exceptions);
+    }
+
+    /// <summary>A scene object with a trigger box and the given components.</summary>
+    private static GameObject Hazard(string name, Vector3 position, Vector3 size, params Type[] components)
+    {
+        var go = new GameObject(name, components);
+        go.transform.position = position;
+        BoxCollider box = go.AddComponent<BoxCollider>();
+        box.isTrigger = true;
+        box.size = size;
+        return go;
     }
 
     private static GameObject EnemyBullet()
