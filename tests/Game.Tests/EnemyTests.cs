@@ -25,7 +25,7 @@ public class EnemyTests : GameTest
         Spawner(new[] { point }, 1, 6, SpritePrefab("Walker", SpriteEnemyKind.Walker));
         EngineHost.Step();
         SpriteEnemy enemy = Object.FindObjectOfType<SpriteEnemy>();
-        Assert.Equal(new Vector3(0f, 0f, 8f), enemy.transform.position, new Near(0.1f));
+        GuardTests.AssertNear(new Vector3(0f, 0f, 8f), enemy.transform.position, 0.1f);
 
         // The first bullet hurts it and knocks it back before it comes on again.
         Hold(1, "Mouse0");
@@ -136,7 +136,7 @@ public class EnemyTests : GameTest
             EngineHost.Set(go.AddComponent<SpriteSniper>(), "bulletPrefab", EnemyBullet());
         }, 6f), new Vector3(0f, 0f, 16f), Quaternion.identity);
         EngineHost.Step();
-        Assert.Equal(new Vector3(10f, 3f, 0f), sniper.Agent.destination, new Near(0.01f));
+        GuardTests.AssertNear(new Vector3(10f, 3f, 0f), sniper.Agent.destination, 0.01f);
 
         for (int i = 0; i < 200 && Object.FindObjectOfType<Bullet>() == null; i++)
         {

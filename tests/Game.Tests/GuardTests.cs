@@ -22,7 +22,7 @@ public class GuardTests : GameTest
 
         // It walks the nearer path at patrol speed, unaware of the player 16 m ahead.
         EngineHost.Run(0.9f);
-        Assert.Equal(new Vector3(0f, 0f, -13.3f), guard.transform.position, new Near(0.05f));
+        AssertNear(new Vector3(0f, 0f, -13.3f), guard.transform.position, 0.05f);
         Assert.False(guard.isTargetVisible);
         Assert.Equal("", guard._alertText.text);
 
@@ -51,7 +51,7 @@ public class GuardTests : GameTest
         Assert.Equal(guard.chaseSpeed, guard.agent.speed);
         Vector3 lastSeen = guard.lastKnownTargetPosition;
         Assert.InRange(lastSeen.x, 0.5f, 1.2f);
-        Assert.Equal(new Vector3(lastSeen.x, 0f, lastSeen.z), guard.agent.destination, new Near(0.01f));
+        AssertNear(new Vector3(lastSeen.x, 0f, lastSeen.z), guard.agent.destination, 0.01f);
         Assert.Empty(EngineHost.Exceptions);
     }
 
@@ -162,7 +162,7 @@ public class GuardTests : GameTest
         EngineHost.Step();
         Assert.True(splatted == null);
         GameObject left = GameObject.Find("BloodDecal(Clone)");
-        Assert.Equal(new Vector3(-6f, 0.01f, 6f), left.transform.position, new Near(0.01f));
+        AssertNear(new Vector3(-6f, 0.01f, 6f), left.transform.position, 0.01f);
         Assert.Equal(1, LevelManager.CarryKillCount);
         Assert.Empty(EngineHost.Exceptions);
     }
@@ -191,7 +191,7 @@ public class GuardTests : GameTest
         near.GetComponent<HandleEnemyLifeDeath>().TakeDamage(50f, Vector3.forward, near.transform.position, DamageType.Ragdoll);
         EngineHost.Run(1f);
         Assert.Same(far.transform, ally.currentTarget);
-        Assert.Equal(new Vector3(8f, 0f, 14f), ally.agent.destination, new Near(0.01f));
+        AssertNear(new Vector3(8f, 0f, 14f), ally.agent.destination, 0.01f);
 
         far.GetComponent<HandleEnemyLifeDeath>().TakeDamage(50f, Vector3.forward, far.transform.position, DamageType.Ragdoll);
         EngineHost.Run(1f);
@@ -418,32 +418,17 @@ public class GuardTests : GameTest
         return composite;
     }
 
+    /// <summary>Asserts that the two points lie within the tolerance of each other.</summary>
+    internal static void AssertNear(Vector3 expected, Vector3 actual, float tolerance)
+    {
+        Assert.True(Vector3.Distance(expected, actual) <= tolerance, "Expected " + expected + ", got " + actual);
+    }
+
     private static Transform Child(string name, Transform parent, Vector3 localPosition)
     {
         Transform child = new GameObject(name).transform;
         child.SetParent(parent, false);
         child.localPosition = localPosition;
         return child;
-    }
-}
-
-/// <summary>Compares vectors within a distance.</summary>
-internal sealed class Near : System.Collections.Generic.IEqualityComparer<Vector3>
-{
-    private readonly float _tolerance;
-
-    public Near(float tolerance)
-    {
-        _tolerance = tolerance;
-    }
-
-    public bool Equals(Vector3 a, Vector3 b)
-    {
-        return Vector3.Distance(a, b) <= _tolerance;
-    }
-
-    public int GetHashCode(Vector3 v)
-    {
-        return 0;
     }
 }
