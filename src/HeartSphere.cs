@@ -68,6 +68,10 @@ public class HeartSphere : MonoBehaviour
 
         if (audioSource != null)
             audioSource.Stop();
+
+        // Linking every armed cube to the heart ends the crisis (PulseInteractCube.Interact).
+        foreach (PulseInteractCube cube in FindObjectsOfType<PulseInteractCube>())
+            cube.Arm(CenterTransform);
     }
 
     public void ApplyAliveState()

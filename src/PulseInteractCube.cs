@@ -71,6 +71,24 @@ public class PulseInteractCube : MonoBehaviour, Iinteractable
         // The cube is marked linked before the bolt exists. If no prefab is found, it still counts
         // as linked and further interactions do nothing.
         IsLinked = true;
+
+        // The last armed cube to be linked ends the crisis, and every cube is disarmed.
+        PulseInteractCube[] cubes = FindObjectsOfType<PulseInteractCube>();
+        if (System.Array.TrueForAll(cubes, cube => !cube.IsArmed || cube.IsLinked))
+        {
+            if (PulseRhythm.Instance != null)
+            {
+                PulseRhythm.Instance.RecoverFromFlatline();
+            }
+
+            foreach (PulseInteractCube cube in cubes)
+            {
+                cube.Disarm();
+            }
+
+            return;
+        }
+
         EnsureBolt();
 
         if (_bolt == null)

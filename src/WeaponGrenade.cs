@@ -28,13 +28,15 @@ public class WeaponGrenade : BaseWeapon
     protected override void OnUltEffectStarted()
     {
         SpawnUltBait();
+        WeaponUltEffects.EnsureExists().BeginEnemySlow(0.4f);
     }
 
     /// <summary>
-    /// Nothing to undo here, since the bait's lifetime is set on GrenadeUltBait.
+    /// The bait's lifetime is set on GrenadeUltBait; only the enemy slow ends here.
     /// </summary>
     protected override void OnUltEffectEnded()
     {
+        WeaponUltEffects.EnsureExists().EndEnemySlow();
     }
 
     private void SpawnUltBait()
