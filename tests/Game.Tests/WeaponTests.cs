@@ -12,7 +12,7 @@ using Object = UnityEngine.Object;
 public class WeaponTests : GameTest
 {
     /// <summary>Starts the game scene with more weapons after the pistol in the armory, as the scene would hold them.</summary>
-    internal static WeaponArmory StartArmed(Action<Transform, List<BaseWeapon>> build)
+    internal static void StartArmed(Action<Transform, List<BaseWeapon>> build)
     {
         GameScene.Register();
         EngineHost.RegisterScene(GameScene.SceneName, () =>
@@ -25,7 +25,6 @@ public class WeaponTests : GameTest
         });
         EngineHost.Start(GameScene.SceneName);
         EngineHost.Run(0.1f);
-        return Object.FindObjectOfType<WeaponArmory>();
     }
 
     /// <summary>A weapon held under the camera: a muzzle, its audio and the HUD ammo text.</summary>
@@ -121,15 +120,16 @@ public class WeaponTests : GameTest
     [Fact]
     public void DigitsAndWheelSwitchWeaponsAWeaponItemUnlocksOneAndAnotherReloads()
     {
+        Pistol pistol = null;
         Pistol rifle = null;
         StartArmed((camera, weapons) =>
         {
+            pistol = (Pistol)weapons[0];
             rifle = GameScene.Pistol(camera, camera.GetComponent<PlayerCamera>(), Ammo());
             rifle.weaponType = GameItem.GameItemType.WeaponRifle;
             rifle.isUnlocked = false;
             weapons.Add(rifle);
         });
-        Pistol pistol = GameObject.Find("Pistol").GetComponent<Pistol>();
 
         Hold(1, "Mouse0");
         Assert.Equal("9", Ammo().text);
@@ -184,8 +184,8 @@ public class WeaponTests : GameTest
 
         Hold(1, "Mouse0");
         EngineHost.Run(0.3f);
-        Assert.True(fruit.GetComponent<Rigidbody>().velocity.z > 0.5f);
         Assert.True(fruit != null);
+        Assert.True(fruit.GetComponent<Rigidbody>().velocity.z > 0.5f);
         Object.Destroy(fruit);
 
         GameObject glass = Box("Pane", new Vector3(0.3f, 1.4f, 4f), new Vector3(2f, 2f, 0.1f), "Default");
@@ -467,7 +467,8 @@ public class WeaponTests : GameTest
         StartArmed((camera, weapons) =>
         {
             gun = Gun<CatterpillarGun>(camera, GameItem.GameItemType.WeaponCaterpillar);
-            animator = gun.gameObject.AddComponent<Animator>();
+            animator = Child(gun.transform, "Model").gameObject.AddComponent<Animator>();
+            EngineHost.Set(gun, "_weaponAnimator", animator);
             foreach (string state in new[] { "Idle", "Equip", "Swap", "Unequip" })
             {
                 EngineHost.DeclareAnimatorState(animator, state, 0.5f);
