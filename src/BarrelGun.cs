@@ -94,7 +94,7 @@ public class BarrelGun : BaseWeapon
         if (_charging) return;
         // TryShoot вызывается каждый кадр удержанием, поэтому сначала
         // проверяем паузу после предыдущего выстрела.
-        if (Time.time < lastShotTime + fireRate) return;
+        if (lastShotTime > 0f && Time.time < lastShotTime + fireRate) return;
         if (IsPlayerBusy()) return;
 
         // Обязательная страховка: обновление через OnItemListChanged могло

@@ -95,7 +95,7 @@ public class WeaponBowSadness : BaseWeapon
     {
         if (_drawing)
             return;
-        if (Time.time < lastShotTime + fireRate)
+        if (lastShotTime > 0f && Time.time < lastShotTime + fireRate)
             return;
         if (IsPlayerBusy())
             return;

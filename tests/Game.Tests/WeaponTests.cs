@@ -222,7 +222,7 @@ public class WeaponTests : GameTest
 
         Hold(1, "Alpha2");
         Assert.Equal("2", Ammo().text);
-        EngineHost.Run(0.5f);
+        EngineHost.Step();
         Hold(10, "Mouse0");
         Assert.Equal(30f, enemy.Health);
         Hold(1);
