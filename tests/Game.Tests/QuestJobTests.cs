@@ -379,8 +379,8 @@ public class QuestJobTests : GameTest
         DialogueScene.Talk();
         Assert.Equal("Внучек мой в доме.", ui.npcLineText.text);
         EngineHost.Click(ui.playerFingers[0].button.gameObject);
-        Assert.Equal(new Vector3(10f, 1f, 10f), target.transform.position);
-        Assert.Equal(new Vector3(0f, 1f, 15f), target.lurePosition);
+        Assert.Equal(new Vector3(10f, 0f, 10f), target.transform.position);
+        Assert.Equal(new Vector3(0f, 0f, 15f), target.lurePosition);
         EngineHost.Run(2f);
         Assert.Null(GameObject.Find("GhostGranny(Clone)"));
         Assert.InRange(Vector3.Distance(target.lurePosition, target.transform.position), 0f, 2f);

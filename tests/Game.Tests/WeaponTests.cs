@@ -72,7 +72,7 @@ public class WeaponTests : GameTest
         var go = new GameObject("Enemy");
         go.tag = "Enemy";
         go.transform.position = position;
-        go.AddComponent<CapsuleCollider>();
+        go.AddComponent<CapsuleCollider>().center = Vector3.up;
         SpriteEnemy enemy = go.AddComponent<SpriteEnemy>();
         enemy.HasCustomMove = true;
         return enemy;
