@@ -9,6 +9,12 @@ using Xunit;
 /// </summary>
 public abstract class GameTest : IDisposable
 {
+    static GameTest()
+    {
+        // Saved preferences go to a folder of the tests' own, not the player's.
+        Environment.SetEnvironmentVariable("GAME_PERSISTENT_DATA", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Game.Tests"));
+    }
+
     protected GameTest()
     {
         EngineHost.Reset();
