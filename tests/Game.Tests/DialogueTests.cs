@@ -115,10 +115,6 @@ internal static class DialogueScene
         return guard;
     }
 
-    internal static GameItem Item(GameItem.GameItemType type, int amount = 1)
-    {
-        return new GameItem { itemType = type, amount = amount };
-    }
 }
 
 public class DialogueTests : GameTest
@@ -176,7 +172,7 @@ public class DialogueTests : GameTest
         DialogueScene.Choose(ui, 0);
         Assert.Equal(QuestStatus.Started, QuestManager.Instance.GetQuestStatus("001"));
 
-        PlayerInventory.Instance.AddItemMergeAmount(DialogueScene.Item(GameItem.GameItemType.Bottle));
+        PlayerInventory.Instance.AddItemMergeAmount(Item(GameItem.GameItemType.Bottle));
         DialogueScene.Talk();
         Assert.Equal("Принёс тару?", ui.npcLineText.text);
         DialogueScene.Choose(ui, 0);
@@ -184,7 +180,7 @@ public class DialogueTests : GameTest
         Assert.True(PlayerInventory.Instance.HasItem(GameItem.GameItemType.Bottle, 1));
         DialogueScene.Choose(ui, 0);
 
-        PlayerInventory.Instance.AddItemMergeAmount(DialogueScene.Item(GameItem.GameItemType.Bottle));
+        PlayerInventory.Instance.AddItemMergeAmount(Item(GameItem.GameItemType.Bottle));
         DialogueScene.Talk();
         DialogueScene.Choose(ui, 0);
         Assert.Equal("Спасибо. Держи награду.", ui.npcLineText.text);
@@ -325,7 +321,7 @@ public class DialogueTests : GameTest
             EngineHost.DeclareAnimatorState(animator, "Target-DrinkPoison", 2f);
             DialogueScene.Marker("ItemPlacing", model.transform.position + Vector3.up).transform.SetParent(model.transform, true);
         });
-        PlayerInventory.Instance.AddItemMergeAmount(DialogueScene.Item(GameItem.GameItemType.Caterpillar_specialItem));
+        PlayerInventory.Instance.AddItemMergeAmount(Item(GameItem.GameItemType.Caterpillar_specialItem));
 
         DialogueScene.Talk();
         Assert.True(glass.IsPoisoned);

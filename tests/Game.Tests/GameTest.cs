@@ -31,6 +31,24 @@ public abstract class GameTest : IDisposable
         return new GameObject(name ?? typeof(T).Name).AddComponent<T>();
     }
 
+    /// <summary>Adds T to the object with its fields (name, value pairs) set before it wakes, as a scene's are.</summary>
+    protected internal static T Add<T>(GameObject go, params object[] fields) where T : Component
+    {
+        go.SetActive(false);
+        T component = go.AddComponent<T>();
+        for (int i = 0; i < fields.Length; i += 2)
+        {
+            EngineHost.Set(component, (string)fields[i], fields[i + 1]);
+        }
+        go.SetActive(true);
+        return component;
+    }
+
+    protected internal static GameItem Item(GameItem.GameItemType type, int amount = 1)
+    {
+        return new GameItem { itemType = type, amount = amount };
+    }
+
     /// <summary>Starts the game scene as play/ does and lets its first frames run.</summary>
     protected static void StartGame(float seconds = 0.1f)
     {

@@ -20,19 +20,19 @@ public class HudTests : GameTest
         Transform canvas = GameObject.Find("CanvasUI").transform;
 
         GameObject[] icons = Icons(canvas, "PickedUp", "Spotted", "QuestItem", "Acid");
-        SceneryTests.Wake<StatusIconsUI>(GameScene.Ui("StatusIcons", canvas),
+        Add<StatusIconsUI>(GameScene.Ui("StatusIcons", canvas),
             "_pickedUpItemUI", icons[0], "_spottedByEnemyUI", icons[1], "_questOrImportantItemUI", icons[2], "_acidPlayerStateUI", icons[3]);
         GameObject[] hints = Icons(canvas, "CrateHints", "EscHint", "PuzzleEHint", "MouseHint", "MouseRBHint");
-        SceneryTests.Wake<HintsUI>(GameScene.Ui("Hints", canvas),
+        Add<HintsUI>(GameScene.Ui("Hints", canvas),
             "crateHintsUI", hints[0], "escHint", hints[1], "puzzleEHint", hints[2], "mouseHint", hints[3], "mouseRBHint", hints[4]);
         PulseRhythm pulse = Spawn<PulseRhythm>();
         GameObject tip = GameScene.Ui("HeartbeatTip", canvas, typeof(CanvasGroup), typeof(UiPulseScale));
-        SceneryTests.Wake<HeartbeatTipUI>(tip);
+        Add<HeartbeatTipUI>(tip);
         Sprite idle = GameScene.BlankSprite();
         Sprite dragging = GameScene.BlankSprite();
         Image hand = GameScene.Ui("RightHand", canvas, typeof(Image)).GetComponent<Image>();
         hand.sprite = idle;
-        SceneryTests.Wake<RightHandUI>(hand.gameObject, "_dragSprite", dragging);
+        Add<RightHandUI>(hand.gameObject, "_dragSprite", dragging);
         EngineHost.Step();
         Assert.All(icons.Concat(hints), icon => Assert.False(icon.activeSelf));
         Assert.Equal(0f, tip.GetComponent<CanvasGroup>().alpha);
@@ -97,7 +97,7 @@ public class HudTests : GameTest
         Assert.Equal(1f, tip.GetComponent<CanvasGroup>().alpha);
         Assert.True(tip.GetComponent<UiPulseScale>().enabled);
         GameObject lateTip = GameScene.Ui("LateTip", canvas);
-        SceneryTests.Wake<HeartbeatTipUI>(lateTip);
+        Add<HeartbeatTipUI>(lateTip);
         Assert.Equal(1f, lateTip.GetComponent<CanvasGroup>().alpha);
         pulse.RecoverFromFlatline();
         Assert.Equal(0f, tip.GetComponent<CanvasGroup>().alpha);

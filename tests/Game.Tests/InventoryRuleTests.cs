@@ -4,10 +4,6 @@ using Xunit;
 /// <summary>The inventory and crafting rules that pickups and the crafting panel rest on.</summary>
 public class InventoryRuleTests : GameTest
 {
-    private static GameItem Item(GameItem.GameItemType type, int amount = 1)
-    {
-        return new GameItem { itemType = type, amount = amount };
-    }
 
     [Fact]
     public void StackablesMergeAndAFullInventoryRefusesNewItems()

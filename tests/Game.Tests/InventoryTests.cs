@@ -31,7 +31,7 @@ public class InventoryTests : GameTest
     {
         StartGame();
         PlayerInventory inventory = ItemTests.Inventory();
-        GameItem bottles = ItemTests.Item(GameItem.GameItemType.Bottle, 3);
+        GameItem bottles = Item(GameItem.GameItemType.Bottle, 3);
         inventory.AddItemMergeAmount(bottles);
         FPSInputs inputs = Object.FindObjectOfType<FPSInputs>();
         GameObject screen = ItemTests.Hud("UI_DragDrop").gameObject;
@@ -63,8 +63,8 @@ public class InventoryTests : GameTest
     {
         StartGame();
         PlayerInventory inventory = ItemTests.Inventory();
-        inventory.AddItemMergeAmount(ItemTests.Item(GameItem.GameItemType.Bottle, 2));
-        inventory.AddItemMergeAmount(ItemTests.Item(GameItem.GameItemType.HeartFruit));
+        inventory.AddItemMergeAmount(Item(GameItem.GameItemType.Bottle, 2));
+        inventory.AddItemMergeAmount(Item(GameItem.GameItemType.HeartFruit));
         ItemTests.Press("I");
         Transform crafting = ItemTests.Hud("UI_DragDrop/UI_CraftingSystem");
         Transform output = crafting.Find("OutputSlot");
@@ -85,7 +85,7 @@ public class InventoryTests : GameTest
         Assert.Null(crafting.Find("CraftingSlot1").GetComponentInChildren<UI_Item>());
         Assert.Equal("", CountText(crafting.Find("CraftingSlot0").GetComponentInChildren<UI_Item>()));
 
-        inventory.AddItemMergeAmount(ItemTests.Item(GameItem.GameItemType.Crate));
+        inventory.AddItemMergeAmount(Item(GameItem.GameItemType.Crate));
         EngineHost.Step();
         EngineHost.Drag(Icon(0).gameObject, crafting.Find("CraftingSlot1").gameObject, Vector2.zero);
         EngineHost.Step();
@@ -99,8 +99,8 @@ public class InventoryTests : GameTest
     {
         StartGame();
         PlayerInventory inventory = ItemTests.Inventory();
-        inventory.AddItemMergeAmount(ItemTests.Item(GameItem.GameItemType.Bottle, 5));
-        inventory.AddItemMergeAmount(ItemTests.Item(GameItem.GameItemType.Medkit_super));
+        inventory.AddItemMergeAmount(Item(GameItem.GameItemType.Bottle, 5));
+        inventory.AddItemMergeAmount(Item(GameItem.GameItemType.Medkit_super));
         ItemTests.Press("I");
 
         EngineHost.Click(Icon(0).gameObject, PointerEventData.InputButton.Right);
@@ -125,8 +125,8 @@ public class InventoryTests : GameTest
     {
         ItemTests.StartWithOnPlayer<PlayerAcidState>();
         PlayerInventory inventory = ItemTests.Inventory();
-        inventory.AddItemMergeAmount(ItemTests.Item(GameItem.GameItemType.Medkit_super));
-        inventory.AddItemMergeAmount(ItemTests.Item(GameItem.GameItemType.WeaponPistol));
+        inventory.AddItemMergeAmount(Item(GameItem.GameItemType.Medkit_super));
+        inventory.AddItemMergeAmount(Item(GameItem.GameItemType.WeaponPistol));
         ItemTests.Press("Mouse0");
         ItemTests.Press("I");
 
@@ -154,14 +154,14 @@ public class InventoryTests : GameTest
     {
         StartGame();
         PlayerInventory inventory = ItemTests.Inventory();
-        inventory.AddItemMergeAmount(ItemTests.Item(GameItem.GameItemType.Armature, 3));
+        inventory.AddItemMergeAmount(Item(GameItem.GameItemType.Armature, 3));
         ItemTests.Press("I");
         Transform slot = ItemTests.Hud("UI_DragDrop/UI_CraftingSystem/CraftingSlot0");
 
         EngineHost.Drag(Icon(0).gameObject, slot.gameObject, Vector2.zero);
         EngineHost.Step();
         Assert.Empty(inventory.GetItemList());
-        inventory.AddItemMergeAmount(ItemTests.Item(GameItem.GameItemType.Armature, 2));
+        inventory.AddItemMergeAmount(Item(GameItem.GameItemType.Armature, 2));
         EngineHost.Step();
         EngineHost.Drag(Icon(0).gameObject, slot.GetComponentInChildren<UI_Item>().gameObject, Vector2.zero);
         EngineHost.Step();

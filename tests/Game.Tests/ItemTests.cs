@@ -6,10 +6,6 @@ using Xunit;
 /// <summary>Interaction, pickups, crates, the heart tree and the stele, in the started game.</summary>
 public class ItemTests : GameTest
 {
-    internal static GameItem Item(GameItem.GameItemType type, int amount = 1)
-    {
-        return new GameItem { itemType = type, amount = amount };
-    }
 
     internal static PlayerInventory Inventory()
     {

@@ -18,19 +18,6 @@ public class PlayerTests : GameTest
         return AudioManager.Instance.GetComponents<AudioSource>()[index];
     }
 
-    /// <summary>A component added to an object as a scene holds it: its fields are set before it wakes.</summary>
-    private static T Add<T>(GameObject go, params object[] fields) where T : Component
-    {
-        go.SetActive(false);
-        T component = go.AddComponent<T>();
-        for (int i = 0; i < fields.Length; i += 2)
-        {
-            EngineHost.Set(component, (string)fields[i], fields[i + 1]);
-        }
-        go.SetActive(true);
-        return component;
-    }
-
     private static GameObject Box(string name, Vector3 center, Vector3 size, bool trigger, Transform parent = null)
     {
         var go = new GameObject(name);

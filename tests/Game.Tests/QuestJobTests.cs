@@ -81,14 +81,14 @@ public class QuestJobTests : GameTest
         PressE();
         Assert.False(visuals[0].activeSelf);
 
-        inventory.AddItemMergeAmount(DialogueScene.Item(GameItem.GameItemType.Armature));
+        inventory.AddItemMergeAmount(Item(GameItem.GameItemType.Armature));
         PressE();
         Assert.False(inventory.HasItem(GameItem.GameItemType.Armature, 1));
         Assert.True(visuals[0].activeSelf);
         Assert.False(visuals[1].activeSelf);
         Assert.Equal(0, Count("Ally(Clone)"));
 
-        inventory.AddItemMergeAmount(DialogueScene.Item(GameItem.GameItemType.Bottle, 2));
+        inventory.AddItemMergeAmount(Item(GameItem.GameItemType.Bottle, 2));
         PressE();
         Assert.True(visuals[1].activeSelf);
         Assert.True(inventory.HasItem(GameItem.GameItemType.Bottle, 1));

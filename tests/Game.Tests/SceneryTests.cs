@@ -7,24 +7,12 @@ using Xunit;
 /// <summary>Ambient sound and light zones (H2) and the scenery that moves on its own (H3).</summary>
 public class SceneryTests : GameTest
 {
-    /// <summary>Adds T to the object with its fields (name, value pairs) set before it wakes, as a scene's are.</summary>
-    internal static T Wake<T>(GameObject go, params object[] fields) where T : Component
-    {
-        go.SetActive(false);
-        T component = go.AddComponent<T>();
-        for (int i = 0; i < fields.Length; i += 2)
-        {
-            EngineHost.Set(component, (string)fields[i], fields[i + 1]);
-        }
-        go.SetActive(true);
-        return component;
-    }
 
     private static T Place<T>(Vector3 position, params object[] fields) where T : Component
     {
         var go = new GameObject(typeof(T).Name);
         go.transform.position = position;
-        return Wake<T>(go, fields);
+        return Add<T>(go, fields);
     }
 
     private static T Zone<T>(Vector3 center, Vector3 size, params object[] fields) where T : Component
@@ -34,7 +22,7 @@ public class SceneryTests : GameTest
         BoxCollider box = go.AddComponent<BoxCollider>();
         box.size = size;
         box.isTrigger = true;
-        return Wake<T>(go, fields);
+        return Add<T>(go, fields);
     }
 
     private static void Teleport(Transform player, Vector3 position, float seconds = 1.2f)
@@ -186,7 +174,7 @@ public class SceneryTests : GameTest
         var plane = new GameObject("Plane");
         var planeMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit"));
         plane.AddComponent<MeshRenderer>().sharedMaterial = planeMaterial;
-        Wake<PlaneFadeLoop>(plane, "fadeDuration", 0.4f, "visibleWaitMin", 0.4f, "visibleWaitMax", 0.4f, "invisibleWaitMin", 0.4f, "invisibleWaitMax", 0.4f);
+        Add<PlaneFadeLoop>(plane, "fadeDuration", 0.4f, "visibleWaitMin", 0.4f, "visibleWaitMax", 0.4f, "invisibleWaitMin", 0.4f, "invisibleWaitMax", 0.4f);
         UiPulseScale pulse = Place<UiPulseScale>(Vector3.zero);
         Transform head = Place<LookAtPlayerBone>(Vector3.zero, "aimAxis", LookAtPlayerBone.AimAxis.PlusZ).transform;
         Transform anchor = new GameObject("Anchor").transform;
@@ -256,7 +244,7 @@ public class SceneryTests : GameTest
         orbitObject.AddComponent<Camera>();
         Transform speaker = new GameObject("Speaker").transform;
         speaker.position = new Vector3(0f, 1f, 20f);
-        Wake<DialogueOrbitalCamera>(orbitObject, "target", speaker);
+        Add<DialogueOrbitalCamera>(orbitObject, "target", speaker);
         Transform label = Place<UIBillboardDialogue>(new Vector3(0f, 2f, 20f)).transform;
         CursorManager.Instance.RequestUnlockCursor();
         EngineHost.Step();
