@@ -64,7 +64,6 @@ namespace UnityEngine
 
     public static class PlayerPrefs
     {
-        private static Dictionary<string, JsonElement> _loaded;
         private static Dictionary<string, object> _values;
 
         private static string FilePath
@@ -81,8 +80,8 @@ namespace UnityEngine
                     _values = new Dictionary<string, object>();
                     if (File.Exists(FilePath))
                     {
-                        _loaded = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(FilePath));
-                        foreach (var pair in _loaded)
+                        var loaded = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(FilePath));
+                        foreach (var pair in loaded)
                         {
                             _values[pair.Key] = pair.Value.ValueKind == JsonValueKind.String ? pair.Value.GetString()
                                 : pair.Value.TryGetInt32(out int i) && !pair.Value.GetRawText().Contains(".") ? i
@@ -104,34 +103,9 @@ namespace UnityEngine
             return Values.TryGetValue(key, out object v) && (v is float || v is int) ? Convert.ToSingle(v) : defaultValue;
         }
 
-        public static void SetInt(string key, int value)
-        {
-            Values[key] = value;
-        }
-
-        public static int GetInt(string key, int defaultValue = 0)
-        {
-            return Values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
-        }
-
-        public static void SetString(string key, string value)
-        {
-            Values[key] = value;
-        }
-
         public static string GetString(string key, string defaultValue = "")
         {
             return Values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
-        }
-
-        public static bool HasKey(string key)
-        {
-            return Values.ContainsKey(key);
-        }
-
-        public static void DeleteKey(string key)
-        {
-            Values.Remove(key);
         }
 
         public static void DeleteAll()

@@ -15,11 +15,6 @@ namespace UnityEngine
             Write(LogType.Log, message);
         }
 
-        public static void LogFormat(string format, params object[] args)
-        {
-            Write(LogType.Log, string.Format(format, args));
-        }
-
         public static void LogWarning(object message)
         {
             Write(LogType.Warning, message);
@@ -30,11 +25,6 @@ namespace UnityEngine
             Write(LogType.Warning, message);
         }
 
-        public static void LogWarningFormat(string format, params object[] args)
-        {
-            Write(LogType.Warning, string.Format(format, args));
-        }
-
         public static void LogError(object message)
         {
             Write(LogType.Error, message);
@@ -43,11 +33,6 @@ namespace UnityEngine
         public static void LogError(object message, Object context)
         {
             Write(LogType.Error, message);
-        }
-
-        public static void LogErrorFormat(string format, params object[] args)
-        {
-            Write(LogType.Error, string.Format(format, args));
         }
 
         public static void LogException(Exception exception)

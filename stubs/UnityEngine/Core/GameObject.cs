@@ -80,8 +80,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isStatic { get; set; }
-
         public int layer { get; set; }
 
         public string tag

@@ -20,26 +20,6 @@ namespace UnityEngine
             get { return new Vector2(0f, _scroll); }
         }
 
-        public static bool anyKey
-        {
-            get { return _held.Count > 0; }
-        }
-
-        public static bool anyKeyDown
-        {
-            get
-            {
-                foreach (KeyCode k in _held)
-                {
-                    if (!_previous.Contains(k))
-                    {
-                        return true;
-                    }
-                }
-                return false;
-            }
-        }
-
         public static bool GetKey(KeyCode key)
         {
             return _held.Contains(key);
@@ -94,11 +74,6 @@ namespace UnityEngine
                 default:
                     throw new UnityException("Input Axis " + axisName + " is not setup.");
             }
-        }
-
-        public static bool GetButton(string buttonName)
-        {
-            return GetAxisRaw(buttonName) != 0f;
         }
 
         private static float Pair(KeyCode a, KeyCode b)

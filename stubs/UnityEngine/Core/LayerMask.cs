@@ -26,11 +26,6 @@ namespace UnityEngine
             return ProjectSettings.Layer(layerName);
         }
 
-        public static string LayerToName(int layer)
-        {
-            return ProjectSettings.LayerName(layer);
-        }
-
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;

@@ -59,12 +59,6 @@ namespace UnityEngine
             return name != null && _layers.TryGetValue(name, out int layer) ? layer : -1;
         }
 
-        internal static string LayerName(int layer)
-        {
-            Load();
-            return _layers.FirstOrDefault(p => p.Value == layer).Key ?? "";
-        }
-
         internal static IReadOnlyList<string> Scenes
         {
             get

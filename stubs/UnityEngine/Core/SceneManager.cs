@@ -67,11 +67,6 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static event UnityAction<Scene, Scene> activeSceneChanged;
 
-        public static int sceneCountInBuildSettings
-        {
-            get { return ProjectSettings.Scenes.Count; }
-        }
-
         public static Scene GetActiveScene()
         {
             return _active;
@@ -144,7 +139,6 @@ namespace UnityEngine.SceneManagement
             var scene = new Scene { name = name, buildIndex = buildIndex, handle = ++_nextHandle };
             _active = scene;
             activeHandle = scene.handle;
-            Time.levelLoadTime = Time.time;
             World.BeginDefer();
             try
             {

@@ -9,23 +9,8 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float fixedTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime
-        {
-            get { return fixedDeltaTime; }
-        }
-        public static float realtimeSinceStartup
-        {
-            get { return unscaledTime; }
-        }
-        public static float timeSinceLevelLoad
-        {
-            get { return time - levelLoadTime; }
-        }
         public static int frameCount { get; internal set; }
-        internal static float levelLoadTime;
-        internal static bool inFixedTimeStep;
 
         public static float timeScale
         {
@@ -35,7 +20,7 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            time = deltaTime = unscaledTime = unscaledDeltaTime = fixedTime = levelLoadTime = 0f;
+            time = deltaTime = unscaledTime = unscaledDeltaTime = 0f;
             fixedDeltaTime = 0.02f;
             frameCount = 0;
             _timeScale = 1f;

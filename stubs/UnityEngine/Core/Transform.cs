@@ -173,12 +173,6 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-        {
-            this.localPosition = localPosition;
-            this.localRotation = localRotation;
-        }
-
         public Vector3 TransformPoint(Vector3 p)
         {
             Vector3 inParent = _localPosition + _localRotation * Vector3.Scale(_localScale, p);
@@ -200,21 +194,6 @@ namespace UnityEngine
         public Vector3 TransformDirection(Vector3 d)
         {
             return rotation * d;
-        }
-
-        public Vector3 InverseTransformDirection(Vector3 d)
-        {
-            return Quaternion.Inverse(rotation) * d;
-        }
-
-        public Vector3 TransformVector(Vector3 v)
-        {
-            return TransformPoint(v) - TransformPoint(Vector3.zero);
-        }
-
-        public Vector3 InverseTransformVector(Vector3 v)
-        {
-            return InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
         }
 
         public void Translate(Vector3 translation)
@@ -268,13 +247,6 @@ namespace UnityEngine
         public void Rotate(Vector3 axis, float angle, Space relativeTo)
         {
             Quaternion q = Quaternion.AngleAxis(angle, relativeTo == Space.Self ? TransformDirection(axis) : axis);
-            rotation = q * rotation;
-        }
-
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
             rotation = q * rotation;
         }
 
@@ -347,22 +319,9 @@ namespace UnityEngine
             parentValue.children.Insert(Mathf.Clamp(index, 0, parentValue.children.Count), this);
         }
 
-        public void SetAsFirstSibling()
-        {
-            SetSiblingIndex(0);
-        }
-
         public void SetAsLastSibling()
         {
             SetSiblingIndex(int.MaxValue);
-        }
-
-        public void DetachChildren()
-        {
-            foreach (Transform child in children.ToList())
-            {
-                child.SetParent(null, true);
-            }
         }
 
         /// <summary>Puts another Transform (a RectTransform) in this one's place, as Unity does when one is added.</summary>

@@ -87,16 +87,6 @@ namespace UnityEngine
         }
 
         // Boxes that only touch count as intersecting.
-        public bool Intersects(Bounds bounds)
-        {
-            Vector3 lo = min;
-            Vector3 hi = max;
-            Vector3 otherLo = bounds.min;
-            Vector3 otherHi = bounds.max;
-            return lo.x <= otherHi.x && hi.x >= otherLo.x
-                && lo.y <= otherHi.y && hi.y >= otherLo.y
-                && lo.z <= otherHi.z && hi.z >= otherLo.z;
-        }
 
         // The point of the box nearest to point; a point inside is returned as it is.
         public Vector3 ClosestPoint(Vector3 point)
@@ -107,11 +97,6 @@ namespace UnityEngine
                 Mathf.Clamp(point.x, lo.x, hi.x),
                 Mathf.Clamp(point.y, lo.y, hi.y),
                 Mathf.Clamp(point.z, lo.z, hi.z));
-        }
-
-        public float SqrDistance(Vector3 point)
-        {
-            return (ClosestPoint(point) - point).sqrMagnitude;
         }
 
         public static bool operator ==(Bounds lhs, Bounds rhs)

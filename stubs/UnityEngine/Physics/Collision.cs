@@ -44,25 +44,10 @@ namespace UnityEngine
 
     public struct ContactPoint
     {
-        internal Collider thisColliderValue;
-        internal Collider otherColliderValue;
-
         public Vector3 point { get; internal set; }
 
         /// <summary>Points out of the other collider's surface, toward this one.</summary>
         public Vector3 normal { get; internal set; }
-
-        public float separation { get; internal set; }
-
-        public Collider thisCollider
-        {
-            get { return thisColliderValue; }
-        }
-
-        public Collider otherCollider
-        {
-            get { return otherColliderValue; }
-        }
     }
 
     /// <summary>What a collision message tells its receiver about the other side.</summary>

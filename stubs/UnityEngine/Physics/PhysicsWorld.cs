@@ -114,7 +114,6 @@ namespace UnityEngine
             internal bool trigger;
             internal Vector3 normal;
             internal Vector3 point;
-            internal float separation;
             internal Vector3 velocityA;
             internal Vector3 velocityB;
         }
@@ -750,7 +749,6 @@ namespace UnityEngine
                 trigger = trigger,
                 normal = normal,
                 point = point,
-                separation = sep,
                 velocityA = a.state != null ? a.state.body.stepVelocity : Vector3.zero,
                 velocityB = b.state != null ? b.state.body.stepVelocity : Vector3.zero
             };
@@ -853,7 +851,7 @@ namespace UnityEngine
             {
                 var forA = new Collision(pair.b, pair.velocityB - pair.velocityA, exit ? null : new[]
                 {
-                    new ContactPoint { point = pair.point, normal = pair.normal, separation = pair.separation, thisColliderValue = pair.a, otherColliderValue = pair.b }
+                    new ContactPoint { point = pair.point, normal = pair.normal }
                 });
                 SendTo(pair.a, pair.bodyA, collisionMessage, forA);
             }
@@ -861,7 +859,7 @@ namespace UnityEngine
             {
                 var forB = new Collision(pair.a, pair.velocityA - pair.velocityB, exit ? null : new[]
                 {
-                    new ContactPoint { point = pair.point, normal = -pair.normal, separation = pair.separation, thisColliderValue = pair.b, otherColliderValue = pair.a }
+                    new ContactPoint { point = pair.point, normal = -pair.normal }
                 });
                 SendTo(pair.b, pair.bodyB, collisionMessage, forB);
             }

@@ -47,11 +47,6 @@ namespace UnityEngine
             get { return stateName == null ? 0 : Animator.StringToHash(stateName); }
         }
 
-        public int fullPathHash
-        {
-            get { return stateName == null ? 0 : Animator.StringToHash(Animator.LayerName(layerIndex) + "." + stateName); }
-        }
-
         /// <summary>Seconds the state lasts at speed 1.</summary>
         public float length
         {

@@ -16,10 +16,6 @@ namespace UnityEngine
 
         public float nearClipPlane { get; set; } = 0.3f;
 
-        public float farClipPlane { get; set; } = 1000f;
-
-        public int cullingMask { get; set; } = -1;
-
         public float depth { get; set; }
 
         public int pixelWidth

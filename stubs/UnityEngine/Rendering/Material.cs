@@ -288,11 +288,6 @@ namespace UnityEngine
             _keywords.Remove(keyword);
         }
 
-        public bool IsKeywordEnabled(string keyword)
-        {
-            return _keywords.Contains(keyword);
-        }
-
         public void SetOverrideTag(string tag, string val)
         {
             if (string.IsNullOrEmpty(val))
@@ -325,11 +320,6 @@ namespace UnityEngine
             {
                 _disabledPasses.Add(passName);
             }
-        }
-
-        public bool GetShaderPassEnabled(string passName)
-        {
-            return !_disabledPasses.Contains(passName);
         }
     }
 

@@ -154,24 +154,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isEmitting
-        {
-            get
-            {
-                SyncActive();
-                return _playing && _emitting;
-            }
-        }
-
-        public int particleCount
-        {
-            get
-            {
-                SyncActive();
-                return _particles.Count;
-            }
-        }
-
         public void Play()
         {
             Play(true);
@@ -542,20 +524,10 @@ namespace UnityEngine
                 set { _ps._rateOverTime = value; }
             }
 
-            public int burstCount
-            {
-                get { return _ps._bursts.Length; }
-            }
-
             public void SetBursts(Burst[] bursts)
             {
                 _ps._bursts = bursts != null ? (Burst[])bursts.Clone() : new Burst[0];
                 _ps._burstFired = new bool[_ps._bursts.Length];
-            }
-
-            public Burst GetBurst(int index)
-            {
-                return _ps._bursts[index];
             }
         }
 

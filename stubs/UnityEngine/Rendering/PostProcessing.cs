@@ -8,8 +8,6 @@ namespace UnityEngine.Rendering
 
     public class Volume : MonoBehaviour
     {
-        public bool isGlobal = true;
-
         public float priority;
 
         /// <summary>How much of the profile is blended in, 0..1.</summary>

@@ -189,8 +189,6 @@ namespace UnityEngine
 
         public Color color { get; set; } = Color.white;
 
-        public bool flipX { get; set; }
-
         internal override bool LocalBounds(out Bounds local, out bool worldSpace)
         {
             worldSpace = false;

@@ -87,16 +87,6 @@ namespace UnityEngine
             FireAnimationEvent(animator.gameObject, methodName, argument);
         }
 
-        /// <summary>
-        /// Declares a parameter of the Animator's controller, as the controller asset would hold it
-        /// (the Animator gets a controller if it has none). A Bool or Trigger default is 0 or 1.
-        /// </summary>
-        public static void DeclareAnimatorParameter(Animator animator, string name, AnimatorControllerParameterType type, float defaultValue = 0f)
-        {
-            EnsureController(animator);
-            animator.DeclareParameter(name, type, defaultValue);
-        }
-
         /// <summary>Declares a state of the Animator's controller on a layer, with the length of its clip in seconds; a layer's first state is its default state.</summary>
         public static void DeclareAnimatorState(Animator animator, string stateName, float length = 1f, int layer = 0)
         {

@@ -52,14 +52,6 @@ namespace UnityEngine
             colors.CopyTo(_pixels, 0);
         }
 
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < widthValue && y < heightValue)
-            {
-                _pixels[y * widthValue + x] = color;
-            }
-        }
-
         /// <summary>Coordinates outside the texture repeat or clamp by wrapMode, as Unity reads them.</summary>
         public Color GetPixel(int x, int y)
         {
