@@ -126,8 +126,7 @@ public class CaterpillarSpawner : MonoBehaviour
             rot,
             fallSpeed,
             maxFallDistance,
-            groundMask,
-            flattenUprightOnLand: true);
+            groundMask);
 
         if (go != null)
             _spawned.Add(go);

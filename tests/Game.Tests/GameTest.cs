@@ -18,6 +18,7 @@ public abstract class GameTest : IDisposable
     protected GameTest()
     {
         EngineHost.Reset();
+        UnityEngine.Random.InitState(1);
     }
 
     public virtual void Dispose()

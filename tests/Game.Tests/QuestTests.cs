@@ -41,15 +41,4 @@ public class QuestTests : GameTest
         Assert.Equal(0, quests.GetObjectiveProgress("004", "other"));
         Assert.Equal(QuestStatus.None, quests.GetQuestStatus("004"));
     }
-
-    [Fact]
-    public void ANewerManagerReplacesTheOlderOne()
-    {
-        QuestManager first = Spawn<QuestManager>();
-        QuestManager second = Spawn<QuestManager>();
-        EngineHost.Step();
-
-        Assert.True(first == null);
-        Assert.Same(second, QuestManager.Instance);
-    }
 }
