@@ -186,10 +186,16 @@ public class LevelTests : GameTest
         Assert.Equal("gameEndScene", SceneManager.GetActiveScene().name);
         EngineHost.Run(0.5f);
         Assert.InRange(ScreenFade.Instance.Alpha, 0.5f, 0.7f);
+        Assert.Empty(EngineHost.Exceptions);
+    }
 
-        SceneManager.LoadScene(GameScene.SceneName);
-        EngineHost.Run(0.1f);
-        LevelManager.Instance.WinGame();
+    [Fact]
+    public void TheEndLevelAnswerWinsTheGameIntoTheEndScene()
+    {
+        HandsDialogueUI ui = DialogueScene.Start(() => DialogueScene.Npc("NPC2", new Vector3(0f, 1f, 2f)).defaultStageID = 6);
+        DialogueScene.Talk();
+        DialogueScene.Choose(ui, 0);
+        Assert.False(Object.FindObjectOfType<FPSInputs>().playerInDialogue);
         EngineHost.Run(2f);
         Assert.Equal("gameEndScene", SceneManager.GetActiveScene().name);
         Assert.Empty(EngineHost.Exceptions);

@@ -57,7 +57,8 @@ namespace UnityEngine.AI
             Vector3 found = position;
             foreach (RaycastHit surface in Physics.RaycastAll(top, Vector3.down, ColumnHalfHeight * 2f, Physics.AllLayers, QueryTriggerInteraction.Ignore))
             {
-                if (surface.collider.attachedRigidbody != null)
+                // Bodies and agents move, so the mesh is not baked on them.
+                if (surface.collider.attachedRigidbody != null || surface.collider.GetComponentInParent<NavMeshAgent>() != null)
                 {
                     continue;
                 }
@@ -152,6 +153,5 @@ namespace UnityEngine.AI
     {
         public Vector3 startPos { get; }
         public Vector3 endPos { get; }
-        public bool valid { get; }
     }
 }

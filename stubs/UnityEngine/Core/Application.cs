@@ -103,11 +103,6 @@ namespace UnityEngine
             return Values.TryGetValue(key, out object v) && (v is float || v is int) ? Convert.ToSingle(v) : defaultValue;
         }
 
-        public static string GetString(string key, string defaultValue = "")
-        {
-            return Values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
-        }
-
         public static void DeleteAll()
         {
             Values.Clear();
@@ -127,16 +122,5 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject
-        {
-            return (T)CreateInstance(typeof(T));
-        }
-
-        public static ScriptableObject CreateInstance(Type type)
-        {
-            var so = (ScriptableObject)Activator.CreateInstance(type, true);
-            so.isAsset = true;
-            return so;
-        }
     }
 }

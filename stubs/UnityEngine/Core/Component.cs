@@ -99,15 +99,6 @@ namespace UnityEngine
             return gameObjectValue.GetComponentInParent<T>(includeInactive);
         }
 
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            return gameObjectValue.GetComponentsInParent<T>(includeInactive);
-        }
-
-        public void SendMessage(string methodName, object value = null)
-        {
-            gameObjectValue.SendMessage(methodName, value);
-        }
     }
 
     public class Behaviour : Component

@@ -197,11 +197,6 @@ namespace UnityEngine
             return null;
         }
 
-        public Component GetComponent(string type)
-        {
-            return components.FirstOrDefault(c => !c.destroyed && c.GetType().Name == type);
-        }
-
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
@@ -337,17 +332,8 @@ namespace UnityEngine
             return World.LiveObjects().Where(g => g.tagValue == tag && g.activeInHierarchy).ToArray();
         }
 
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            World.SendMessage(this, methodName, value);
-        }
     }
 
-    public enum SendMessageOptions
-    {
-        RequireReceiver,
-        DontRequireReceiver
-    }
 
     public class MissingReferenceException : Exception
     {

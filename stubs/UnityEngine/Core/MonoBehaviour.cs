@@ -32,12 +32,6 @@ namespace UnityEngine
             return co;
         }
 
-        public Coroutine StartCoroutine(string methodName)
-        {
-            MethodInfo m = World.FindMethod(GetType(), methodName);
-            return StartCoroutine((IEnumerator)m.Invoke(this, m.GetParameters().Length == 0 ? null : new object[] { null }));
-        }
-
         public void StopCoroutine(Coroutine routine)
         {
             if (routine != null)
@@ -51,17 +45,6 @@ namespace UnityEngine
             foreach (Coroutine co in coroutines.ToList())
             {
                 if (co.Root == routine)
-                {
-                    co.Stop();
-                }
-            }
-        }
-
-        public void StopCoroutine(string methodName)
-        {
-            foreach (Coroutine co in coroutines.ToList())
-            {
-                if (co.Root != null && co.Root.GetType().Name.Contains("<" + methodName + ">"))
                 {
                     co.Stop();
                 }
@@ -94,16 +77,6 @@ namespace UnityEngine
         public void CancelInvoke(string methodName)
         {
             invocations.RemoveAll(i => i.Method == methodName);
-        }
-
-        public bool IsInvoking(string methodName)
-        {
-            return invocations.Any(i => i.Method == methodName);
-        }
-
-        public bool IsInvoking()
-        {
-            return invocations.Count > 0;
         }
 
         internal void RunInvocations()
@@ -188,11 +161,8 @@ namespace UnityEngine
 
         public WaitForSecondsRealtime(float time)
         {
-            waitTime = time;
             _until = Time.unscaledTime + time;
         }
-
-        public float waitTime { get; set; }
 
         public override bool keepWaiting
         {

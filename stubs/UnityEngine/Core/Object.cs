@@ -148,9 +148,13 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
-            if (go != null)
+            if (go != null && go.transform.parent != null)
             {
-                go.transform.root.gameObject.keptOnLoad = true;
+                Debug.LogWarning("DontDestroyOnLoad only works for root GameObjects or components on root GameObjects.");
+            }
+            else if (go != null)
+            {
+                go.keptOnLoad = true;
             }
         }
 
@@ -174,15 +178,6 @@ namespace UnityEngine
             return World.Find(typeof(T), includeInactive).Cast<T>().ToArray();
         }
 
-        public static Object FindObjectOfType(Type type)
-        {
-            return World.Find(type, false).FirstOrDefault();
-        }
-
-        public static Object[] FindObjectsOfType(Type type)
-        {
-            return World.Find(type, false).ToArray();
-        }
     }
 
     [Flags]
@@ -362,60 +357,100 @@ namespace UnityEngine
                 {
                     continue;
                 }
-                f.SetValue(target, CopyValue(f.GetValue(source), map, engineType));
+                if (TryCopyValue(f.GetValue(source), map, engineType, out object copy))
+                {
+                    f.SetValue(target, copy);
+                }
             }
         }
 
-        private static object CopyValue(object value, Dictionary<object, object> map, bool engineType)
+        /// <summary>
+        /// Copies a value as Unity's serializer would. A value Unity does not serialize (a delegate, a
+        /// dictionary, a class that is not [Serializable]) is not copied: the clone keeps its own
+        /// initial value. UnityEvents come over without their runtime listeners.
+        /// </summary>
+        private static bool TryCopyValue(object value, Dictionary<object, object> map, bool engineType, out object copy)
         {
-            if (value == null)
+            copy = value;
+            if (value == null || value is string)
             {
-                return null;
+                return true;
             }
             if (value is Object o)
             {
-                return map.TryGetValue(o, out object mapped) ? mapped : o;
+                copy = map.TryGetValue(o, out object mapped) ? mapped : o;
+                return true;
             }
             Type type = value.GetType();
-            if (type.IsPrimitive || type.IsEnum || value is string || value is Delegate)
+            if (value is Delegate)
             {
-                return value;
+                return engineType;
+            }
+            if (type.IsPrimitive || type.IsEnum || type.IsValueType)
+            {
+                return true;
             }
             if (value is Array array)
             {
-                Array copy = Array.CreateInstance(type.GetElementType(), array.Length);
+                Array copied = Array.CreateInstance(type.GetElementType(), array.Length);
                 for (int i = 0; i < array.Length; i++)
                 {
-                    copy.SetValue(CopyValue(array.GetValue(i), map, engineType), i);
+                    if (!TryCopyValue(array.GetValue(i), map, engineType, out object element))
+                    {
+                        return engineType;
+                    }
+                    copied.SetValue(element, i);
                 }
-                return copy;
+                copy = copied;
+                return true;
             }
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
             {
                 var list = (IList)Activator.CreateInstance(type);
                 foreach (object item in (IList)value)
                 {
-                    list.Add(CopyValue(item, map, engineType));
-                }
-                return list;
-            }
-            if (type.IsValueType)
-            {
-                return value;
-            }
-            if (type.IsDefined(typeof(SerializableAttribute), false) && type.GetConstructor(Type.EmptyTypes) != null && !(value is IEnumerable))
-            {
-                object copy = Activator.CreateInstance(type);
-                foreach (FieldInfo f in Fields(type))
-                {
-                    if (!f.IsStatic && !f.IsLiteral)
+                    if (!TryCopyValue(item, map, engineType, out object element))
                     {
-                        f.SetValue(copy, CopyValue(f.GetValue(value), map, engineType));
+                        return engineType;
                     }
+                    list.Add(element);
                 }
-                return copy;
+                copy = list;
+                return true;
             }
-            return engineType ? value : null;
+            if (!type.IsDefined(typeof(SerializableAttribute), false) || value is IEnumerable)
+            {
+                return engineType;
+            }
+            copy = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                ? Activator.CreateInstance(type, true)
+                : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
+            if (IsUnityEvent(type))
+            {
+                return true;
+            }
+            bool engineValue = type.Assembly == typeof(Object).Assembly;
+            foreach (FieldInfo f in Fields(type))
+            {
+                if (!f.IsStatic && !f.IsLiteral && (engineValue || IsSerialized(f))
+                    && TryCopyValue(f.GetValue(value), map, engineValue, out object fieldCopy))
+                {
+                    f.SetValue(copy, fieldCopy);
+                }
+            }
+            return true;
+        }
+
+        private static bool IsUnityEvent(Type type)
+        {
+            for (Type t = type; t != null; t = t.BaseType)
+            {
+                if (t == typeof(Events.UnityEvent) || (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Events.UnityEvent<>)))
+                {
+                    return true;
+                }
+            }
+            return false;
         }
     }
 }

@@ -74,15 +74,11 @@ namespace UnityEngine.SceneManagement
 
         internal static Scene SceneOf(GameObject go)
         {
-            return go.keptOnLoad && go.transformValue.parentValue == null ? _dontDestroyOnLoad : (go.sceneHandle == _active.handle ? _active : default);
+            go = go.transformValue.root.gameObjectValue;
+            return go.keptOnLoad ? _dontDestroyOnLoad : (go.sceneHandle == _active.handle ? _active : default);
         }
 
         public static void LoadScene(string sceneName)
-        {
-            LoadScene(sceneName, LoadSceneMode.Single);
-        }
-
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
         {
             int index = ProjectSettings.Scenes.ToList().IndexOf(sceneName);
             if (index < 0)
@@ -90,15 +86,10 @@ namespace UnityEngine.SceneManagement
                 Debug.LogError("Scene '" + sceneName + "' couldn't be loaded because it has not been added to the build settings.");
                 return;
             }
-            LoadScene(index, mode);
+            LoadScene(index);
         }
 
         public static void LoadScene(int sceneBuildIndex)
-        {
-            LoadScene(sceneBuildIndex, LoadSceneMode.Single);
-        }
-
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode)
         {
             if (sceneBuildIndex < 0 || sceneBuildIndex >= ProjectSettings.Scenes.Count)
             {

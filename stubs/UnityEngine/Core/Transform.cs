@@ -17,24 +17,22 @@ namespace UnityEngine
         {
         }
 
-        public bool hasChanged { get; set; }
-
         public Vector3 localPosition
         {
             get { return _localPosition; }
-            set { _localPosition = value; hasChanged = true; }
+            set { _localPosition = value; }
         }
 
         public Quaternion localRotation
         {
             get { return _localRotation; }
-            set { _localRotation = value.normalized; hasChanged = true; }
+            set { _localRotation = value.normalized; }
         }
 
         public Vector3 localScale
         {
             get { return _localScale; }
-            set { _localScale = value; hasChanged = true; }
+            set { _localScale = value; }
         }
 
         public Vector3 localEulerAngles
@@ -179,11 +177,6 @@ namespace UnityEngine
             return parentValue == null ? inParent : parentValue.TransformPoint(inParent);
         }
 
-        public Vector3 TransformPoint(float x, float y, float z)
-        {
-            return TransformPoint(new Vector3(x, y, z));
-        }
-
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 inParent = parentValue == null ? p : parentValue.InverseTransformPoint(p);
@@ -204,11 +197,6 @@ namespace UnityEngine
         public void Translate(Vector3 translation, Space relativeTo)
         {
             position += relativeTo == Space.World ? translation : TransformDirection(translation);
-        }
-
-        public void Translate(float x, float y, float z)
-        {
-            Translate(new Vector3(x, y, z));
         }
 
         public void Rotate(Vector3 eulers)

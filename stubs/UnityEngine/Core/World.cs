@@ -69,9 +69,9 @@ namespace UnityEngine
             {
                 return;
             }
-            List<Component> batch = _deferred.ToList();
+            // As a scene loads: Awake and OnEnable of each script in execution order, then the Starts later.
+            List<Component> batch = _deferred.OrderBy(c => c is MonoBehaviour mb ? ExecutionOrder(mb) : 0).ToList();
             _deferred.Clear();
-            // As a scene loads: Awake and OnEnable of each object, in order, then the Starts later.
             foreach (Component c in batch)
             {
                 Refresh(c);

@@ -65,16 +65,6 @@ namespace UnityEngine
         }
 
         // Grows the size by amount on every axis (the extents by half of it).
-        public void Expand(float amount)
-        {
-            amount *= 0.5f;
-            _extents += new Vector3(amount, amount, amount);
-        }
-
-        public void Expand(Vector3 amount)
-        {
-            _extents += amount * 0.5f;
-        }
 
         // Points on the surface count as inside.
         public bool Contains(Vector3 point)

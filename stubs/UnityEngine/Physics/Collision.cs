@@ -35,11 +35,6 @@ namespace UnityEngine
                 return body != null ? body.transform : colliderValue.transform;
             }
         }
-
-        public Rigidbody rigidbody
-        {
-            get { return colliderValue == null ? null : colliderValue.attachedRigidbody; }
-        }
     }
 
     public struct ContactPoint
@@ -66,11 +61,6 @@ namespace UnityEngine
 
         /// <summary>The other side's velocity minus this side's: a body landing on the floor reads an upward one.</summary>
         public Vector3 relativeVelocity { get; }
-
-        public Rigidbody rigidbody
-        {
-            get { return collider == null ? null : collider.attachedRigidbody; }
-        }
 
         public GameObject gameObject
         {

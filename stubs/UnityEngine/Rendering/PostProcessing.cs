@@ -8,8 +8,6 @@ namespace UnityEngine.Rendering
 
     public class Volume : MonoBehaviour
     {
-        public float priority;
-
         /// <summary>How much of the profile is blended in, 0..1.</summary>
         public float weight = 1f;
 

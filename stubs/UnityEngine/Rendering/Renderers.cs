@@ -52,27 +52,6 @@ namespace UnityEngine
             }
         }
 
-        public Material[] materials
-        {
-            get
-            {
-                var result = new Material[_sharedMaterials.Length];
-                for (int i = 0; i < result.Length; i++)
-                {
-                    result[i] = Instance(i);
-                }
-                return result;
-            }
-            set
-            {
-                sharedMaterials = value;
-                foreach (Material m in _sharedMaterials)
-                {
-                    Own(m);
-                }
-            }
-        }
-
         private Material Instance(int index)
         {
             if (index >= _sharedMaterials.Length)

@@ -30,25 +30,25 @@ namespace UnityEngine
         public Vector2 anchorMin
         {
             get { return _anchorMin; }
-            set { _anchorMin = value; hasChanged = true; }
+            set { _anchorMin = value; }
         }
 
         public Vector2 anchorMax
         {
             get { return _anchorMax; }
-            set { _anchorMax = value; hasChanged = true; }
+            set { _anchorMax = value; }
         }
 
         public Vector2 sizeDelta
         {
             get { return _sizeDelta; }
-            set { _sizeDelta = value; hasChanged = true; }
+            set { _sizeDelta = value; }
         }
 
         public Vector2 pivot
         {
             get { return _pivot; }
-            set { _pivot = value; hasChanged = true; }
+            set { _pivot = value; }
         }
 
         /// <summary>The lower left corner relative to the lower left anchor.</summary>
