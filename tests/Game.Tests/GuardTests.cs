@@ -19,6 +19,9 @@ public class GuardTests : GameTest
         Path(new Vector3(0f, 0f, -10f), new Vector3(0f, 0f, 10f));
         GuardAI guard = Guard(new Vector3(0f, 0f, -16f), 100f, PatrolTree);
         Animator model = guard.GetComponentInChildren<Animator>();
+        var spotted = new System.Collections.Generic.List<bool>();
+        System.Action<bool> onSpotted = spotted.Add;
+        HudStatusEvents.OnPlayerSpottedChanged += onSpotted;
 
         // It walks the nearer path at patrol speed, unaware of the player 16 m ahead.
         EngineHost.Run(0.9f);
@@ -35,6 +38,8 @@ public class GuardTests : GameTest
         Assert.Equal("!", guard._alertText.text);
         Assert.True(guard.agent.isStopped);
         Assert.InRange(Vector3.Distance(guard.transform.position, player.position), 9f, guard.maxAttackRange);
+        HudStatusEvents.OnPlayerSpottedChanged -= onSpotted;
+        Assert.Equal(new[] { true }, spotted);
 
         // The clip's event fires the pistol: a bullet leaves the muzzle toward the player.
         EngineHost.FireAnimationEvent(model, "OnAnimationShootEvent");

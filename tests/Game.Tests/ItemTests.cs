@@ -141,6 +141,9 @@ public class ItemTests : GameTest
         EngineHost.Run(0.5f);
         Look(-2.5f);
         Assert.True(Hud("InteractPrompt").gameObject.activeSelf);
+        var held = new System.Collections.Generic.List<bool>();
+        System.Action<bool> onHeld = held.Add;
+        HudStatusEvents.OnHeldItemChanged += onHeld;
 
         Press("E");
         Assert.False(crate.GetComponent<Renderer>().enabled);
@@ -157,6 +160,8 @@ public class ItemTests : GameTest
         Assert.InRange(crate.transform.position.z, 4.2f, 4.6f);
         Assert.Equal(0.5f, crate.transform.position.y, 2);
         Assert.Equal(30f, crate.transform.eulerAngles.y, 1);
+        HudStatusEvents.OnHeldItemChanged -= onHeld;
+        Assert.Equal(new[] { true, false }, held);
         Assert.Empty(EngineHost.Exceptions);
     }
 
