@@ -1,4 +1,5 @@
 // Stand-in for the Unity engine (see README.md): Physics, its gravity and its scene queries over the live colliders.
+using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -115,22 +116,7 @@ namespace UnityEngine
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             WorldShape query = WorldShape.Capsule(position, position, radius);
-            _found.Clear();
-            List<Collider> all = PhysicsWorld.colliders;
-            for (int i = 0; i < all.Count; i++)
-            {
-                Collider c = all[i];
-                if (!Queryable(c, layerMask, queryTriggerInteraction))
-                {
-                    continue;
-                }
-                WorldShape shape = c.Shape();
-                if (shape.valid && Geometry.Separation(shape, query, out _, out _) <= 0f)
-                {
-                    _found.Add(c);
-                }
-            }
-            return _found.ToArray();
+            return Overlapping(layerMask, queryTriggerInteraction, shape => Geometry.Separation(shape, query, out _, out _) <= 0f, false);
         }
 
         /// <summary>Every collider touching or inside the box (centre, half extents, orientation).</summary>
@@ -140,6 +126,19 @@ namespace UnityEngine
             {
                 orientation = Quaternion.identity;
             }
+            return Overlapping(layerMask, queryTriggerInteraction, shape => Geometry.OverlapsOrientedBox(shape, center, halfExtents, orientation), false);
+        }
+
+        /// <summary>Whether any collider touches or is inside the sphere.</summary>
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            WorldShape query = WorldShape.Capsule(position, position, radius);
+            return Overlapping(layerMask, queryTriggerInteraction, shape => Geometry.Separation(shape, query, out _, out _) <= 0f, true).Length > 0;
+        }
+
+        /// <summary>The queryable colliders whose shape passes the test; with firstOnly, at most one.</summary>
+        private static Collider[] Overlapping(int layerMask, QueryTriggerInteraction queryTriggerInteraction, Func<WorldShape, bool> touches, bool firstOnly)
+        {
             _found.Clear();
             List<Collider> all = PhysicsWorld.colliders;
             for (int i = 0; i < all.Count; i++)
@@ -150,33 +149,16 @@ namespace UnityEngine
                     continue;
                 }
                 WorldShape shape = c.Shape();
-                if (shape.valid && Geometry.OverlapsOrientedBox(shape, center, halfExtents, orientation))
+                if (shape.valid && touches(shape))
                 {
                     _found.Add(c);
+                    if (firstOnly)
+                    {
+                        break;
+                    }
                 }
             }
             return _found.ToArray();
-        }
-
-        /// <summary>Whether any collider touches or is inside the sphere.</summary>
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            WorldShape query = WorldShape.Capsule(position, position, radius);
-            List<Collider> all = PhysicsWorld.colliders;
-            for (int i = 0; i < all.Count; i++)
-            {
-                Collider c = all[i];
-                if (!Queryable(c, layerMask, queryTriggerInteraction))
-                {
-                    continue;
-                }
-                WorldShape shape = c.Shape();
-                if (shape.valid && Geometry.Separation(shape, query, out _, out _) <= 0f)
-                {
-                    return true;
-                }
-            }
-            return false;
         }
 
         /// <summary>The two colliders neither collide nor trigger each other (or do again, with ignore false).</summary>
