@@ -113,10 +113,6 @@ namespace MBT
         {
         }
 
-        public TransformReference(Transform constant) : base(constant)
-        {
-        }
-
         public TransformReference(string key) : base(key)
         {
         }
@@ -137,9 +133,6 @@ namespace MBT
         {
         }
 
-        public FloatReference(string key) : base(key)
-        {
-        }
     }
 
     [Serializable]
@@ -153,12 +146,5 @@ namespace MBT
         {
         }
 
-        public Vector3Reference(Vector3 constant) : base(constant)
-        {
-        }
-
-        public Vector3Reference(string key) : base(key)
-        {
-        }
     }
 }
