@@ -425,52 +425,29 @@ namespace UnityEngine
         {
             distance = 0f;
             normal = Vector3.zero;
-            float tEnter = float.NegativeInfinity;
-            float tExit = float.PositiveInfinity;
-            int enterAxis = -1;
-            for (int axis = 0; axis < 3; axis++)
-            {
-                float o = Get(origin, axis);
-                float d = Get(dir, axis);
-                float lo = Get(center, axis) - Get(half, axis);
-                float hi = Get(center, axis) + Get(half, axis);
-                if (Mathf.Abs(d) < 1e-9f)
-                {
-                    if (o < lo || o > hi)
-                    {
-                        return false;
-                    }
-                    continue;
-                }
-                float t1 = (lo - o) / d;
-                float t2 = (hi - o) / d;
-                if (t1 > t2)
-                {
-                    float swap = t1;
-                    t1 = t2;
-                    t2 = swap;
-                }
-                if (t1 > tEnter)
-                {
-                    tEnter = t1;
-                    enterAxis = axis;
-                }
-                if (t2 < tExit)
-                {
-                    tExit = t2;
-                }
-                if (tEnter > tExit)
-                {
-                    return false;
-                }
-            }
-            if (enterAxis < 0 || tEnter < 0f || tEnter > maxDistance)
+            if (!RayBoxSpan(center, half, origin, dir, out float tEnter, out _) || tEnter < 0f || tEnter > maxDistance)
             {
                 return false;
             }
-            distance = tEnter;
-            normal = Axis(enterAxis, Get(dir, enterAxis) > 0f ? -1f : 1f);
-            return true;
+            // The face hit is on the first axis whose slab the ray enters last.
+            for (int axis = 0; axis < 3; axis++)
+            {
+                float d = Get(dir, axis);
+                if (Mathf.Abs(d) < 1e-9f)
+                {
+                    continue;
+                }
+                float o = Get(origin, axis);
+                float t1 = (Get(center, axis) - Get(half, axis) - o) / d;
+                float t2 = (Get(center, axis) + Get(half, axis) - o) / d;
+                if (Mathf.Min(t1, t2) == tEnter)
+                {
+                    distance = tEnter;
+                    normal = Axis(axis, d > 0f ? -1f : 1f);
+                    return true;
+                }
+            }
+            return false;
         }
 
         private static bool RayCapsule(Vector3 a, Vector3 b, float radius, Vector3 origin, Vector3 dir, float maxDistance, out float distance, out Vector3 normal)
