@@ -197,6 +197,7 @@ public static class GameScene
         EngineHost.Set(health, "healthUI", canvas.Find("HealthText").gameObject);
         EngineHost.Set(health, "playerMaxHealth", 100f);
         EngineHost.Set(health, "_poisonCap", 50f);
+        player.AddComponent<PlayerAcidState>();
 
         InventoryManager inventory = player.AddComponent<InventoryManager>();
         Transform dragDrop = canvas.Find("UI_DragDrop");

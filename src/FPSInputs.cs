@@ -5,8 +5,10 @@ using UnityEngine;
 /// orientation's yaw, at moveSpeed times any enemy slow; Space jumps when grounded. Inside a ladder
 /// trigger the vertical input climbs instead, with MovePosition. Escape asks LevelManager to pause,
 /// except during dialogue or with the inventory open. Input and look are locked separately by
-/// dialogue, the inventory, pause and death.
+/// dialogue, the inventory, pause and death. It runs before scripts of the default order, so a
+/// puzzle has not yet left on the same Escape when the pause is asked for.
 /// </summary>
+[DefaultExecutionOrder(-1)]
 [RequireComponent(typeof(Rigidbody))]
 public class FPSInputs : MonoBehaviour
 {

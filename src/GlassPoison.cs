@@ -68,8 +68,8 @@ public class GlassPoison : MonoBehaviour, Iinteractable
         }
         else
         {
-            transform.localPosition = _localPosition;
-            transform.localRotation = _localRotation;
+            transform.localPosition = Vector3.zero;
+            transform.localRotation = Quaternion.identity;
             transform.localScale = _localScale;
         }
     }

@@ -14,8 +14,8 @@ public class HeartbeatTipUI : MonoBehaviour
     {
         EnsurePulseScale();
         EnsureCanvasGroup();
-        HideImmediate();
         BindPulse();
+        HideImmediate();
     }
 
     private void OnDestroy()

@@ -334,6 +334,9 @@ public class DialogueTests : GameTest
 
         EngineHost.FireAnimationEvent(animator, "TakeGlass");
         Assert.Equal("ItemPlacing", glass.transform.parent.name);
+        EngineHost.FireAnimationEvent(animator, "ReturnGlass");
+        Assert.Equal(Vector3.zero, glass.transform.localPosition);
+        Assert.Equal("itemPosition", glass.transform.parent.name);
         EngineHost.FireAnimationEvent(animator, "DieFromPoison");
         Assert.True(target.GetComponent<HandleEnemyLifeDeath>()._isDead);
         Assert.False(target.enabled);

@@ -58,6 +58,19 @@ public abstract class GameTest : IDisposable
         EngineHost.Run(seconds);
     }
 
+    /// <summary>Starts the game scene with more objects in it, added as the scene is built (before anything wakes); those of before come ahead of the scene's own.</summary>
+    protected static void StartLevel(Action extras, Action before = null)
+    {
+        GameScene.Register();
+        EngineHost.RegisterScene(GameScene.SceneName, () =>
+        {
+            before?.Invoke();
+            GameScene.Build();
+            extras();
+        });
+        EngineHost.Start(GameScene.SceneName);
+    }
+
     /// <summary>Runs frames with the given keys held in each.</summary>
     protected static void Hold(int frames, params string[] keys)
     {

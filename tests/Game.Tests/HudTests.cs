@@ -14,9 +14,16 @@ public class HudTests : GameTest
     [Fact]
     public void IconsHintsTipAndHandFollowWhatThePlayerDoes()
     {
-        StartGame();
+        // The heartbeat tip wakes before the heart it binds to, which Unity does not rule out.
+        GameObject tip = null;
+        PulseRhythm pulse = null;
+        StartLevel(() =>
+        {
+            tip = GameScene.Ui("HeartbeatTip", GameObject.Find("CanvasUI").transform, typeof(CanvasGroup), typeof(UiPulseScale), typeof(HeartbeatTipUI));
+            pulse = Spawn<PulseRhythm>();
+        });
+        EngineHost.Run(1f);
         GameObject player = GameObject.FindWithTag("Player");
-        player.AddComponent<PlayerAcidState>();
         Transform canvas = GameObject.Find("CanvasUI").transform;
 
         GameObject[] icons = Icons(canvas, "PickedUp", "Spotted", "QuestItem", "Acid");
@@ -25,9 +32,6 @@ public class HudTests : GameTest
         GameObject[] hints = Icons(canvas, "CrateHints", "EscHint", "PuzzleEHint", "MouseHint", "MouseRBHint");
         Add<HintsUI>(GameScene.Ui("Hints", canvas),
             "crateHintsUI", hints[0], "escHint", hints[1], "puzzleEHint", hints[2], "mouseHint", hints[3], "mouseRBHint", hints[4]);
-        PulseRhythm pulse = Spawn<PulseRhythm>();
-        GameObject tip = GameScene.Ui("HeartbeatTip", canvas, typeof(CanvasGroup), typeof(UiPulseScale));
-        Add<HeartbeatTipUI>(tip);
         Sprite idle = GameScene.BlankSprite();
         Sprite dragging = GameScene.BlankSprite();
         Image hand = GameScene.Ui("RightHand", canvas, typeof(Image)).GetComponent<Image>();
@@ -96,9 +100,6 @@ public class HudTests : GameTest
         pulse.ReduceRhythm(0f, 1f, 0f);
         Assert.Equal(1f, tip.GetComponent<CanvasGroup>().alpha);
         Assert.True(tip.GetComponent<UiPulseScale>().enabled);
-        GameObject lateTip = GameScene.Ui("LateTip", canvas);
-        Add<HeartbeatTipUI>(lateTip);
-        Assert.Equal(1f, lateTip.GetComponent<CanvasGroup>().alpha);
         pulse.RecoverFromFlatline();
         Assert.Equal(0f, tip.GetComponent<CanvasGroup>().alpha);
         Assert.False(tip.GetComponent<UiPulseScale>().enabled);

@@ -123,7 +123,7 @@ public class InventoryTests : GameTest
     [Fact]
     public void LeftClickUsesAnItemOnlyWhenItHelpsAndNeverAfterADrag()
     {
-        ItemTests.StartWithOnPlayer<PlayerAcidState>();
+        StartGame();
         PlayerInventory inventory = ItemTests.Inventory();
         inventory.AddItemMergeAmount(Item(GameItem.GameItemType.Medkit_super));
         inventory.AddItemMergeAmount(Item(GameItem.GameItemType.WeaponPistol));

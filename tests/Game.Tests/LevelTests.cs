@@ -18,18 +18,6 @@ public class LevelTests : GameTest
         return GameObject.Find("CanvasUI").transform.Find(name).gameObject.activeSelf;
     }
 
-    /// <summary>Starts the game scene with more objects in it, added as the scene is built (before anything wakes).</summary>
-    private static void StartLevel(System.Action extras)
-    {
-        GameScene.Register();
-        EngineHost.RegisterScene(GameScene.SceneName, () =>
-        {
-            GameScene.Build();
-            extras();
-        });
-        EngineHost.Start(GameScene.SceneName);
-    }
-
     private static SpriteEnemySpawner[] Spawners(int count, float interval)
     {
         var spawners = new SpriteEnemySpawner[count];
@@ -88,9 +76,12 @@ public class LevelTests : GameTest
     }
 
     [Fact]
-    public void EscapeShowsThePausePanelAndHidesTheScopeContinueResumesAndDialogueOrInventoryRefuseIt()
+    public void EscapeShowsThePausePanelAndHidesTheScopeContinueResumesAndAPuzzleDialogueOrInventoryRefuseIt()
     {
-        StartGame(1.5f);
+        // The puzzle comes before the player, so its Update may run first.
+        PuzzleManager puzzle = null;
+        StartLevel(() => { }, () => puzzle = Spawn<PuzzleManager>());
+        EngineHost.Run(1.5f);
         GameObject scopeCanvas = GameScene.Ui("ScopeCanvas", null, typeof(Canvas));
         GameObject scope = GameScene.Ui("Scope", scopeCanvas.transform);
         scopeCanvas.AddComponent<ScopeCanvasUI>();
@@ -117,6 +108,10 @@ public class LevelTests : GameTest
             Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
             Assert.False(Object.FindObjectOfType<FPSInputs>().IsInputLocked);
 
+            puzzle.EnterPuzzleMode();
+            EngineHost.Step();
+            Hold(1, "Escape");
+            Assert.False(LevelManager.Instance.IsPaused || puzzle.IsPuzzleActive);
             Hold(1, "I");
             Hold(1, "Escape");
             Assert.False(LevelManager.Instance.IsPaused);

@@ -238,7 +238,7 @@ public class PlayerTests : GameTest
     {
         StartGame(0.1f);
         FPSInputs inputs = Player;
-        PlayerAcidState acid = inputs.gameObject.AddComponent<PlayerAcidState>();
+        PlayerAcidState acid = inputs.GetComponent<PlayerAcidState>();
         GameObject icon = GameScene.Ui("AcidIcon", GameObject.Find("CanvasUI").transform, typeof(Image));
         Add<StatusIconsUI>(new GameObject("StatusIcons"), "_acidPlayerStateUI", icon);
         PlayerInventory inventory = inputs.GetComponent<InventoryManager>().GetInventory();
@@ -274,7 +274,7 @@ public class PlayerTests : GameTest
     {
         StartGame(0.1f);
         FPSInputs inputs = Player;
-        PlayerAcidState acid = inputs.gameObject.AddComponent<PlayerAcidState>();
+        PlayerAcidState acid = inputs.GetComponent<PlayerAcidState>();
         GameObject hazard = Box("Slime", new Vector3(0f, -0.05f, 1.5f), new Vector3(2f, 0.1f, 4f), false);
         hazard.layer = LayerMask.NameToLayer("HazardSurfaces");
 
