@@ -247,8 +247,14 @@ public class StairAmbientTrigger : MonoBehaviour
         if (_zoneCollider != null)
         {
             // Disabling the collider stops further enter events, so reaching the top ends this
-            // zone's effect.
+            // zone's effect. A disabled trigger sends no exit, so the zone is left here.
             _zoneCollider.enabled = false;
+        }
+
+        if (_overlaps > 0)
+        {
+            _overlaps = 0;
+            LeaveZone();
         }
     }
 

@@ -141,6 +141,9 @@ public class PlayerTests : GameTest
         Hold(50, "W");
         Assert.Equal(3f, inputs.LadderVerticalSpeed);
         Assert.True(inputs.transform.position.z > 0.5f);
+        EngineHost.Run(1f);
+        Assert.Same(LevelManager.Instance.GetMainAmbient(), Source(0).clip);
+        Assert.True(Source(0).isPlaying);
 
         Hold(10, "W");
         Hold(100);

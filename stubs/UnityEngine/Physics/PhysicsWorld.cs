@@ -799,7 +799,10 @@ namespace UnityEngine
                     i--;
                     if (wasTouching)
                     {
-                        Send(pair, Exit);
+                        if (!pair.trigger)
+                        {
+                            Send(pair, Exit);
+                        }
                         _previousByKey.Remove(pair.key);
                     }
                     continue;
@@ -809,7 +812,9 @@ namespace UnityEngine
             for (int i = 0; i < _previous.Count; i++)
             {
                 Pair pair = _previous[i];
-                if (_previousByKey.ContainsKey(pair.key) && !_currentByKey.ContainsKey(pair.key))
+                // As Unity documents, a trigger gets no exit for a side switched off, deactivated or destroyed.
+                bool dropped = pair.trigger && (!IsLive(pair.a) || !IsLive(pair.b));
+                if (_previousByKey.ContainsKey(pair.key) && !_currentByKey.ContainsKey(pair.key) && !dropped)
                 {
                     Send(pair, Exit);
                 }
