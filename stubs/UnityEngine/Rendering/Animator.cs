@@ -8,7 +8,6 @@ namespace UnityEngine
     public enum AnimatorControllerParameterType
     {
         Float = 1,
-        Int = 3,
         Bool = 4,
         Trigger = 9
     }
@@ -75,7 +74,6 @@ namespace UnityEngine
             public string name;
             public AnimatorControllerParameterType type;
             public float value;
-            public float defaultValue;
         }
 
         private sealed class State
@@ -84,7 +82,7 @@ namespace UnityEngine
             public float length;
         }
 
-        // Parameters in the order they were declared or first set; the value of a Bool or Trigger is 0 or 1, an Int is whole.
+        // Parameters in the order they were first set; the value of a Bool or Trigger is 0 or 1.
         private List<Parameter> _parameters = new List<Parameter>();
         // Per layer: the states it holds, the first being the default state.
         private Dictionary<int, List<State>> _states = new Dictionary<int, List<State>>();
@@ -173,19 +171,9 @@ namespace UnityEngine
             return GetValue(name) != 0f;
         }
 
-        public bool GetBool(int id)
-        {
-            return GetBool(Find(id)?.name ?? NameOf(id));
-        }
-
         public void SetFloat(string name, float value)
         {
             SetValue(name, AnimatorControllerParameterType.Float, value);
-        }
-
-        public void SetFloat(int id, float value)
-        {
-            SetFloat(Find(id)?.name ?? NameOf(id), value);
         }
 
         /// <summary>Moves the value toward the target, covering deltaTime / dampTime of the way (all of it when dampTime is 0).</summary>
@@ -199,36 +187,6 @@ namespace UnityEngine
         public void SetFloat(int id, float value, float dampTime, float deltaTime)
         {
             SetFloat(Find(id)?.name ?? NameOf(id), value, dampTime, deltaTime);
-        }
-
-        public float GetFloat(string name)
-        {
-            return GetValue(name);
-        }
-
-        public float GetFloat(int id)
-        {
-            return GetFloat(Find(id)?.name ?? NameOf(id));
-        }
-
-        public void SetInteger(string name, int value)
-        {
-            SetValue(name, AnimatorControllerParameterType.Int, value);
-        }
-
-        public void SetInteger(int id, int value)
-        {
-            SetInteger(Find(id)?.name ?? NameOf(id), value);
-        }
-
-        public int GetInteger(string name)
-        {
-            return (int)GetValue(name);
-        }
-
-        public int GetInteger(int id)
-        {
-            return GetInteger(Find(id)?.name ?? NameOf(id));
         }
 
         /// <summary>Sets the trigger; with no state machine to use it up, it stays set until ResetTrigger.</summary>
@@ -245,24 +203,6 @@ namespace UnityEngine
         public void ResetTrigger(string name)
         {
             SetValue(name, AnimatorControllerParameterType.Trigger, 0f);
-        }
-
-        public void ResetTrigger(int id)
-        {
-            ResetTrigger(Find(id)?.name ?? NameOf(id));
-        }
-
-        internal void DeclareParameter(string name, AnimatorControllerParameterType type, float defaultValue)
-        {
-            Parameter p = Find(name);
-            if (p == null)
-            {
-                p = new Parameter { name = name };
-                _parameters.Add(p);
-            }
-            p.type = type;
-            p.defaultValue = defaultValue;
-            p.value = defaultValue;
         }
 
         private List<State> StatesOf(int layer)
@@ -310,26 +250,10 @@ namespace UnityEngine
             Enter(stateNameHash, layer, normalizedTime, false);
         }
 
-        /// <summary>No blending here: the state plays at once, from the given offset.</summary>
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity)
-        {
-            Enter(StringToHash(stateName), layer, normalizedTimeOffset, false);
-        }
-
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity)
-        {
-            Enter(stateHashName, layer, normalizedTimeOffset, false);
-        }
-
         /// <summary>No blending here: the state plays at once, fixedTimeOffset seconds in.</summary>
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)
         {
             Enter(StringToHash(stateName), layer, fixedTimeOffset, true);
-        }
-
-        public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)
-        {
-            Enter(stateHashName, layer, fixedTimeOffset, true);
         }
 
         // Layer -1 is the first layer holding the state (the base layer if none does). An offset of
@@ -417,7 +341,7 @@ namespace UnityEngine
                 _current.Clear();
                 foreach (Parameter p in _parameters)
                 {
-                    p.value = p.defaultValue;
+                    p.value = 0f;
                 }
             }
         }
@@ -425,7 +349,7 @@ namespace UnityEngine
         /// <summary>A clone starts afresh, as a new Animator does: its layers in their default states, its parameters at their defaults.</summary>
         internal override void AfterClone(Component source)
         {
-            _parameters = _parameters.Select(p => new Parameter { name = p.name, type = p.type, value = p.defaultValue, defaultValue = p.defaultValue }).ToList();
+            _parameters = _parameters.Select(p => new Parameter { name = p.name, type = p.type, value = 0f }).ToList();
             _states = _states.ToDictionary(p => p.Key, p => p.Value.Select(s => new State { name = s.name, length = s.length }).ToList());
             _current = new Dictionary<int, KeyValuePair<State, float>>();
             _wasActive = false;
