@@ -13,9 +13,7 @@ namespace UnityEngine
     public enum ParticleSystemStopAction
     {
         None = 0,
-        Disable = 1,
-        Destroy = 2,
-        Callback = 3
+        Destroy = 2
     }
 
     public enum ParticleSystemSimulationSpace
@@ -28,21 +26,7 @@ namespace UnityEngine
     public enum ParticleSystemShapeType
     {
         Sphere = 0,
-        Hemisphere = 2,
-        Cone = 4,
-        Box = 5,
-        Mesh = 6,
-        ConeVolume = 7,
-        Circle = 10,
-        SingleSidedEdge = 12,
-        MeshRenderer = 13,
-        SkinnedMeshRenderer = 14,
-        BoxShell = 15,
-        BoxEdge = 16,
-        Donut = 17,
-        Rectangle = 18,
-        Sprite = 19,
-        SpriteRenderer = 20
+        Cone = 4
     }
 
     public enum ParticleSystemAnimationMode
@@ -55,16 +39,7 @@ namespace UnityEngine
     {
         Constant = 0,
         Curve = 1,
-        TwoCurves = 2,
         TwoConstants = 3
-    }
-
-    public enum ParticleSystemGradientMode
-    {
-        Color = 0,
-        Gradient = 1,
-        TwoColors = 2,
-        TwoGradients = 3
     }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
@@ -144,16 +119,6 @@ namespace UnityEngine
             get { return new TextureSheetAnimationModule(this); }
         }
 
-        /// <summary>True from Play until stopped; a system that does not loop plays until its last particle has died.</summary>
-        public bool isPlaying
-        {
-            get
-            {
-                SyncActive();
-                return _playing;
-            }
-        }
-
         public void Play()
         {
             Play(true);
@@ -165,16 +130,6 @@ namespace UnityEngine
             {
                 ps.PlayOne();
             }
-        }
-
-        public void Stop()
-        {
-            Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        }
-
-        public void Stop(bool withChildren)
-        {
-            Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         }
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
@@ -197,12 +152,6 @@ namespace UnityEngine
                 ps.SyncActive();
                 ps._particles.Clear();
             }
-        }
-
-        public void Emit(int count)
-        {
-            SyncActive();
-            EmitParticles(count, MaxOf(_startLifetime));
         }
 
         public void Emit(EmitParams emitParams, int count)
@@ -376,14 +325,8 @@ namespace UnityEngine
         {
             switch (_stopAction)
             {
-                case ParticleSystemStopAction.Disable:
-                    gameObject.SetActive(false);
-                    break;
                 case ParticleSystemStopAction.Destroy:
                     Destroy(gameObject);
-                    break;
-                case ParticleSystemStopAction.Callback:
-                    World.SendMessage(gameObject, "OnParticleSystemStopped", null);
                     break;
             }
         }
@@ -396,16 +339,12 @@ namespace UnityEngine
                 case ParticleSystemCurveMode.TwoConstants:
                     return Mathf.Max(curve.constantMin, curve.constantMax);
                 case ParticleSystemCurveMode.Curve:
-                case ParticleSystemCurveMode.TwoCurves:
                     float max = 0f;
-                    foreach (AnimationCurve c in new[] { curve.curve, curve.curveMin, curve.curveMax })
+                    if (curve.curve != null)
                     {
-                        if (c != null)
+                        foreach (Keyframe k in curve.curve.keys)
                         {
-                            foreach (Keyframe k in c.keys)
-                            {
-                                max = Mathf.Max(max, k.value);
-                            }
+                            max = Mathf.Max(max, k.value);
                         }
                     }
                     return max * curve.curveMultiplier;
@@ -638,11 +577,6 @@ namespace UnityEngine
             {
                 _ps._sprites.RemoveAt(index);
             }
-
-            public Sprite GetSprite(int index)
-            {
-                return _ps._sprites[index];
-            }
         }
 
         [Serializable]
@@ -719,8 +653,6 @@ namespace UnityEngine
                 constantMax = constant;
                 curveMultiplier = 0f;
                 curve = null;
-                curveMin = null;
-                curveMax = null;
             }
 
             public MinMaxCurve(float min, float max)
@@ -731,8 +663,6 @@ namespace UnityEngine
                 constantMax = max;
                 curveMultiplier = 0f;
                 curve = null;
-                curveMin = null;
-                curveMax = null;
             }
 
             public MinMaxCurve(float multiplier, AnimationCurve curve)
@@ -743,8 +673,6 @@ namespace UnityEngine
                 constantMax = 0f;
                 curveMultiplier = multiplier;
                 this.curve = curve;
-                curveMin = null;
-                curveMax = curve;
             }
 
             public ParticleSystemCurveMode mode { get; set; }
@@ -759,10 +687,6 @@ namespace UnityEngine
 
             public AnimationCurve curve { get; set; }
 
-            public AnimationCurve curveMin { get; set; }
-
-            public AnimationCurve curveMax { get; set; }
-
             public static implicit operator MinMaxCurve(float constant)
             {
                 return new MinMaxCurve(constant);
@@ -775,40 +699,20 @@ namespace UnityEngine
         {
             public MinMaxGradient(Color color)
             {
-                mode = ParticleSystemGradientMode.Color;
                 this.color = color;
-                colorMin = color;
-                colorMax = color;
-                gradient = null;
             }
 
             public MinMaxGradient(Color min, Color max)
             {
-                mode = ParticleSystemGradientMode.TwoColors;
                 color = max;
-                colorMin = min;
-                colorMax = max;
-                gradient = null;
             }
 
             public MinMaxGradient(Gradient gradient)
             {
-                mode = ParticleSystemGradientMode.Gradient;
                 color = Color.white;
-                colorMin = Color.white;
-                colorMax = Color.white;
-                this.gradient = gradient;
             }
 
-            public ParticleSystemGradientMode mode { get; set; }
-
             public Color color { get; set; }
-
-            public Color colorMin { get; set; }
-
-            public Color colorMax { get; set; }
-
-            public Gradient gradient { get; set; }
 
             public static implicit operator MinMaxGradient(Color color)
             {
