@@ -78,17 +78,6 @@ namespace UnityEngine
             return dropped;
         }
 
-        /// <summary>
-        /// Sends one pointer event to the target's handlers of THandler (IPointerDownHandler,
-        /// IPointerClickHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IDropHandler),
-        /// on the first object up the parents that handles it, as the event system does. Returns
-        /// that object, or null when none handles it.
-        /// </summary>
-        public static GameObject SendPointerEvent<THandler>(GameObject target, PointerEventData data) where THandler : IEventSystemHandler
-        {
-            return ExecuteHierarchy<THandler>(target, data, Deliver);
-        }
-
         private static PointerEventData NewPointerData(PointerEventData.InputButton button, Vector2 position)
         {
             return new PointerEventData(EventSystem.current)
@@ -210,33 +199,6 @@ namespace UnityEngine
                 }
             }
             return handlers.Length > 0;
-        }
-
-        private static void Deliver<THandler>(THandler handler, PointerEventData data)
-        {
-            switch (handler)
-            {
-                case IPointerDownHandler down when typeof(THandler) == typeof(IPointerDownHandler):
-                    down.OnPointerDown(data);
-                    break;
-                case IPointerClickHandler click when typeof(THandler) == typeof(IPointerClickHandler):
-                    click.OnPointerClick(data);
-                    break;
-                case IBeginDragHandler begin when typeof(THandler) == typeof(IBeginDragHandler):
-                    begin.OnBeginDrag(data);
-                    break;
-                case IDragHandler drag when typeof(THandler) == typeof(IDragHandler):
-                    drag.OnDrag(data);
-                    break;
-                case IEndDragHandler end when typeof(THandler) == typeof(IEndDragHandler):
-                    end.OnEndDrag(data);
-                    break;
-                case IDropHandler drop when typeof(THandler) == typeof(IDropHandler):
-                    drop.OnDrop(data);
-                    break;
-                default:
-                    throw new ArgumentException(typeof(THandler).Name + " is not a pointer event handler");
-            }
         }
     }
 }
