@@ -111,24 +111,9 @@ namespace UnityEngine
             return (T)Cloner.Clone(original, null, true, position, rotation);
         }
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            return (T)Cloner.Clone(original, parent, true, position, rotation);
-        }
-
         public static Object Instantiate(Object original)
         {
             return Cloner.Clone(original, null, true, null, null);
-        }
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-        {
-            return Cloner.Clone(original, null, true, position, rotation);
-        }
-
-        public static Object Instantiate(Object original, Transform parent)
-        {
-            return Cloner.Clone(original, parent, false, null, null);
         }
 
         public static void Destroy(Object obj)
@@ -183,14 +168,6 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61
     }
 
@@ -247,13 +224,7 @@ namespace UnityEngine
                 Transform src = sourceRoot.transform;
                 if (parent != null)
                 {
-                    if (position.HasValue)
-                    {
-                        t.SetParent(parent, false);
-                        t.position = position.Value;
-                        t.rotation = rotation.Value;
-                    }
-                    else if (worldSpace)
+                    if (worldSpace)
                     {
                         t.SetParent(parent, false);
                         t.position = src.position;
