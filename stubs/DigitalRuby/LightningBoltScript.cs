@@ -22,7 +22,6 @@ namespace DigitalRuby.LightningBolt
         public float Duration = 0.05f;
         public float ChaosFactor = 0.15f;
         public bool ManualMode;
-        public LightningBoltAnimationMode AnimationMode;
 
         private LineRenderer _line;
         private float _timer;

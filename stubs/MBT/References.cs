@@ -109,10 +109,6 @@ namespace MBT
         {
         }
 
-        public TransformReference(VarRefMode mode) : base(mode)
-        {
-        }
-
         public TransformReference(string key) : base(key)
         {
         }
@@ -122,10 +118,6 @@ namespace MBT
     public class FloatReference : Reference<float, FloatVariable>
     {
         public FloatReference()
-        {
-        }
-
-        public FloatReference(VarRefMode mode) : base(mode)
         {
         }
 

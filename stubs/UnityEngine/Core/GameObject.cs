@@ -175,11 +175,6 @@ namespace UnityEngine
             return component;
         }
 
-        internal IEnumerable<Component> Live()
-        {
-            return components.Where(c => !c.destroyed).ToList();
-        }
-
         public T GetComponent<T>()
         {
             return (T)(object)GetComponent(typeof(T));

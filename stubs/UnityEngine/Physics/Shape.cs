@@ -135,12 +135,6 @@ namespace UnityEngine
             return q + d * (s.radius / dist);
         }
 
-        internal static bool Contains(in WorldShape s, Vector3 p)
-        {
-            Vector3 q = ClosestOnCore(s, p);
-            return (p - q).sqrMagnitude <= s.radius * s.radius;
-        }
-
         /// <summary>
         /// The gap between the surfaces of two shapes (negative when they overlap), with the normal
         /// pointing from b toward a and a point of contact between them.

@@ -88,11 +88,6 @@ namespace UnityEngine
         {
             return values.TryGetValue(id, out object v) && v is T t ? t : fallback;
         }
-
-        internal void Clear()
-        {
-            values.Clear();
-        }
     }
 
     public class Material : Object
