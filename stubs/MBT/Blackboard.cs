@@ -1,5 +1,4 @@
-// Stand-in for the MBT behaviour-tree library (see README.md): the blackboard and its observable variables.
-using System.Collections.Generic;
+// Stand-in for the MBT behaviour-tree library (see README.md): the blackboard and its variables.
 using UnityEngine;
 
 namespace MBT
@@ -35,42 +34,16 @@ namespace MBT
         public string key;
     }
 
-    /// <summary>A blackboard value of type T; setting a different value tells every listener the old and the new value.</summary>
-    public abstract class Variable<T> : BlackboardVariable, Observable<T>
+    /// <summary>A blackboard value of type T.</summary>
+    public abstract class Variable<T> : BlackboardVariable
     {
         [SerializeField]
         protected T val;
 
-        private readonly List<ChangeListener<T>> _listeners = new List<ChangeListener<T>>();
-
         public T Value
         {
             get { return val; }
-            set
-            {
-                T old = val;
-                val = value;
-                if (!EqualityComparer<T>.Default.Equals(old, value))
-                {
-                    foreach (ChangeListener<T> listener in _listeners.ToArray())
-                    {
-                        listener(old, value);
-                    }
-                }
-            }
-        }
-
-        public void AddListener(ChangeListener<T> listener)
-        {
-            if (listener != null && !_listeners.Contains(listener))
-            {
-                _listeners.Add(listener);
-            }
-        }
-
-        public void RemoveListener(ChangeListener<T> listener)
-        {
-            _listeners.Remove(listener);
+            set { val = value; }
         }
     }
 
