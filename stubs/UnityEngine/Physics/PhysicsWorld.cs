@@ -305,23 +305,6 @@ namespace UnityEngine
             _stateOf.Clear();
         }
 
-        private static Vector3 Mask(Vector3 v, RigidbodyConstraints constraints)
-        {
-            if ((constraints & RigidbodyConstraints.FreezePositionX) != 0)
-            {
-                v.x = 0f;
-            }
-            if ((constraints & RigidbodyConstraints.FreezePositionY) != 0)
-            {
-                v.y = 0f;
-            }
-            if ((constraints & RigidbodyConstraints.FreezePositionZ) != 0)
-            {
-                v.z = 0f;
-            }
-            return v;
-        }
-
         private static Vector3 MaskRotation(Vector3 w, RigidbodyConstraints constraints)
         {
             if ((constraints & RigidbodyConstraints.FreezeRotationX) != 0)
@@ -370,7 +353,6 @@ namespace UnityEngine
             }
             v += body.pendingAcceleration * dt + body.pendingVelocityChange;
             v *= Mathf.Clamp01(1f - body.drag * dt);
-            v = Mask(v, constraints);
             Vector3 w = body.angularVelocity + body.pendingAngularVelocityChange;
             w *= Mathf.Clamp01(1f - body.angularDrag * dt);
             body.angularVelocity = MaskRotation(w, constraints);
@@ -632,18 +614,18 @@ namespace UnityEngine
             {
                 share = o.body.mass / (body.mass + o.body.mass);
             }
-            Move(s, Mask(normal * (depth * share), body.constraints));
+            Move(s, normal * (depth * share));
             if (otherDynamic)
             {
-                Move(o, Mask(-normal * (depth * (1f - share)), o.body.constraints));
+                Move(o, -normal * (depth * (1f - share)));
                 // The bodies stop approaching each other, momentum kept.
                 Vector3 relative = body.velocity - o.body.velocity;
                 float approach = Vector3.Dot(relative, normal);
                 if (approach < 0f)
                 {
                     float impulse = -approach / (1f / body.mass + 1f / o.body.mass);
-                    body.velocity = Mask(body.velocity + normal * (impulse / body.mass), body.constraints);
-                    o.body.velocity = Mask(o.body.velocity - normal * (impulse / o.body.mass), o.body.constraints);
+                    body.velocity += normal * (impulse / body.mass);
+                    o.body.velocity -= normal * (impulse / o.body.mass);
                 }
                 return;
             }
@@ -661,7 +643,7 @@ namespace UnityEngine
                 {
                     relativeVelocity -= slide * (Mathf.Min(slideSpeed, Friction * -into) / slideSpeed);
                 }
-                body.velocity = Mask(relativeVelocity + surface, body.constraints);
+                body.velocity = relativeVelocity + surface;
             }
         }
 
