@@ -2,7 +2,7 @@ using UnityEngine;
 
 /// <summary>
 /// Recolours the materials of this model's renderers. SetColor paints any colour; the caterpillar
-/// gun stages the next variant with PrepareCaterpillar while its swap clip runs and shows it with
+/// gun names the next variant with PrepareCaterpillar as its swap clip starts and shows it with
 /// ApplyCaterpillar.
 /// </summary>
 public class ColorChanger : MonoBehaviour
@@ -16,8 +16,6 @@ public class ColorChanger : MonoBehaviour
     [SerializeField] private Color _averageColor = new Color(0.45f, 0.8f, 0.3f);
     [SerializeField] private Color _toxicColor = new Color(0.6f, 0.2f, 0.8f);
     [SerializeField] private Color _flameColor = new Color(1f, 0.45f, 0.1f);
-
-    private GameItem.GameItemType _stagedCaterpillar;
 
     private void Awake()
     {
@@ -47,22 +45,14 @@ public class ColorChanger : MonoBehaviour
         }
     }
 
-    /// <summary>Stages the variant the running swap will show; nothing changes on screen yet.</summary>
+    /// <summary>Names the variant the running swap will show; nothing changes on screen yet.</summary>
     public void PrepareCaterpillar(GameItem.GameItemType type)
     {
-        _stagedCaterpillar = type;
     }
 
-    /// <summary>Shows the variant, by default the staged one when None is passed.</summary>
+    /// <summary>Shows the variant.</summary>
     public void ApplyCaterpillar(GameItem.GameItemType type)
     {
-        if (type == GameItem.GameItemType.None)
-        {
-            type = _stagedCaterpillar;
-        }
-
-        _stagedCaterpillar = GameItem.GameItemType.None;
-
         switch (type)
         {
             case GameItem.GameItemType.Caterpillar_average:
