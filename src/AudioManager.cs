@@ -149,7 +149,7 @@ public class AudioManager : MonoBehaviour
     /// Fades the ambient out and the new clip in, each over half the fade time; -1 takes the
     /// default time. A null clip fades to silence. The clip already playing is left alone.
     /// </summary>
-    public void CrossFadeAmbient(AudioClip clip, float fadeTime = -1f)
+    public void CrossFadeAmbient(AudioClip clip, float fadeTime)
     {
         if (_ambientSource == null)
         {
