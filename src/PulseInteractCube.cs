@@ -3,7 +3,8 @@ using UnityEngine;
 
 /// <summary>
 /// A cube that can be linked to a heart once it is armed. Interacting with it draws a lightning
-/// bolt from the cube to the heart.
+/// bolt from the cube to the heart; linking the last armed cube instead ends the crisis
+/// (PulseRhythm.RecoverFromFlatline) and disarms every cube, hiding their bolts.
 /// </summary>
 public class PulseInteractCube : MonoBehaviour, Iinteractable
 {
