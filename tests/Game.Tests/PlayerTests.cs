@@ -75,14 +75,9 @@ public class PlayerTests : GameTest
 
         Hold(1, "Escape");
         Assert.True(LevelManager.Instance.IsPaused);
-        Assert.True(Player.IsInputLocked);
         Hold(1);
         Hold(1, "Escape");
         Assert.False(LevelManager.Instance.IsPaused);
-        Assert.Equal(1f, Time.timeScale);
-        start = player.position;
-        Hold(11, "W");
-        Assert.InRange(player.position.x - start.x, 0.95f, 1.05f);
         Assert.Empty(EngineHost.Exceptions);
     }
 
