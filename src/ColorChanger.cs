@@ -45,7 +45,7 @@ public class ColorChanger : MonoBehaviour
         }
     }
 
-    /// <summary>Names the variant the running swap will show; nothing changes on screen yet.</summary>
+    /// <summary>Called as the swap clip starts; nothing changes on screen until ApplyCaterpillar.</summary>
     public void PrepareCaterpillar(GameItem.GameItemType type)
     {
     }

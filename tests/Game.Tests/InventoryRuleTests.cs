@@ -1,10 +1,8 @@
-using System.Linq;
 using Xunit;
 
 /// <summary>The inventory's own refusal of a new item it has no room for.</summary>
 public class InventoryRuleTests : GameTest
 {
-
     [Fact]
     public void AFullInventoryAddsNoNewItem()
     {

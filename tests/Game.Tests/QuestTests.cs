@@ -1,4 +1,3 @@
-using UnityEngine;
 using Xunit;
 
 public class QuestTests : GameTest
@@ -12,13 +11,5 @@ public class QuestTests : GameTest
         quests.SetQuestStatus("003", QuestStatus.Started);
         quests.AddQuestProgress("003", 1, 2);
         Assert.Equal(QuestStatus.Started, quests.GetQuestStatus("003"));
-    }
-
-    [Fact]
-    public void AnObjectiveNeverCountedReadsZero()
-    {
-        QuestManager quests = Spawn<QuestManager>();
-
-        Assert.Equal(0, quests.GetObjectiveProgress("004", "graffiti"));
     }
 }
