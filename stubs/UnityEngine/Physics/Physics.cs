@@ -83,16 +83,7 @@ namespace UnityEngine
             for (int i = 0; i < all.Count; i++)
             {
                 Collider c = all[i];
-                if (!Queryable(c, layerMask, queryTriggerInteraction))
-                {
-                    continue;
-                }
-                WorldShape shape = c.Shape();
-                if (!shape.valid)
-                {
-                    continue;
-                }
-                if (Geometry.SphereCast(shape, origin, radius, dir, Mathf.Min(maxDistance, best), out float distance, out Vector3 normal, out Vector3 point) && distance < best)
+                if (Queryable(c, layerMask, queryTriggerInteraction, out WorldShape shape) && Geometry.SphereCast(shape, origin, radius, dir, Mathf.Min(maxDistance, best), out float distance, out Vector3 normal, out Vector3 point) && distance < best)
                 {
                     best = distance;
                     found = true;
@@ -134,12 +125,7 @@ namespace UnityEngine
             for (int i = 0; i < all.Count; i++)
             {
                 Collider c = all[i];
-                if (!Queryable(c, layerMask, queryTriggerInteraction))
-                {
-                    continue;
-                }
-                WorldShape shape = c.Shape();
-                if (shape.valid && touches(shape))
+                if (Queryable(c, layerMask, queryTriggerInteraction, out WorldShape shape) && touches(shape))
                 {
                     _found.Add(c);
                     if (firstOnly)
@@ -179,8 +165,10 @@ namespace UnityEngine
             return true;
         }
 
-        internal static bool Queryable(Collider c, int layerMask, QueryTriggerInteraction interaction)
+        /// <summary>Whether the query sees the collider; if so, its world shape is given too.</summary>
+        private static bool Queryable(Collider c, int layerMask, QueryTriggerInteraction interaction, out WorldShape shape)
         {
+            shape = default;
             if (!PhysicsWorld.IsLive(c))
             {
                 return false;
@@ -198,7 +186,8 @@ namespace UnityEngine
                     return false;
                 }
             }
-            return true;
+            shape = c.Shape();
+            return shape.valid;
         }
 
         private static void CollectRayHits(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction interaction)
@@ -212,12 +201,7 @@ namespace UnityEngine
             for (int i = 0; i < all.Count; i++)
             {
                 Collider c = all[i];
-                if (!Queryable(c, layerMask, interaction))
-                {
-                    continue;
-                }
-                WorldShape shape = c.Shape();
-                if (shape.valid && Geometry.Raycast(shape, origin, dir, maxDistance, out float distance, out Vector3 normal))
+                if (Queryable(c, layerMask, interaction, out WorldShape shape) && Geometry.Raycast(shape, origin, dir, maxDistance, out float distance, out Vector3 normal))
                 {
                     _hits.Add(new RaycastHit { colliderValue = c, distance = distance, normal = normal, point = origin + dir * distance });
                 }
@@ -237,12 +221,7 @@ namespace UnityEngine
             for (int i = 0; i < all.Count; i++)
             {
                 Collider c = all[i];
-                if (!Queryable(c, layerMask, interaction))
-                {
-                    continue;
-                }
-                WorldShape shape = c.Shape();
-                if (shape.valid && Geometry.Raycast(shape, origin, dir, best, out float distance, out Vector3 normal) && (!found || distance < hitInfo.distance))
+                if (Queryable(c, layerMask, interaction, out WorldShape shape) && Geometry.Raycast(shape, origin, dir, best, out float distance, out Vector3 normal) && (!found || distance < hitInfo.distance))
                 {
                     found = true;
                     best = distance;
