@@ -50,19 +50,10 @@ public class ItemTests : GameTest
     }
 
     /// <summary>Starts the game scene with something more on the player, added as the scene holds it (before Awake).</summary>
-    internal static GameObject StartWithOnPlayer<T>() where T : Component
+    private static void StartWithOnPlayer<T>() where T : Component
     {
-        GameScene.Register();
-        EngineHost.RegisterScene(GameScene.SceneName, () =>
-        {
-            GameScene.Managers();
-            Canvas hud = GameScene.Hud();
-            GameScene.Floor();
-            GameScene.Player(hud).AddComponent<T>();
-        });
-        EngineHost.Start(GameScene.SceneName);
+        StartLevel(() => GameObject.FindWithTag("Player").AddComponent<T>());
         EngineHost.Run(0.1f);
-        return GameObject.FindWithTag("Player");
     }
 
     [Fact]
