@@ -62,6 +62,8 @@ public class CaterpillarSpawner : MonoBehaviour
     {
         OnSpawnRequested -= Spawn;
         SetTriggerActive(false);
+        // A switched-off trigger sends no exit, and it sends a fresh enter once it is on again.
+        _playerOverlap = 0;
     }
 
     private void Update()

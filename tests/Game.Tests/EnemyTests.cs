@@ -193,7 +193,12 @@ public class EnemyTests : GameTest
         EngineHost.Run(3f);
         Assert.Equal(2, Object.FindObjectsOfType<NpcGroundDrop>().Length);
 
-        // Out of the zone, no more come even when there is room.
+        // Out of the zone, no more come even when there is room, also after the spawner was
+        // switched off and on again while the player stood in it.
+        spawner.enabled = false;
+        EngineHost.Step();
+        spawner.enabled = true;
+        EngineHost.Step();
         Hold(60, "S");
         Object.Destroy(first);
         EngineHost.Run(3f);
