@@ -5,10 +5,12 @@ public class DestractableObject : MonoBehaviour, IDamageable
     [SerializeField] private float _lHP;
     [SerializeField] private Transform _destroyedObj;
     private Vector3 lastDamagepoint;
+    private bool _broken;
 
     public void TakeDamage(float damage, Vector3 impactForce, Vector3 hitPoint, DamageType typeOfDamage)
     {
-        // Health can go below zero; any hit that takes it to 0 or below destroys the object.
+        // Health can go below zero; the first hit that takes it to 0 or below destroys the object.
+        // Destroy waits for the frame's end, so later hits in the same frame spawn no more debris.
         _lHP -= damage;
         lastDamagepoint = hitPoint;
         Rigidbody rb = GetComponent<Rigidbody>();
@@ -19,8 +21,9 @@ public class DestractableObject : MonoBehaviour, IDamageable
             rb.AddForceAtPosition(impactForce, hitPoint, ForceMode.Impulse);
         }
 
-        if (_lHP <= 0)
+        if (_lHP <= 0 && !_broken)
         {
+            _broken = true;
             // Саздаём обьект, который разлетится под действием взрыва в остальном такой же как и основной обьект
             Transform destroyedObj = Instantiate(_destroyedObj, transform.position, transform.rotation);
             destroyedObj.position = transform.position;

@@ -251,7 +251,8 @@ public class EnemyTests : GameTest
         Assert.False(rock.isKinematic);
         Assert.InRange(rock.position.y, 0f, 5f);
 
-        // A crate breaks on the second hit into its debris.
+        // A crate breaks on the second hit into its debris, once, though more of the volley lands
+        // in the same frame.
         GameObject crate = Hazard("Crate", new Vector3(-5f, 0.5f, 5f), Vector3.one, typeof(Rigidbody));
         crate.GetComponent<BoxCollider>().isTrigger = false;
         crate.GetComponent<Rigidbody>().isKinematic = true;
@@ -261,8 +262,10 @@ public class EnemyTests : GameTest
         breakable.TakeDamage(10f, Vector3.forward, crate.transform.position, DamageType.Ragdoll);
         Assert.False(crate.GetComponent<Rigidbody>().isKinematic);
         breakable.TakeDamage(10f, Vector3.forward, crate.transform.position, DamageType.Ragdoll);
+        breakable.TakeDamage(10f, Vector3.forward, crate.transform.position, DamageType.Ragdoll);
         EngineHost.Step();
         Assert.True(crate == null);
+        Assert.Single(Array.FindAll(Object.FindObjectsOfType<GameObject>(), d => d.name == "CrateDebris(Clone)"));
         Assert.Equal(-5f, GameObject.Find("CrateDebris(Clone)").transform.position.x, 1);
         Assert.Empty(EngineHost.Exceptions);
     }
