@@ -881,7 +881,7 @@ public class GuardAI : MonoBehaviour
     private void OnTriggerEnter(Collider other)
     {
         // 1. First, the absolute condition. If the enemy is dead, we cancel the entire physics function right away.
-        if (_checkEnemyDeath._isDead == true) 
+        if (_checkEnemyDeath != null && _checkEnemyDeath._isDead == true) 
         {
             return; 
         }

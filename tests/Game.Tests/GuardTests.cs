@@ -66,12 +66,15 @@ public class GuardTests : GameTest
         StartGame();
         Transform player = GameObject.FindWithTag("Player").transform;
         GuardAI listener = Guard(new Vector3(-10f, 0f, 0f), 100f);
+        GuardAI unhurtable = Guard(new Vector3(-10f, 0f, 3f), null);
         EngineHost.Step();
 
+        // A guard without health hears it too.
         Object.Instantiate(NoisePrefab(), new Vector3(-8f, 0.5f, 1f), Quaternion.identity);
         EngineHost.Run(0.2f);
         Assert.True(listener.hasHeardNoise);
         Assert.Equal(new Vector3(-8f, 0.5f, 1f), listener.lastNoisePosition);
+        Assert.True(unhurtable.hasHeardNoise);
 
         // A guard facing the player sees them and its tree shouts; the listener in earshot gives chase.
         GuardAI shouter = Guard(new Vector3(0f, 0f, -8f), 100f, go =>
@@ -346,9 +349,10 @@ public class GuardTests : GameTest
     /// A guard as the level holds it, under a post that picks the nearest patrol path: agent, body,
     /// health, the sight volume, the alert sign, a model with its Animator and NPCAnimator. An armed
     /// guard has a pistol in the hand under the spine and its tree under a Root, with a blackboard
-    /// holding "Target"; unarmed NPCs have neither. Extra parts are added before the guard wakes.
+    /// holding "Target"; unarmed NPCs have neither. Without health it has no HandleEnemyLifeDeath.
+    /// Extra parts are added before the guard wakes.
     /// </summary>
-    private static GuardAI Guard(Vector3 position, float health, Func<GameObject, Node> tree = null, Action<GameObject> parts = null)
+    private static GuardAI Guard(Vector3 position, float? health, Func<GameObject, Node> tree = null, Action<GameObject> parts = null)
     {
         var post = new GameObject("GuardPost");
         post.SetActive(false);
@@ -364,9 +368,12 @@ public class GuardTests : GameTest
         body.center = Vector3.up;
         body.height = 2f;
         go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-        HandleEnemyLifeDeath life = go.AddComponent<HandleEnemyLifeDeath>();
-        life._enemyHPMax = health;
-        EngineHost.Set(life, "_ragdollBodies", new Rigidbody[0]);
+        if (health != null)
+        {
+            HandleEnemyLifeDeath life = go.AddComponent<HandleEnemyLifeDeath>();
+            life._enemyHPMax = health.Value;
+            EngineHost.Set(life, "_ragdollBodies", new Rigidbody[0]);
+        }
 
         Transform spine = Child("Spine", go.transform, new Vector3(0f, 1.2f, 0f));
         GameObject sign = Child("AlertSign", go.transform, new Vector3(0f, 2.4f, 0f)).gameObject;
