@@ -284,7 +284,9 @@ public class HandleEnemyLifeDeath : MonoBehaviour, IDamageable, IKnockbackable
     }
     private void DieRagdoll(Vector3 impactForce, Vector3 hitPoint)
     {
-        GetComponent<GuardAI>().enabled = false;
+        // Caterpillars and other enemies may have no GuardAI.
+        GuardAI guard = GetComponent<GuardAI>();
+        if (guard != null) guard.enabled = false;
         GetComponent<NavMeshAgent>().enabled = false;
 
         // The root collider and any colliders on the root body are disabled, so only limb

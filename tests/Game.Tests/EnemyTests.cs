@@ -173,7 +173,9 @@ public class EnemyTests : GameTest
             CapsuleCollider body = go.AddComponent<CapsuleCollider>();
             body.height = 0.6f;
             body.center = new Vector3(0f, 0.3f, 0f);
-            go.AddComponent<HandleEnemyLifeDeath>()._enemyHPMax = 5f;
+            HandleEnemyLifeDeath life = go.AddComponent<HandleEnemyLifeDeath>();
+            life._enemyHPMax = 5f;
+            EngineHost.Set(life, "_ragdollBodies", new Rigidbody[0]);
         }));
         nest.SetActive(true);
 
@@ -203,6 +205,12 @@ public class EnemyTests : GameTest
         Object.Destroy(first);
         EngineHost.Run(3f);
         Assert.Single(Object.FindObjectsOfType<NpcGroundDrop>());
+
+        // A hit kills the one left: the kill counts and it lies as a dead body.
+        GameObject last = Object.FindObjectOfType<NpcGroundDrop>().gameObject;
+        last.GetComponent<HandleEnemyLifeDeath>().TakeDamage(10f, Vector3.forward, last.transform.position, DamageType.Ragdoll);
+        Assert.Equal(1, LevelManager.CarryKillCount);
+        Assert.Equal(LayerMask.NameToLayer("Dead Body"), last.layer);
         Assert.Empty(EngineHost.Exceptions);
     }
 
