@@ -29,7 +29,8 @@ namespace MBT
             
             // Случайно выбираем сторону обхода: влево или вправо
             currentSideDirection = Random.Range(0, 2) == 0 ? 1f : -1f;
-            CalculateTacticalMove();
+            // Without a target there is nowhere to advance; Execute then fails.
+            if (guard.currentTarget != null) CalculateTacticalMove();
         }
 
         public override NodeResult Execute()

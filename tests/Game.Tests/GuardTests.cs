@@ -209,6 +209,28 @@ public class GuardTests : GameTest
         Assert.Empty(EngineHost.Exceptions);
     }
 
+    [Fact]
+    public void AnAllyLeftWithNoTargetStandsInsteadOfAdvancingTactically()
+    {
+        StartGame();
+        new GameObject("Targets").AddComponent<AllyTargetList>();
+        GuardAI ally = Guard(new Vector3(0f, 0f, 4f), 100f, go =>
+        {
+            go.GetComponent<Blackboard>().AddVariable<TransformVariable>("MissionTargetTransform");
+            return go.AddComponent<TacticalAdvance>();
+        }, go =>
+        {
+            AllyUnit unit = go.AddComponent<AllyUnit>();
+            unit.blackboard = go.GetComponent<Blackboard>();
+            unit.aiController = go.GetComponent<GuardAI>();
+        });
+
+        EngineHost.Run(1f);
+        Assert.Null(ally.currentTarget);
+        AssertNear(new Vector3(0f, 0f, 4f), ally.transform.position, 0.01f);
+        Assert.Empty(EngineHost.Exceptions);
+    }
+
     /// <summary>While its mission target lives, chase it blind; else stop.</summary>
     private static Node AllyTree(GameObject go)
     {
