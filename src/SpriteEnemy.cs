@@ -619,6 +619,12 @@ public class SpriteEnemy : MonoBehaviour, IDamageable, IKnockbackable
 			destination = hit.position;
 		}
 
+		// HoldPosition stopped the agent for the swing; the chase moves it again, unless a
+		// knockback holds it, which restarts the agent itself.
+		if (_knockbackRoutine == null)
+		{
+			_agent.isStopped = false;
+		}
 		_agent.SetDestination(destination);
 	}
 

@@ -66,6 +66,26 @@ public class EnemyTests : GameTest
     }
 
     [Fact]
+    public void ASpriteEnemyFollowsThePlayerWhoBacksOutOfItsReach()
+    {
+        StartGame();
+        TextMeshProUGUI health = GameObject.Find("HealthText").GetComponent<TextMeshProUGUI>();
+        SpriteEnemy enemy = Object.Instantiate(SpritePrefab("Walker", SpriteEnemyKind.Walker), new Vector3(0f, 0f, 4f), Quaternion.identity);
+        for (int i = 0; i < 100 && health.text == "100"; i++)
+        {
+            EngineHost.Step();
+        }
+        Assert.Equal("88", health.text);
+
+        // The player backs off 3 m; once its swing is over it comes on again.
+        float struckAt = enemy.transform.position.z;
+        Hold(50, "S");
+        EngineHost.Run(1f);
+        Assert.InRange(struckAt - enemy.transform.position.z, 2f, 5f);
+        Assert.Empty(EngineHost.Exceptions);
+    }
+
+    [Fact]
     public void TheSpawnerRingsThePlayerUpToItsCapRefillsAndStopsOnceThePlayerIsDead()
     {
         StartGame();
