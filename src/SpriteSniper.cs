@@ -58,6 +58,7 @@ public class SpriteSniper : MonoBehaviour
         public Vector3 Start;
         public Vector3 End;
         public float Until;
+        public NavMeshLink Link;
     }
 
     private void Awake()
@@ -98,7 +99,8 @@ public class SpriteSniper : MonoBehaviour
         _enemy.HasCustomMove = true;
 
         Transform target = _enemy.TargetPlayer;
-        if (target == null) return;
+        // A jump in progress is finished even when the target is gone.
+        if (target == null && !_jumping) return;
 
         // A jump in progress takes priority over everything else, so there is no planning or
         // shooting in mid-air.
@@ -414,8 +416,9 @@ public class SpriteSniper : MonoBehaviour
 
     private void AbortLink(Vector3 start, Vector3 end)
     {
-        // For 4 s this link is also skipped by perch search and path checks, which stops the agent
-        // from retrying it at once.
+        // The link is switched off for every agent until PruneBlocked re-adds it after 4 s. For
+        // those 4 s it is also skipped by perch search and path checks, which stops the agent from
+        // retrying it at once.
         RememberBlocked(start, end);
         _agent.ActivateCurrentOffMeshLink(false);
         _agent.updatePosition = true;
@@ -606,7 +609,8 @@ public class SpriteSniper : MonoBehaviour
         {
             Start = start,
             End = end,
-            Until = Time.time + 4f
+            Until = Time.time + 4f,
+            Link = _agent.currentOffMeshLinkData.owner as NavMeshLink
         });
     }
 
@@ -628,6 +632,8 @@ public class SpriteSniper : MonoBehaviour
     {
         for (int i = _blocked.Count - 1; i >= 0; i--)
         {
+            // Re-adding the link makes it usable again after AbortLink switched it off.
+            if (Time.time > _blocked[i].Until && _blocked[i].Link != null) _blocked[i].Link.UpdateLink();
             if (Time.time > _blocked[i].Until) _blocked.RemoveAt(i);
         }
     }

@@ -153,5 +153,6 @@ namespace UnityEngine.AI
     {
         public Vector3 startPos { get; }
         public Vector3 endPos { get; }
+        public Object owner { get; }
     }
 }

@@ -13,5 +13,10 @@ namespace Unity.AI.Navigation
         public bool bidirectional { get; set; } = true;
         public int agentTypeID { get; set; }
         public float width { get; set; }
+
+        /// <summary>Replaces the link with a new one from the current settings; there is nothing to rebuild here.</summary>
+        public void UpdateLink()
+        {
+        }
     }
 }
