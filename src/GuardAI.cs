@@ -202,7 +202,7 @@ public class GuardAI : MonoBehaviour
             if (Time.time >= chaseUntil)
                 EndChase();
         }
-        else if (!agent.isStopped && !IsOnWall && !IsFleeing)
+        else if (agent.isOnNavMesh && !agent.isStopped && !IsOnWall && !IsFleeing)
         {
             // When not in pursuit – update the rotation as normal.
             agent.updateRotation = true;
@@ -283,6 +283,8 @@ public class GuardAI : MonoBehaviour
 
     public void SetCurrentTarget(Transform newTarget)
     {
+        // Switching away from a visible target tells the tree and the HUD that it is out of sight.
+        if (isTargetVisible && newTarget != currentTarget) { isTargetVisible = false; NotifyVisibility(false); }
         currentTarget = newTarget;
         isTargetVisible = false; // На всякий случай сбрасываем видимость для нового объекта
         
@@ -1012,11 +1014,11 @@ public class GuardAI : MonoBehaviour
             ? impactForce.normalized
             : hitPoint - transform.position;
 
-        // The estimate is kept horizontal. A shot coming from straight above or below falls back
-        // to the guard's facing.
+        // The estimate is kept horizontal. A shot coming from straight above or below, or one with
+        // neither direction known, is taken as flying along the guard's facing, from behind it.
         shootDirection.y = 0f;
         if (shootDirection.sqrMagnitude < 0.01f)
-            shootDirection = -transform.forward;
+            shootDirection = transform.forward;
         else
             shootDirection.Normalize();
 

@@ -28,9 +28,9 @@ public class HazardPool : MonoBehaviour
     {
         _projector = GetComponent<DecalProjector>();
         _timer = activeDuration;
-        // This replaces the inspector reference with the first ParticleSystem on this object or
-        // its children.
-        _bubblesEffect = GetComponentInChildren<ParticleSystem>();
+        // Without an inspector reference, the first ParticleSystem on this object or its children
+        // is used.
+        if (_bubblesEffect == null) _bubblesEffect = GetComponentInChildren<ParticleSystem>();
     }
 
     private void Update()

@@ -106,7 +106,8 @@ public class NpcGroundDrop : MonoBehaviour
         }
         _feetOffset = MeasureFeetOffset();
 
-        if (TryGetAnyLandingY(out float finalY))
+        // Ground found below the fall limit is not snapped to.
+        if (TryGetAnyLandingY(out float finalY) && finalY >= _startY - _maxFallDistance)
         {
             SnapY(finalY);
         }

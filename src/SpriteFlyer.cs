@@ -102,9 +102,9 @@ public class SpriteFlyer : MonoBehaviour
 
         Vector3 pos = _agent.nextPosition;
         float dist = HorizontalDistance(pos, player.position);
-        // Uses the raw fields, not the clamped radii; with 8 and 18 shots are allowed from 6.8 to
-        // 18 units, so slight drift inside keepAway still fires.
-        if (dist > fireRange || dist < minDistance * 0.85f) return;
+        // Uses the raw minDistance but Plan's clamped shoot radius; with 8 and 18 shots are allowed
+        // from 6.8 to 18 units, so slight drift inside keepAway still fires.
+        if (dist > Mathf.Max(Mathf.Max(0.5f, minDistance) + 0.5f, fireRange) || dist < minDistance * 0.85f) return;
 
         Vector3 eye = Eye(pos);
         Vector3 aim = SpriteEnemyFire.AimPoint(player);
