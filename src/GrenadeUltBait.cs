@@ -23,9 +23,13 @@ public class GrenadeUltBait : MonoBehaviour
         if (lifeTimeOverride > 0f)
             lifeTime = lifeTimeOverride;
 
-        // Only one bait stays active. An older one is destroyed when a new one activates.
+        // Only one bait stays active. An older one gives its enemies back at once, before this one
+        // takes them, and is destroyed when a new one activates.
         if (_active != null && _active != this)
+        {
+            _active.RestoreEnemies();
             Destroy(_active.gameObject);
+        }
 
         _active = this;
 

@@ -384,7 +384,14 @@ public class WeaponTests : GameTest
         EngineHost.Run(0.6f);
         Assert.Equal(2.6f, roamer.Agent.speed, 3);
         Assert.Equal(GrenadeUltBait.Active.transform, roamer.TargetPlayer);
-        EngineHost.Run(1f);
+
+        // A second ult while the first bait lives: the new bait keeps the enemies once the old one goes.
+        GrenadeUltBait first = GrenadeUltBait.Active;
+        Hold(1, "Mouse0");
+        Hold(1);
+        Assert.True(first == null);
+        Assert.Equal(GrenadeUltBait.Active.transform, roamer.TargetPlayer);
+        EngineHost.Run(2f);
         Assert.Null(GrenadeUltBait.Active);
         Assert.Equal(player, roamer.TargetPlayer);
     }
