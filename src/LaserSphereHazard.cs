@@ -3,7 +3,7 @@ using UnityEngine;
 
 /// <summary>
 /// LaserSphereHazard — зона поражения лазерной пули.
-/// Каждый кадр пока враг внутри, начисляет урон пропорционально DPS и дельта-времени.
+/// Каждый шаг физики, пока враг внутри, начисляет урон пропорционально DPS и дельта-времени.
 /// На месте попадания живёт <see cref="duration"/> секунд; пока пуля ещё в полёте,
 /// зона следует за ней через <see cref="BindFollow"/> и таймер жизни не идёт.
 /// </summary>
@@ -84,12 +84,21 @@ public class LaserSphereHazard : MonoBehaviour
     }
 
     /// <summary>
-    /// Runs after the bullet has moved this frame. Clearing the set here allows each damageable one
-    /// damage tick per frame.
+    /// Physics messages follow each FixedUpdate, so clearing the set here allows each damageable
+    /// one damage tick per physics step, however many steps a frame holds.
+    /// </summary>
+    void FixedUpdate()
+    {
+        _hitThisFrame.Clear();
+    }
+
+    /// <summary>
+    /// Runs after the bullet has moved this frame. A bound host that has since been destroyed
+    /// still holds a reference, which starts the life timer.
     /// </summary>
     void LateUpdate()
     {
-        if (_followHost != null)
+        if ((object)_followHost != null)
         {
             if (_followHost == null)
             {
@@ -102,8 +111,6 @@ public class LaserSphereHazard : MonoBehaviour
                 transform.rotation = Quaternion.identity;
             }
         }
-
-        _hitThisFrame.Clear();
     }
 
     void Update()
@@ -144,7 +151,7 @@ public class LaserSphereHazard : MonoBehaviour
             return;
 
         // Enter and Stay can both fire, and one target may have several colliders, so only the
-        // first call per frame deals damage.
+        // first call per physics step deals damage.
         if (!_hitThisFrame.Add(damageable))
             return;
 

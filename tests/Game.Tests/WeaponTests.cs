@@ -349,8 +349,27 @@ public class WeaponTests : GameTest
         float before = byWall.Health;
         EngineHost.Run(1f);
         Assert.InRange(before - byWall.Health, 18f, 22f);
-        EngineHost.Run(4.5f);
+        // Frames of two physics steps each keep the same damage per second.
+        before = byWall.Health;
+        EngineHost.Run(0.16f, 0.04f);
+        Assert.InRange(before - byWall.Health, 2.9f, 3.5f);
+        EngineHost.Run(4.4f);
         Assert.Null(Object.FindObjectOfType<LaserSphereHazard>());
+    }
+
+    [Fact]
+    public void ALaserSphereWhoseBulletIsGoneWithoutLeavingItRunsOutItsLife()
+    {
+        GameObject bullet = new GameObject("Bullet");
+        LaserSphereHazard sphere = Spawn<LaserSphereHazard>();
+        sphere.Initialize(null, 20f, 0.5f, false);
+        sphere.BindFollow(bullet.transform);
+        EngineHost.Run(1f);
+        Assert.True(sphere != null);
+
+        Object.Destroy(bullet);
+        EngineHost.Run(1f);
+        Assert.True(sphere == null);
     }
 
     [Fact]
