@@ -29,7 +29,8 @@ public class PulseInteractCube : MonoBehaviour, Iinteractable
         ResolveRefs();
         // The cube's own LineRenderer is turned off so only the spawned bolt is drawn.
         DisableLegacyLine();
-        SetActiveState(false);
+        // A cube armed before its Awake stays interactable.
+        SetActiveState(IsArmed);
     }
 
     private void OnDestroy()

@@ -380,11 +380,15 @@ public class PulseRhythm : MonoBehaviour
         }
 
         // Hysteresis: overload re-arms only below 0.92 amplitude, 132 BPM and 3.6 line frequency
-        // with the defaults.
+        // with the defaults. The overload's crisis beep stops there too.
         if (_amplitude < overloadThreshold - recoverMargin &&
             _bpm < maxBpm - 18f &&
             _lineFrequency < maxLineFrequency - 0.4f)
         {
+            if (_overloadNotified)
+            {
+                StopFlatlineAudio();
+            }
             _overloadNotified = false;
         }
     }

@@ -98,6 +98,22 @@ public class PulseTests : GameTest
     }
 
     [Fact]
+    public void ACubeArmedBeforeItWakesCanStillBeLinked()
+    {
+        StartGame();
+        GameObject box = WeaponTests.Box("Cube", new Vector3(0f, 1.6f, 2f), Vector3.one, "Default");
+        box.GetComponent<BoxCollider>().isTrigger = true;
+        box.SetActive(false);
+        PulseInteractCube cube = box.AddComponent<PulseInteractCube>();
+        cube.Arm(new GameObject("Heart").transform);
+        box.SetActive(true);
+
+        // Linking the only armed cube ends the crisis and disarms it.
+        Hold(1, "E");
+        Assert.False(cube.IsArmed);
+    }
+
+    [Fact]
     public void ShotsOnTheBeatGradeBestOverloadWarnsOnceAndAFlatlineLatchesUntilRecovery()
     {
         PulseRhythm pulse = Spawn<PulseRhythm>();
@@ -145,5 +161,22 @@ public class PulseTests : GameTest
         Assert.False(pulse.IsFlatlined || pulse.IsOverloaded);
         Assert.Equal(0.45f, pulse.Amplitude01, 3);
         Assert.Equal(1, cleared);
+    }
+
+    [Fact]
+    public void AnOverloadLeftToCalmDownStopsItsCrisisBeep()
+    {
+        var monitor = new GameObject("Pulse");
+        AudioSource beep = monitor.AddComponent<AudioSource>();
+        beep.clip = GameScene.Clip("beep");
+        PulseRhythm pulse = monitor.AddComponent<PulseRhythm>();
+        for (int i = 0; i < 7; i++)
+        {
+            pulse.RegisterShot();
+        }
+        Assert.True(pulse.IsOverloaded && beep.isPlaying);
+
+        EngineHost.Run(6f);
+        Assert.False(pulse.IsOverloaded || beep.isPlaying);
     }
 }
