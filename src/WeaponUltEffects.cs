@@ -47,7 +47,9 @@ public class WeaponUltEffects : MonoBehaviour
             player = new GameObject("WeaponUltEffects");
         }
 
-        return player.GetComponent<WeaponUltEffects>() ?? player.AddComponent<WeaponUltEffects>();
+        // Unity's null test, not ??, since a missing component can come back as a fake null.
+        WeaponUltEffects own = player.GetComponent<WeaponUltEffects>();
+        return own != null ? own : player.AddComponent<WeaponUltEffects>();
     }
 
     void Awake()
@@ -165,7 +167,11 @@ public class WeaponUltEffects : MonoBehaviour
                 continue;
             }
 
-            SpriteEnemy sprite = enemy.GetComponent<SpriteEnemy>() ?? enemy.GetComponentInParent<SpriteEnemy>();
+            SpriteEnemy sprite = enemy.GetComponent<SpriteEnemy>();
+            if (sprite == null)
+            {
+                sprite = enemy.GetComponentInParent<SpriteEnemy>();
+            }
             EnemyUltState state = FindOrCreate(agent.transform, agent, sprite);
             if (!_scratch.Contains(state))
             {
