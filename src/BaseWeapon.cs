@@ -192,6 +192,9 @@ public abstract class BaseWeapon : MonoBehaviour
 
         PlaySound(shootSound);
 
+        // A recoil still running from the last shot is stopped, so only one moves the weapon.
+        if (recoilCoroutine != null)
+            StopCoroutine(recoilCoroutine);
         recoilCoroutine = StartCoroutine(ApplyRecoil());
 
         // The grade is set before PerformShootLogic so subclasses can read it for the shot they
@@ -296,6 +299,9 @@ public abstract class BaseWeapon : MonoBehaviour
     public virtual void ToggleVisuals(bool state)
     {
         gameObject.SetActive(state);
+        // Hiding stops a running recoil, so the weapon is put back at its rest pose.
+        if (!state && recoilCoroutine != null)
+            transform.localPosition = originalPosition;
 
         if (_ammoUI != null)
         {

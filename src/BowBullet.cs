@@ -318,11 +318,13 @@ public class BowBullet : Bullet
             Material mat = new Material(sh);
             mat.color = debugCircleColor;
             mr.material = mat;
+            // The material made here goes with the disc.
+            Destroy(mat, Mathf.Max(0.05f, debugCircleLifetime));
             mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             mr.receiveShadows = false;
         }
 
-        Destroy(circle, Mathf.Max(0.05f, 0.5f));
+        Destroy(circle, Mathf.Max(0.05f, debugCircleLifetime));
     }
 
     private void OnDestroy()

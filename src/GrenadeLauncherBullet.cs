@@ -201,10 +201,12 @@ public class GrenadeLauncherBullet : Bullet
             Material mat = new Material(Shader.Find("Sprites/Default") ?? Shader.Find("Standard"));
             mat.color = debugCircleColor;
             renderer.material = mat;
+            // The material made here goes with the disc.
+            Destroy(mat, Mathf.Max(0.05f, debugCircleLifetime));
             renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             renderer.receiveShadows = false;
         }
 
-        Destroy(circle, Mathf.Max(0.05f, 0.5f));
+        Destroy(circle, Mathf.Max(0.05f, debugCircleLifetime));
     }
 }

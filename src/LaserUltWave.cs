@@ -110,6 +110,11 @@ public class LaserUltWave : MonoBehaviour
                 var c = mesh.material.color;
                 c.a = Mathf.Lerp(0.45f, 0.05f, t);
                 mesh.material.color = c;
+                // The renderer's own copy goes with the wave on its last frame.
+                if (t >= 1f)
+                {
+                    Destroy(mesh.material);
+                }
             }
         }
 

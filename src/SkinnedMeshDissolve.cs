@@ -171,6 +171,8 @@ public class SkinnedMeshDissolve : MonoBehaviour
             }
 
             Destroy(_destroyRoot != null ? _destroyRoot : gameObject);
+            // The runtime material made for the dissolve goes with it.
+            Destroy(_material);
         }
     }
 

@@ -17,6 +17,7 @@ public class SlimeDissolve : MonoBehaviour
     private SpriteRenderer _renderer;
     private MaterialPropertyBlock _block;
     private Vector2 _halfSize;
+    private Vector2 _center;
     private bool _dissolving;
 
     private static readonly int Hole0Id = Shader.PropertyToID("_Hole0");
@@ -40,6 +41,8 @@ public class SlimeDissolve : MonoBehaviour
         if (_renderer.sprite != null)
         {
             _halfSize = _renderer.sprite.bounds.extents;
+            // The pivot need not be the sprite's centre.
+            _center = _renderer.sprite.bounds.center;
         }
     }
 
@@ -123,10 +126,10 @@ public class SlimeDissolve : MonoBehaviour
 
             Vector2 holeCenter = new Vector2(_holes[i].x, _holes[i].y);
 
-            float dTL = Vector2.Distance(holeCenter, new Vector2(-_halfSize.x, -_halfSize.y));
-            float dTR = Vector2.Distance(holeCenter, new Vector2(-_halfSize.x, _halfSize.y));
-            float dBL = Vector2.Distance(holeCenter, new Vector2(_halfSize.x, -_halfSize.y));
-            float dBR = Vector2.Distance(holeCenter, new Vector2(_halfSize.x, _halfSize.y));
+            float dTL = Vector2.Distance(holeCenter, _center + new Vector2(-_halfSize.x, -_halfSize.y));
+            float dTR = Vector2.Distance(holeCenter, _center + new Vector2(-_halfSize.x, _halfSize.y));
+            float dBL = Vector2.Distance(holeCenter, _center + new Vector2(_halfSize.x, -_halfSize.y));
+            float dBR = Vector2.Distance(holeCenter, _center + new Vector2(_halfSize.x, _halfSize.y));
 
             float maxFar = Mathf.Max(dTL, dTR, dBL, dBR);
 

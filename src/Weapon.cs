@@ -146,8 +146,9 @@ public class Weapon : MonoBehaviour
         if (Input.GetMouseButtonDown(1) && isScope)
         {
             // Cancels an unfinished zoom so two transitions don't fight over the FOV; this also
-            // stops a running recoil.
+            // stops a running recoil, so the weapon is put back at its rest pose.
             StopAllCoroutines();
+            transform.localPosition = originalPosition;
             // The target comes from the state before the flip: 60 when zooming out, 17 when
             // zooming in.
             StartCoroutine(ScopeTransition(onScope ? 60f : 17f));

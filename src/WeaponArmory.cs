@@ -39,8 +39,8 @@ public class WeaponArmory : MonoBehaviour
     {
         TrySubscribe();
 
-        // Прячем ВСЕ модели сразу, чтобы не было ошибки наслоения
-        foreach (var w in _weapons) w.ToggleVisuals(false);
+        // Прячем все модели сразу, кроме уже выбранной при разблокировке, чтобы не было ошибки наслоения
+        foreach (var w in _weapons) w.ToggleVisuals(w == _activeWeapon);
         // Does nothing if slot 0 is still locked.
         EquipWeapon(0); // По умолчанию Пистолет(
 

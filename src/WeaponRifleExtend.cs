@@ -48,6 +48,11 @@ public class WeaponRifleExtend : MonoBehaviour
                 _barrelSegments[i].SetActive(false);
                 _targetStates[i] = false;
             }
+            else
+            {
+                // An empty slot keeps its place, so scales stay indexed like the segments.
+                _originalScales.Add(Vector3.zero);
+            }
         }
     }
 
@@ -158,8 +163,8 @@ public class WeaponRifleExtend : MonoBehaviour
             if (!_barrelSegments[i].activeSelf)
                 continue;
 
-            // Spins about the segment's local Y at _spinSpeeds degrees per second.
-            segment.Rotate(0f, _spinSpeeds[i] * Time.deltaTime, 0f, Space.Self);
+            // Spins about the segment's own rolled axis at _spinSpeeds degrees per second.
+            segment.Rotate(_spinAxes[i], _spinSpeeds[i] * Time.deltaTime, Space.Self);
         }
     }
 
