@@ -92,6 +92,10 @@ public class WeaponRifleExtend : MonoBehaviour
             if (i >= _barrelSegments.Count)
                 break;
 
+            // An empty slot has nothing to animate, as TickMagnets skips it too.
+            if (_barrelSegments[i] == null)
+                continue;
+
             bool shouldBeVisible = i < segmentsToActivate;
 
             // Only start a new coroutine when the desired state actually changes.
