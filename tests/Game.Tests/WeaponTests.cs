@@ -349,8 +349,27 @@ public class WeaponTests : GameTest
         float before = byWall.Health;
         EngineHost.Run(1f);
         Assert.InRange(before - byWall.Health, 18f, 22f);
-        EngineHost.Run(4.5f);
+        // Frames of two physics steps each keep the same damage per second.
+        before = byWall.Health;
+        EngineHost.Run(0.16f, 0.04f);
+        Assert.InRange(before - byWall.Health, 2.9f, 3.5f);
+        EngineHost.Run(4.4f);
         Assert.Null(Object.FindObjectOfType<LaserSphereHazard>());
+    }
+
+    [Fact]
+    public void ALaserSphereWhoseBulletIsGoneWithoutLeavingItRunsOutItsLife()
+    {
+        GameObject bullet = new GameObject("Bullet");
+        LaserSphereHazard sphere = Spawn<LaserSphereHazard>();
+        sphere.Initialize(null, 20f, 0.5f, false);
+        sphere.BindFollow(bullet.transform);
+        EngineHost.Run(1f);
+        Assert.True(sphere != null);
+
+        Object.Destroy(bullet);
+        EngineHost.Run(1f);
+        Assert.True(sphere == null);
     }
 
     [Fact]
@@ -384,7 +403,14 @@ public class WeaponTests : GameTest
         EngineHost.Run(0.6f);
         Assert.Equal(2.6f, roamer.Agent.speed, 3);
         Assert.Equal(GrenadeUltBait.Active.transform, roamer.TargetPlayer);
-        EngineHost.Run(1f);
+
+        // A second ult while the first bait lives: the new bait keeps the enemies once the old one goes.
+        GrenadeUltBait first = GrenadeUltBait.Active;
+        Hold(1, "Mouse0");
+        Hold(1);
+        Assert.True(first == null);
+        Assert.Equal(GrenadeUltBait.Active.transform, roamer.TargetPlayer);
+        EngineHost.Run(2f);
         Assert.Null(GrenadeUltBait.Active);
         Assert.Equal(player, roamer.TargetPlayer);
     }
