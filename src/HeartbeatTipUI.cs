@@ -14,8 +14,8 @@ public class HeartbeatTipUI : MonoBehaviour
     {
         EnsurePulseScale();
         EnsureCanvasGroup();
-        BindPulse();
         HideImmediate();
+        BindPulse();
     }
 
     private void OnDestroy()
@@ -47,8 +47,9 @@ public class HeartbeatTipUI : MonoBehaviour
         _pulse.CrisisCleared += HideTip;
 
         // The events fire only on change, so a crisis already under way at bind time is shown
-        // here.
-        if (_pulse.IsFlatlined || _pulse.IsOverloaded || _pulse.IsCrisisLocked)
+        // here. A pulse found before its Awake is not yet the Instance and holds no rhythm yet
+        // (its zero amplitude reads as flatlined), so it is not read.
+        if (_pulse == PulseRhythm.Instance && (_pulse.IsFlatlined || _pulse.IsOverloaded || _pulse.IsCrisisLocked))
         {
             ShowTip();
         }

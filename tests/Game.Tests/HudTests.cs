@@ -100,8 +100,13 @@ public class HudTests : GameTest
         pulse.ReduceRhythm(0f, 1f, 0f);
         Assert.Equal(1f, tip.GetComponent<CanvasGroup>().alpha);
         Assert.True(tip.GetComponent<UiPulseScale>().enabled);
+        // A tip that wakes while the heart is already flatlined shows at once.
+        GameObject lateTip = GameScene.Ui("LateTip", canvas, typeof(CanvasGroup), typeof(UiPulseScale));
+        Add<HeartbeatTipUI>(lateTip);
+        Assert.Equal(1f, lateTip.GetComponent<CanvasGroup>().alpha);
         pulse.RecoverFromFlatline();
         Assert.Equal(0f, tip.GetComponent<CanvasGroup>().alpha);
+        Assert.Equal(0f, lateTip.GetComponent<CanvasGroup>().alpha);
         Assert.False(tip.GetComponent<UiPulseScale>().enabled);
 
         // An inventory icon taken up shows the grabbing hand; closing the inventory drops it.
