@@ -36,6 +36,8 @@ public class LookAtPlayerBone : MonoBehaviour
     private Transform _bone;
     private Quaternion _restLocalRotation;
     private bool _returnToRest;
+    private Quaternion _aimLocalRotation;
+    private int _aimFrame = -1;
 
     /// <summary>
     /// With no bone assigned, this object's own transform is turned.
@@ -101,6 +103,11 @@ public class LookAtPlayerBone : MonoBehaviour
             return;
 
         Quaternion rotBefore = _bone.rotation;
+        // An Animator writes the pose anew before each LateUpdate, so the smoothing goes on from
+        // the rotation set here last frame, not from the animated pose.
+        Quaternion rotFrom = _aimFrame == Time.frameCount - 1
+            ? (_bone.parent != null ? _bone.parent.rotation : Quaternion.identity) * _aimLocalRotation
+            : rotBefore;
         Vector3 targetDir = toTarget.normalized;
         Vector3 localAim = AxisToLocal(aimAxis);
 
@@ -117,9 +124,11 @@ public class LookAtPlayerBone : MonoBehaviour
         // return to rest is applied.
         Quaternion desired = Quaternion.Slerp(rotBefore, aimRotation, weight);
         _bone.rotation = Quaternion.Slerp(
-            rotBefore,
+            rotFrom,
             desired,
             1f - Mathf.Exp(-turnSpeed * Time.deltaTime));
+        _aimLocalRotation = _bone.localRotation;
+        _aimFrame = Time.frameCount;
     }
 
     /// <summary>

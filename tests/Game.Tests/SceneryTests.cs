@@ -265,6 +265,16 @@ public class SceneryTests : GameTest
         EngineHost.Step();
         Assert.False(Cursor.visible);
         Assert.Equal(CursorLockMode.None, Cursor.lockState);
+
+        // An Animator writes the bone's pose anew before each LateUpdate; the bone still turns
+        // onto the player.
+        head.GetComponent<LookAtPlayerBone>().FollowTarget();
+        for (int i = 0; i < 25; i++)
+        {
+            head.localRotation = Quaternion.identity;
+            EngineHost.Step();
+        }
+        Assert.InRange(Vector3.Angle(head.forward, new Vector3(1f, 0f, 1f)), 0f, 5f);
         Assert.Empty(EngineHost.Exceptions);
     }
 }
