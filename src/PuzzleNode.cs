@@ -15,6 +15,7 @@ public class PuzzleNode : MonoBehaviour
     private bool _idleCached;
     private Color _idleColor = Color.white;
     private Vector3 _originLocalPosition;
+    private bool _originCached;
     private ColorChanger _colorChanger;
     private MeshRenderer _meshRenderer;
 
@@ -24,6 +25,7 @@ public class PuzzleNode : MonoBehaviour
         _meshRenderer = GetComponent<MeshRenderer>();
         // The origin is captured once, so repeated toggles never drift the node.
         _originLocalPosition = transform.localPosition;
+        _originCached = true;
         EnsureCollider();
     }
 
@@ -39,6 +41,13 @@ public class PuzzleNode : MonoBehaviour
         if (!_idleCached)
         {
             CacheIdleColor();
+        }
+
+        // A node on an inactive object has not woken yet, so its origin is read here instead.
+        if (!_originCached)
+        {
+            _originLocalPosition = transform.localPosition;
+            _originCached = true;
         }
 
         _isPressed = isSelected;

@@ -386,4 +386,30 @@ public class QuestJobTests : GameTest
         Assert.InRange(Vector3.Distance(target.lurePosition, target.transform.position), 0f, 2f);
         Assert.Empty(EngineHost.Exceptions);
     }
+
+    [Fact]
+    public void LeavingThePuzzleUnsolvedLeavesAHiddenNodeWhereItStands()
+    {
+        GameObject hidden = null;
+        DialogueScene.Start(() =>
+        {
+            GameObject panel = Prop("PuzzlePanel", 3f);
+            GameObject part = DialogueScene.Marker("Part01", panel.transform.position);
+            part.transform.SetParent(panel.transform, true);
+            hidden = DialogueScene.Marker("HiddenNode", panel.transform.position + Vector3.right);
+            hidden.SetActive(false);
+            hidden.AddComponent<PuzzleNode>();
+            hidden.transform.SetParent(part.transform, true);
+            panel.AddComponent<PuzzleManager>();
+            panel.AddComponent<PuzzleActivator>();
+        });
+
+        PressE();
+        Assert.True(PuzzleManager.IsAnyPuzzleActive);
+        Hold(1, "Escape");
+        Assert.False(PuzzleManager.IsAnyPuzzleActive);
+        hidden.SetActive(true);
+        Assert.Equal(Vector3.right, hidden.transform.localPosition);
+        Assert.Empty(EngineHost.Exceptions);
+    }
 }
