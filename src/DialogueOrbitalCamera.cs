@@ -32,9 +32,10 @@ public class DialogueOrbitalCamera : MonoBehaviour
     void Start()
     {
         // Orbit angles start from the camera's current rotation, so the first frame does not jump.
+        // The pitch is read from -180 to 180, so a camera tilted up (350) is clamped as -10.
         Vector3 angles = transform.eulerAngles;
         x = angles.y;
-        y = angles.x;
+        y = angles.x > 180f ? angles.x - 360f : angles.x;
 
         currentX = x;
         currentY = y;

@@ -258,6 +258,13 @@ public class SceneryTests : GameTest
         Vector3 orbited = speaker.position + Quaternion.Euler(0f, 24f, 0f) * new Vector3(0f, 0f, -2f);
         Assert.InRange(Vector3.Distance(orbited, orbitObject.transform.position), 0f, 0.01f);
         Assert.InRange(Vector3.Angle(label.forward, orbitObject.transform.forward), 0f, 0.1f);
+        // One that starts tilted up keeps that pitch when dragged.
+        var tiltedObject = new GameObject("TiltedDialogueCamera");
+        tiltedObject.transform.rotation = Quaternion.Euler(-10f, 0f, 0f);
+        Add<DialogueOrbitalCamera>(tiltedObject, "target", speaker);
+        EngineHost.Hold("Mouse1");
+        EngineHost.Run(0.5f);
+        Assert.InRange(Vector3.Angle(tiltedObject.transform.forward, Quaternion.Euler(-10f, 0f, 0f) * Vector3.forward), 0f, 0.1f);
 
         Place<MenuCursorHide>(Vector3.zero);
         Assert.False(Cursor.visible);
