@@ -34,7 +34,8 @@ public class PlayerTriggerZone : MonoBehaviour
 
     private void OnTriggerExit(Collider other)
     {
-        if (!IsPlayer(other))
+        // An ally leaving is never the player leaving, as on enter.
+        if (IsAlly(other) || !IsPlayer(other))
         {
             return;
         }

@@ -44,6 +44,7 @@ public class StatusIconsUI : MonoBehaviour
         HudStatusEvents.OnQuestOrImportantItemReceived -= HandleQuestOrImportant;
         HudStatusEvents.OnPlayerSpottedChanged -= HandleSpottedChanged;
         HudStatusEvents.OnHeldItemChanged -= HandleHeldItemChanged;
+        PlayerAcidState.AcidChanged -= HandleAcidIcon;
     }
 
     private void HandleStackablePicked()

@@ -491,6 +491,9 @@ public class TurretPathGuard : MonoBehaviour
         go.transform.position = position;
 
         ParticleSystem ps = go.AddComponent<ParticleSystem>();
+        // Added to an active object, the system already plays on awake, and Unity refuses a new
+        // duration while it plays.
+        ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
 
         var main = ps.main;
         main.duration = 0.2f;

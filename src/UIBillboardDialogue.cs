@@ -9,7 +9,10 @@ public class UIBillboardDialogue : MonoBehaviour
 
     private void Start()
     {
-        _cam = FindObjectOfType<DialogueOrbitalCamera>().GetComponent<Camera>();
+        // With no dialogue camera in the scene the billboard stays as it is.
+        DialogueOrbitalCamera orbital = FindObjectOfType<DialogueOrbitalCamera>();
+        if (orbital != null)
+            _cam = orbital.GetComponent<Camera>();
     }
 
     private void LateUpdate()
