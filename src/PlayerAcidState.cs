@@ -35,6 +35,8 @@ public class PlayerAcidState : MonoBehaviour
 
     private void OnEnable()
     {
+        // Set here as well, since OnDisable clears it and Awake does not run again.
+        Instance = this;
         PlayerHandleHealth.OnPlayerPoisoned += ApplyAcid;
     }
 
@@ -81,6 +83,8 @@ public class PlayerAcidState : MonoBehaviour
             return;
 
         IsAcid = false;
+        // The exposure kept from before is dropped, so a hazard takes the full time again.
+        _exposure = 0f;
         AcidChanged?.Invoke(false);
     }
 

@@ -283,6 +283,34 @@ public class PlayerTests : GameTest
         Assert.False(acid.IsAcid);
         EngineHost.Run(0.6f);
         Assert.True(acid.IsAcid);
+
+        // Cured while still standing there, the player counts the five seconds again.
+        PlayerHandleHealth health = inputs.GetComponent<PlayerHandleHealth>();
+        health.TakeDamage(10f, Vector3.zero, Vector3.zero, DamageType.Ragdoll);
+        Assert.True(health.TryHeal(GameItem.GameItemType.Medkit_super));
+        EngineHost.Run(4.5f);
+        Assert.False(acid.IsAcid);
+        EngineHost.Run(0.6f);
+        Assert.True(acid.IsAcid);
+    }
+
+    [Fact]
+    public void AnAcidPlayerOpensTheAcidWallAlsoAfterTheAcidStateWasSwitchedOffAndOn()
+    {
+        StartGame(0.1f);
+        FPSInputs inputs = Player;
+        PlayerAcidState acid = inputs.GetComponent<PlayerAcidState>();
+        GameObject wall = Box("AcidWall", new Vector3(0f, 1f, 4f), new Vector3(4f, 2f, 0.5f), false);
+        Add<AcidPassWall>(wall, "_triggerZone",
+            Box("AcidZone", new Vector3(0f, 1f, 2.5f), new Vector3(4f, 2f, 1f), true).AddComponent<PlayerTriggerZone>());
+
+        acid.enabled = false;
+        acid.enabled = true;
+        Assert.True(inputs.GetComponent<PlayerHandleHealth>().TryHeal(GameItem.GameItemType.MedKit_poison));
+        Assert.True(acid.IsAcid);
+        Hold(20, "W");
+        Assert.False(wall.GetComponent<Collider>().enabled);
+        Assert.Empty(EngineHost.Exceptions);
     }
 
     [Fact]
