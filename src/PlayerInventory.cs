@@ -166,22 +166,24 @@ public class PlayerInventory : IItemHolder
     {
         if (item.IsStackable())
         {
-            GameItem itemInInventory = null;
-            foreach (GameItem inventoryItem in itemList)
+            int remaining = item.amount;
+            foreach (GameItem inventoryItem in itemList.ToArray())
             {
-                if (inventoryItem.itemType == item.itemType)
+                if (inventoryItem.itemType == item.itemType && remaining > 0)
                 {
-                    // The amount is taken from every item of this type. The last one found is
-                    // cleared from its slot and the list once it reaches zero or less. A stack of
-                    // 1 minus 1 leaves 0, and the slot is cleared.
-                    inventoryItem.amount -= item.amount;
-                    itemInInventory = inventoryItem;
+                    // Each item of this type gives what is still to be taken, up to its own
+                    // amount, and is cleared from its slot and the list once it reaches zero or
+                    // less. Stacks of 2 and 3 minus 3 clear the first and leave 2 in the second; a
+                    // stack of 1 minus 1 leaves 0, and the slot is cleared.
+                    int taken = Mathf.Min(inventoryItem.amount, remaining);
+                    inventoryItem.amount -= taken;
+                    remaining -= taken;
+                    if (inventoryItem.amount <= 0)
+                    {
+                        GetInventorySlotWithItem(inventoryItem).RemoveItem();
+                        itemList.Remove(inventoryItem);
+                    }
                 }
-            }
-            if (itemInInventory != null && itemInInventory.amount <= 0)
-            {
-                GetInventorySlotWithItem(itemInInventory).RemoveItem();
-                itemList.Remove(itemInInventory);
             }
         }
         else

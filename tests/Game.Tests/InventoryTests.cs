@@ -121,6 +121,25 @@ public class InventoryTests : GameTest
     }
 
     [Fact]
+    public void UsingOneOfTwoSplitMedkitStacksTakesOneMedkit()
+    {
+        StartGame();
+        PlayerInventory inventory = ItemTests.Inventory();
+        inventory.AddItemMergeAmount(Item(GameItem.GameItemType.MedKit_poison, 4));
+        ItemTests.Press("I");
+        EngineHost.Click(Icon(0).gameObject, PointerEventData.InputButton.Right);
+        EngineHost.Step();
+        Assert.Equal(2, Amount(1));
+
+        EngineHost.Click(Icon(1).gameObject);
+        EngineHost.Step();
+        Assert.Equal(1, Amount(0));
+        Assert.Equal(2, Amount(1));
+        Assert.Equal(2, inventory.GetItemList().Count);
+        Assert.Empty(EngineHost.Exceptions);
+    }
+
+    [Fact]
     public void LeftClickUsesAnItemOnlyWhenItHelpsAndNeverAfterADrag()
     {
         StartGame();
