@@ -408,4 +408,11 @@ public class CrateCarrier : MonoBehaviour
     {
         CancelPlacement();
     }
+
+    private void OnDestroy()
+    {
+        // The preview has no parent, so it and its material go with the carrier.
+        if (_ghost != null) Destroy(_ghost);
+        if (_ghostMaterial != null) Destroy(_ghostMaterial);
+    }
 }

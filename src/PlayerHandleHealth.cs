@@ -138,6 +138,10 @@ public class PlayerHandleHealth : MonoBehaviour, IDamageable
 
                 if (healthUIset != null)
                     healthUIset.text = _currentHealth.ToString("F0");
+
+                // A ceiling at or below the cap leaves no health, which is death as in TakeDamage.
+                if (_currentHealth <= 0f)
+                    Die();
                 break;
 
             case GameItem.GameItemType.Medkit_super:

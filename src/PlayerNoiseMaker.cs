@@ -17,7 +17,7 @@ public class PlayerNoiseMaker : MonoBehaviour
     [Header("Ссылки")]
     [SerializeField] private Rigidbody playerRigidbody;
 
-    private bool _isInNoiseZone;
+    private int _noiseZones;
     private float _noiseTimer;
 
     void Awake()
@@ -30,7 +30,7 @@ public class PlayerNoiseMaker : MonoBehaviour
 
     void Update()
     {
-        if (_isInNoiseZone)
+        if (_noiseZones > 0)
         {
             // The timer only grows while moving and is never reset on stopping or leaving, so
             // partial progress carries over.
@@ -57,8 +57,8 @@ public class PlayerNoiseMaker : MonoBehaviour
     {
         if (other.CompareTag("PatrolZone"))
         {
-            // One flag for all zones, so leaving one of two overlapping zones clears it.
-            _isInNoiseZone = true;
+            // Zones are counted, so leaving one of two overlapping zones keeps the noise on.
+            _noiseZones++;
         }
     }
 
@@ -66,7 +66,7 @@ public class PlayerNoiseMaker : MonoBehaviour
     {
         if (other.CompareTag("PatrolZone"))
         {
-            _isInNoiseZone = false;
+            _noiseZones = Mathf.Max(0, _noiseZones - 1);
         }
     }
 }
