@@ -284,7 +284,11 @@ public class GuardAI : MonoBehaviour
     public void SetCurrentTarget(Transform newTarget)
     {
         // Switching away from a visible target tells the tree and the HUD that it is out of sight.
-        if (isTargetVisible && newTarget != currentTarget) { isTargetVisible = false; NotifyVisibility(false); }
+        if (isTargetVisible && newTarget != currentTarget)
+        {
+            isTargetVisible = false;
+            NotifyVisibility(false);
+        }
         currentTarget = newTarget;
         isTargetVisible = false; // На всякий случай сбрасываем видимость для нового объекта
         
