@@ -68,8 +68,8 @@ public class HandleEnemyLifeDeath : MonoBehaviour, IDamageable, IKnockbackable
             MBT.MonoBehaviourTree tree = GetComponent<MBT.MonoBehaviourTree>();
             if (tree != null) tree.enabled = false;
 
-            MBT.MBTExecutor treeMBt = GetComponent<MBT.MBTExecutor>();
-            if (treeMBt != null) treeMBt.enabled = false;
+            MBT.MBTExecutor executor = GetComponent<MBT.MBTExecutor>();
+            if (executor != null) executor.enabled = false;
 
             Die(impactForce, hitPoint, typeOfDamage);
             // This runs after Die. For a splat death the object is only queued for destruction at
