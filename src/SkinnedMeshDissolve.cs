@@ -85,7 +85,7 @@ public class SkinnedMeshDissolve : MonoBehaviour
         CacheLocalBounds();
 
         // The centre comes from local bounds, the same space IsFullyDissolved measures corners in.
-        Vector3 worldCenter = _localBounds.center;
+        Vector3 localCenter = _localBounds.center;
         int slot = FindFreeSlot();
 
         if (slot < 0)
@@ -93,7 +93,7 @@ public class SkinnedMeshDissolve : MonoBehaviour
             return;
         }
 
-        _holes[slot] = new Vector4(worldCenter.x, worldCenter.y, worldCenter.z, _startRadius);
+        _holes[slot] = new Vector4(localCenter.x, localCenter.y, localCenter.z, _startRadius);
         _dissolving = true;
         Apply();
     }
