@@ -294,10 +294,10 @@ public class GrenadeUltBait : MonoBehaviour
 
         // The last resort is the nearest NavMesh point to the start within 3× the radius. On
         // false, point stays equal to from.
-        NavMeshHit hint;
-        if (NavMesh.SamplePosition(from, out hint, sampleRadius * 3f, NavMesh.AllAreas))
+        NavMeshHit nearestHit;
+        if (NavMesh.SamplePosition(from, out nearestHit, sampleRadius * 3f, NavMesh.AllAreas))
         {
-            point = hint.position;
+            point = nearestHit.position;
             return true;
         }
 
