@@ -389,7 +389,7 @@ public class PulseRhythmHud : MonoBehaviour
         Color32 shadow = new Color32(196, 156, 48, 90);
 
         // Изолиния волны.
-        int centerY = Mathf.RoundToInt(0.42f * 80f);
+        int centerY = Mathf.RoundToInt(0.42f * WaveHeight);
         // 0.42 × 80 = 33.6, so the baseline sits at row 34, below the middle of the 80 px texture.
         for (int x = 0; x < WaveWidth; x++)
             Stamp(x, centerY, shadow);
