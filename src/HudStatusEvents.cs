@@ -36,12 +36,12 @@ public static class HudStatusEvents
         // Fires only on a change between zero and some spotters. Two enemies spotting raise true
         // once, the first losing sight raises nothing, the second raises false. Repeat calls with
         // the same source change nothing.
-        bool between = _spotters.Count > 0;
+        bool before = _spotters.Count > 0;
         if (spotting) _spotters.Add(source);
         else _spotters.Remove(source);
 
         bool now = _spotters.Count > 0;
-        if (between != now)
+        if (before != now)
         {
             OnPlayerSpottedChanged?.Invoke(now);
         }
