@@ -69,7 +69,6 @@ public class AmbientZoneTrigger : MonoBehaviour
     {
         ActiveZones.Remove(this);
 
-        AudioClip target;
         if (ActiveZones.Count > 0)
         {
             // Восстановить to the most-recently entered zone, which is still active.
@@ -79,8 +78,7 @@ public class AmbientZoneTrigger : MonoBehaviour
         }
         // With no zones left, fall back to the level's main ambient, or null when there is no
         // LevelManager.
-        target = LevelManager.Instance != null ? LevelManager.Instance.GetMainAmbient() : null;
-        CrossFade(target);
+        CrossFade(LevelManager.Instance != null ? LevelManager.Instance.GetMainAmbient() : null);
     }
 
     private void CrossFade(AudioClip clip)
