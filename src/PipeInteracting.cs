@@ -114,9 +114,8 @@ public class PipeInteracting : MonoBehaviour, Iinteractable
         pipeSource.PlayOneShot(pipeTurnClip);
         while (Quaternion.Angle(transform.localRotation, _targetLocalRotation) > 0.1f)
         {
-            Quaternion target = _targetLocalRotation;
             transform.localRotation = Quaternion.RotateTowards(
-                transform.localRotation, target, turnSpeed * Time.deltaTime);
+                transform.localRotation, _targetLocalRotation, turnSpeed * Time.deltaTime);
             yield return null;
         }
 
