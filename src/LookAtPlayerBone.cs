@@ -147,9 +147,9 @@ public class LookAtPlayerBone : MonoBehaviour
             return target;
         }
 
-        GameObject playerTag = GameObject.FindGameObjectWithTag("Player");
-        if (playerTag != null)
-            target = playerTag.transform;
+        GameObject player = GameObject.FindGameObjectWithTag("Player");
+        if (player != null)
+            target = player.transform;
 
         return target;
     }
