@@ -33,11 +33,11 @@ public class GuardAlarmButton : MonoBehaviour
 
         // Uses one guard per listed spawn point, else spawnCount with a minimum of 1. Null entries
         // still count and fall back to the ring position.
-        int spawned = spawnPoints != null && spawnPoints.Count > 0 ? spawnPoints.Count : Mathf.Max(1, spawnCount);
+        int count = spawnPoints != null && spawnPoints.Count > 0 ? spawnPoints.Count : Mathf.Max(1, spawnCount);
         Transform player = FindPlayer();
-        for (int i = 0; i < spawned; i++)
+        for (int i = 0; i < count; i++)
         {
-            GetSpawnPose(i, spawned, out Vector3 position, out Quaternion rotation);
+            GetSpawnPose(i, count, out Vector3 position, out Quaternion rotation);
             GameObject instance = Instantiate(guardPrefab, position, rotation);
             SendToPlayer(instance, player);
             // The same orders are sent again after the new instance has had one frame.
