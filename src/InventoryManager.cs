@@ -76,20 +76,20 @@ public class InventoryManager : MonoBehaviour
         
     }
 
-    public void PickUpItem(ItemPickable gameItem)
+    public void PickUpItem(ItemPickable itemPickable)
     {
-        if (gameItem == null)
+        if (itemPickable == null)
             return;
 
         // Ammo crates never enter the inventory. The method returns here whether or not the refill
         // succeeded.
-        if (gameItem.RefillsWeaponAmmo)
+        if (itemPickable.RefillsWeaponAmmo)
         {
-            gameItem.TryRefillWeapons();
+            itemPickable.TryRefillWeapons();
             return;
         }
 
-        GameItem item = gameItem.GetItem();
+        GameItem item = itemPickable.GetItem();
         // This check must come before the add. AddItemMergeAmount does nothing on a full
         // inventory, and DestroySelf must only run once the item is really stored, so a refused
         // pickup stays in the world.
@@ -108,7 +108,7 @@ public class InventoryManager : MonoBehaviour
         {
             HudStatusEvents.NotifyStackableItemPicked();
         }
-        gameItem.DestroySelf();
+        itemPickable.DestroySelf();
     }
 
     public void UseGameItem(GameItem inventoryItem)
