@@ -87,10 +87,10 @@ public class SoundSettings : MonoBehaviour
 
     // ---------- Внутренние обработчики слайдеров ----------
 
-    private void OnMasterChanged(float a) => SetMasterVolume(a);
-    private void OnVoiceChanged(float a) => SetVoiceVolume(a);
-    private void OnEnvChanged(float a) => SetEnvVolume(a);
-    private void OnMusicChanged(float a) => SetMusicVolume(a);
+    private void OnMasterChanged(float sliderValue) => SetMasterVolume(sliderValue);
+    private void OnVoiceChanged(float sliderValue) => SetVoiceVolume(sliderValue);
+    private void OnEnvChanged(float sliderValue) => SetEnvVolume(sliderValue);
+    private void OnMusicChanged(float sliderValue) => SetMusicVolume(sliderValue);
 
     // ---------- Загрузка и применение ----------
 
